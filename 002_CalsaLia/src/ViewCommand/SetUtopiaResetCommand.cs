@@ -1,0 +1,44 @@
+using CalsaLia.Device.DeviceManagement;
+using CalsaLia.ViewModel;
+using System;
+using System.Windows.Input;
+
+namespace CalsaLia.ViewCommand
+{
+    public class SetUtopiaResetCommand : ICommand
+    {
+        private PLCMUSBDevice m_Device;
+
+        public SetUtopiaResetCommand(PLCMUSBDevice Device)
+        {
+            m_Device = Device;
+        }
+
+        public event EventHandler CanExecuteChanged;
+
+        public bool CanExecute(object parameter)
+        {
+            return true;
+        }
+
+
+        public void Execute(object parameter)
+        {
+            if (parameter == null)
+            {
+                return;
+            }
+            var res = CommonUtils.ShowConfimDialog(ConfirmDialogType.FACTORY_RESET, null);
+            if (true == res)
+            {
+                var device = (PLCMUSBDevice)parameter;
+                if (device == null)
+                {
+                    return;
+                }
+                device.TrigFactoryReset(10);
+                CommonUtils.ShowWindowProgressIndicator(true);
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using CalsaLia.NavigationService;
+using CalsaLia.ViewModel;
+
+namespace CalsaLia.ViewCommand
+{
+	class SwitchViewCommand
+	{
+	}
+}
