@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using CalsaLia.ViewModel;
 using CalsaLia.Device.DeviceManagement;
 using CalsaLia.Model;

@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 using CalsaLia.Device.DeviceManagement;
 using CalsaLia.Model;
 using CalsaLia.LogTool;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using CalsaLia.ViewModel.DeviceViewModel;
 
 namespace CalsaLia.ViewCommand
