@@ -8,7 +8,6 @@ using CalsaLia.Device;
 using CalsaLia.Utils;
 using CalsaLia.View.BasePopup;
 using CalsaLia.View.Base;
-using CalsaLia.View.MainWindow;
 
 namespace CalsaLia.ViewModel
 {

@@ -13,7 +13,6 @@ using CalsaLia.image;
 using CalsaLia.LogTool;
 using CalsaLia.Util;
 using GalaSoft.MvvmLight.Messaging;
-using CalsaLia.Device.HIDReport;
 
 using CalsaLia.Device.DeviceDetector;
 using CalsaLia.Device.DeviceEventArgs;

@@ -9,6 +9,10 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
 
         public static int PDU_DONE = 0;
 
+        public static string REQUEST_GET = "GET";
+
+        public static string REQUEST_PUT = "PUT";
+
         private byte[] _bodyBin;
 
         private int _maxPayloadSize;

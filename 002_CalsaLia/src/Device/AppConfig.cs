@@ -1,0 +1,18 @@
+using System.Configuration;
+
+namespace CalsaLia.Device
+{
+    #region Class AppConfig
+    /// <summary>
+    /// Settings read from the appSettings of CalsaLia.exe.config (src\App.config).
+    /// The fields can be reassigned, e.g. by a test that points them at a local server.
+    /// </summary>
+    public static class AppConfig
+    {
+        /// <summary>
+        /// URL of the JSON that describes the latest Slash firmware (version, URL, md5).
+        /// </summary>
+        public static string SLASH_IMAGE_CONFIG_URL = ConfigurationManager.AppSettings["SLASH_IMAGE_CONFIG_URL"];
+    }
+    #endregion
+}

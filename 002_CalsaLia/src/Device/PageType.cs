@@ -1,0 +1,24 @@
+namespace CalsaLia.Device
+{
+    #region Enum PageType
+    /// <summary>
+    /// Pages of the main window, named in ViewNavigationMessage and CurrentUIViewChangedMessage.
+    /// </summary>
+    public enum PageType
+    {
+        DeviceList,
+        DeviceUpgrade,
+        Utopia,
+        AudioMeter,
+        AudioTest,
+        Camera,
+        CameraTracking,
+        Lab,
+        Certificates,
+        Miscellaneous,
+        NetworkSettings,
+        Provision,
+        Reset
+    }
+    #endregion
+}
