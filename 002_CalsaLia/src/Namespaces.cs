@@ -28,8 +28,3 @@ namespace CalsaLia.View.BasePopup { }
 namespace CalsaLia.View.ComponentModel { }
 namespace CalsaLia.ViewModel.CompanionModel { }
 
-// Also holds the Win32Api P/Invoke class (src\Win32ApiWrap).
-namespace CalsaLia.Win32ApiWrap { }
-
-// Named by View\MainWindow.xaml.cs; no library of that name is served.
-namespace SysInteropMngd { }
