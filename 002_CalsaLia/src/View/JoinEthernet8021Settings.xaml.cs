@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using GalaSoft.MvvmLight.Messaging;
 using CalsaLia.LogTool;
+using CalsaLia.ViewModel.DeviceViewModel;
 
 namespace CalsaLia.View
 {
@@ -50,6 +51,19 @@ namespace CalsaLia.View
             CloseDialog();
 
             Messenger.Default.Send(new NotificationMessage("8021xCancel"));
+        }
+
+        /// <summary>
+        /// The user chose another EAP method: the view model selects the first phase-2 method of its list.
+        /// The first selection, made by the binding when the dialog opens, keeps the device's phase 2.
+        /// </summary>
+        private void EAPCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            NetworkSettingsViewModel networkSettings = DataContext as NetworkSettingsViewModel;
+            if (e.RemovedItems.Count > 0 && networkSettings != null && networkSettings.UpdatePhase2 != null)
+            {
+                networkSettings.UpdatePhase2.Execute(null);
+            }
         }
 
     }
