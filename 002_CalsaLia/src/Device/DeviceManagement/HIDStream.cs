@@ -82,6 +82,7 @@ namespace CalsaLia.Device.DeviceManagement
                 try
                 {
                     fileStream = new FileStream(shandle, FileAccess.ReadWrite,this.inputReportByteLength,true);
+                    outputFileStream = fileStream;
                     ret = true;
                     LogHelper.Info("open stream succeed");
                 }

@@ -35,7 +35,7 @@ namespace CalsaLia.Device.DeviceManagement
         #region Privates
         private bool IsValidHandle()
         {
-            return ((Shandle != null) && (!Shandle.IsInvalid) && (!Shandle.IsClosed));
+            return ((safeFileHandle != null) && (!safeFileHandle.IsInvalid) && (!safeFileHandle.IsClosed));
         }
 
         private bool GetDescriptor(byte descriptorType, byte index, short langId, IntPtr buffer, int bufferLength, out int transferLength)
