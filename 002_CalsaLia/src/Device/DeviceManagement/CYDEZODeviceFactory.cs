@@ -43,6 +43,7 @@ namespace CalsaLia.Device.DeviceManagement {
                 {
                     vid = int.Parse(m.Groups[1].Value, System.Globalization.NumberStyles.HexNumber);
                     pid = int.Parse(m.Groups[2].Value, System.Globalization.NumberStyles.HexNumber);
+                    revision = m.Groups[3].Value;
                 }
             }
 

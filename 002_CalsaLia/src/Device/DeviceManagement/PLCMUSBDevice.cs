@@ -750,6 +750,7 @@ namespace CalsaLia.Device.DeviceManagement
         public enum Action
         {
             DEV_ACCEPT = 0,
+            DEV_ADD = DEV_ACCEPT, // USBDeviceManager's name for a device that matched
             DEV_REJECT = 1,
             DEV_STOP = 2
         }

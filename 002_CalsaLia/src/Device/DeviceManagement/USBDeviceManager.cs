@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
@@ -31,6 +32,10 @@ namespace CalsaLia.Device.DeviceManagement
         private Timer checkNewDeviceTimer = new Timer();
         private readonly object deviceCollectionLock = new object();
         private int currentPercentage = -1;
+        // The running VoxBox upgrades, by serial number
+        private readonly Dictionary<string, VoxBoxUpgrader> voxBoxUpgraders = new Dictionary<string, VoxBoxUpgrader>();
+        // Output report length of the VoxBox (report ID and 63 data bytes)
+        private const int VoxBoxOutputBufferSize = 64;
 
         public USBDeviceManager()
         {
@@ -334,11 +339,11 @@ namespace CalsaLia.Device.DeviceManagement
 
                 if (deviceID.ToUpper().Contains("HID"))
                 {
-                    regIdPattern = @"HID\\\\VID_([0-9A-Z]{4})&PID_([0-9A-Z]{4})&REV_([\s\S]{4})";
+                    regIdPattern = @"HID\\VID_([0-9A-Z]{4})&PID_([0-9A-Z]{4})&REV_([\s\S]{4})";
                 }
                 else
                 {
-                    regIdPattern = @"USB\\\\VID_([0-9A-Z]{4})&PID_([0-9A-Z]{4})&REV_([\s\S]{4})";
+                    regIdPattern = @"USB\\VID_([0-9A-Z]{4})&PID_([0-9A-Z]{4})&REV_([\s\S]{4})";
                 }
 
                 Match m = Regex.Match(arrayHWIDs.First().ToUpper(), regIdPattern);
@@ -503,7 +508,27 @@ namespace CalsaLia.Device.DeviceManagement
 
         private FirmwareUpgrader GetVoxboxUpgrader(DeviceObject deviceObject)
         {
-            return null;
+            VoxBoxUpgrader upgrader = null;
+            if (deviceObject?.SerialNumber != null)
+            {
+                lock (voxBoxUpgraders)
+                {
+                    voxBoxUpgraders.TryGetValue(deviceObject.SerialNumber, out upgrader);
+                }
+            }
+            return upgrader;
+        }
+
+        private void ReleaseVoxboxUpgrader(VoxBoxUpgrader upgrader)
+        {
+            upgrader.OnUpgradeStateChange -= VoxboxDfuHelper_OnStateChange;
+            lock (voxBoxUpgraders)
+            {
+                if (voxBoxUpgraders.TryGetValue(upgrader.SerialNumber, out VoxBoxUpgrader running) && running == upgrader)
+                {
+                    voxBoxUpgraders.Remove(upgrader.SerialNumber);
+                }
+            }
         }
 
         private DfuUpgrader GetUpgrader(DeviceObject device)
@@ -546,20 +571,65 @@ namespace CalsaLia.Device.DeviceManagement
 
 
 
-        private void UpgradeVoxBox(DeviceObject device, string romPathOrUrl)
+        /// <summary>
+        /// Downloads the VoxBox image that the check found and flashes it through a VoxBoxUpgrader.
+        /// </summary>
+        private async Task<Boolean> UpgradeVoxBoxFromServer(USBDevice device)
+        {
+            bool started = false;
+            if (GetVoxboxUpgrader(device) != null)
+            {
+                LogHelper.Warn("[{0}][UsbManager.UpgradeVoxBoxFromServer] An upgrade is already running", device.SerialNumber);
+                return false;
+            }
+            DfuUpgrader dfuUpgrader = GetUpgrader(device);
+            byte[] image = await dfuUpgrader.DownloadFirmwareImage(dfuUpgrader.RomInfoFromServer);
+            if (image != null)
+            {
+                string romPath = Path.GetTempFileName();
+                try
+                {
+                    File.WriteAllBytes(romPath, image);
+                    started = UpgradeVoxBox(device, romPath);
+                }
+                catch (IOException ex)
+                {
+                    LogHelper.Exception(ex);
+                }
+                finally
+                {
+                    File.Delete(romPath);
+                }
+            }
+            if (!started)
+            {
+                LogHelper.Error("[{0}][UsbManager.UpgradeVoxBoxFromServer] The VoxBox upgrade did not start", device.SerialNumber);
+                device.upgrader = null;
+                OnDeviceUpgradeStateChange?.Invoke(this, new FirmwareUpgradeEventArgs(device.SerialNumber, FirmwareUpgradeState.UpgradeError, 0, 0, 0, ProductType.VoxBox));
+            }
+            return started;
+        }
+
+        private bool UpgradeVoxBox(DeviceObject device, string romPathOrUrl)
         {
             USBHIDDevice voxBoxDevice = device as USBHIDDevice;
-            var upgrader = new VoxBoxUpgrade.VoxBoxUpgrader(voxBoxDevice.SerialNumber);
+            var upgrader = new VoxBoxUpgrader(voxBoxDevice.SerialNumber);
+            upgrader.SetOutputBufferSize(VoxBoxOutputBufferSize);
             var checkRes = upgrader.GetFirmwareVersion(romPathOrUrl);
             // Check the image is valid for upgrade (version bigger than device's)
             if (checkRes.Item1)
             {
+                lock (voxBoxUpgraders)
+                {
+                    voxBoxUpgraders[upgrader.SerialNumber] = upgrader;
+                }
                 upgrader.OnUpgradeStateChange -= VoxboxDfuHelper_OnStateChange;
                 voxBoxDevice.OnDfuInputReport -= UpgradeDevice_OnHIDInputReport;
                 upgrader.OnUpgradeStateChange += VoxboxDfuHelper_OnStateChange;
                 voxBoxDevice.OnDfuInputReport += UpgradeDevice_OnHIDInputReport;
                 upgrader.StartFirmwareUpgrade(romPathOrUrl);
             }
+            return checkRes.Item1;
         }
 
 
@@ -571,6 +641,10 @@ namespace CalsaLia.Device.DeviceManagement
                 return false; // We do not want to proceed un-null device
             }
             USBDevice upgradeDevice = device as USBDevice;
+            if (upgradeDevice.ProductType == ProductType.VoxBox)
+            {
+                return await UpgradeVoxBoxFromServer(upgradeDevice);
+            }
             var downloadSucceed = await GetUpgrader(upgradeDevice).UpgradeDevice(isFromDfu);
             if (!downloadSucceed)
             {
@@ -731,11 +805,11 @@ namespace CalsaLia.Device.DeviceManagement
                     case VoxBoxUpgradeEvent.ProgressUpdate:
                         voxBoxDevice.UpgradePecentage = ((FirmwareUpgradeProgressEventArgs)args).Percent;
                         LogHelper.Info("[{0}][UsbManager.OnUpgraderStateChange] UpgradePecentage is {1}", voxBoxDevice.SerialNumber, voxBoxDevice.UpgradePecentage);
-                        OnDeviceUpgradeStateChange?.Invoke(this, new FirmwareUpgradeEventArgs(voxBoxDevice.SerialNumber, FirmwareUpgradeState.UpgradeInProgress, voxBoxDevice.UpgradePecentage, 0, 0, ProductType.SlashDFU));
+                        OnDeviceUpgradeStateChange?.Invoke(this, new FirmwareUpgradeEventArgs(voxBoxDevice.SerialNumber, FirmwareUpgradeState.UpgradeInProgress, 0, 0, voxBoxDevice.UpgradePecentage, ProductType.SlashDFU));
                         break;
                     case VoxBoxUpgradeEvent.FlashingDone:
                         LogHelper.Info("[{0}][UsbManager.OnUpgraderStateChange] State changed to {1}", voxBoxDevice.SerialNumber, args.Type);
-                        OnDeviceUpgradeStateChange?.Invoke(this, new FirmwareUpgradeEventArgs(voxBoxDevice.SerialNumber, FirmwareUpgradeState.UpgradeDone, 100, 0, 0, ProductType.SlashDFU));
+                        OnDeviceUpgradeStateChange?.Invoke(this, new FirmwareUpgradeEventArgs(voxBoxDevice.SerialNumber, FirmwareUpgradeState.UpgradeDone, 0, 0, 100, ProductType.SlashDFU));
                         break;
                     case VoxBoxUpgradeEvent.Error:
                         if (upgraderObj != null)
@@ -756,6 +830,11 @@ namespace CalsaLia.Device.DeviceManagement
             else
             {
                 LogHelper.Error("[{0}][UsbManager.OnUpgraderStateChange] upgraderObj is null.");
+            }
+
+            if (args.Type == VoxBoxUpgradeEvent.FlashingDone || args.Type == VoxBoxUpgradeEvent.Error)
+            {
+                ReleaseVoxboxUpgrader((VoxBoxUpgrader)sender);
             }
         }
 
