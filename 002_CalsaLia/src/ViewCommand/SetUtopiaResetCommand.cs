@@ -31,7 +31,7 @@ namespace CalsaLia.ViewCommand
             var res = CommonUtils.ShowConfimDialog(ConfirmDialogType.FACTORY_RESET, null);
             if (true == res)
             {
-                var device = (PLCMUSBDevice)parameter;
+                var device = parameter as CYDEZOHighEndDevice;
                 if (device == null)
                 {
                     return;

@@ -30,7 +30,7 @@ namespace CalsaLia.ViewCommand
             {
                 return;
             }
-            var device = (PLCMUSBDevice)parameter;
+            var device = parameter as CYDEZOHighEndDevice;
             if (device == null)
             {
                 return;

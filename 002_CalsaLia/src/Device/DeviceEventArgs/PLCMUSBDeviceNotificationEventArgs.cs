@@ -10,11 +10,17 @@ namespace CalsaLia.Device.DeviceEventArgs
     /// </summary>
     public class PLCMUSBDeviceNotificationEventArgs : EventArgs
     {
-        /// <param name="type">The notification; no handler reads it yet.</param>
-        /// <param name="body">Its two data bytes; no handler reads them yet.</param>
+        /// <param name="type">The notification.</param>
+        /// <param name="body">Its two data bytes.</param>
         public PLCMUSBDeviceNotificationEventArgs(NOTIFY_TYPE type, byte[] body)
         {
+            this.NotifyType = type;
+            this.Body = body;
         }
+
+        public NOTIFY_TYPE NotifyType { get; private set; }
+
+        public byte[] Body { get; private set; }
     }
     #endregion
 }

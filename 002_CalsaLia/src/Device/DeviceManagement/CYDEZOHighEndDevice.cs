@@ -476,7 +476,7 @@ namespace CalsaLia.Device.DeviceManagement
                 Array.Copy(reqData, hidBuff, 1);
                 Array.Copy(lbuff, 0, hidBuff, 1, lbuff.Length);
 
-                int len = 2049;
+                int len = HID_BUFF_LEN + 1;
                 if(_usbHIDDevice != null)
                 {
                     _usbHIDDevice.SendFeatureReport(hidBuff, len);
@@ -2106,6 +2106,7 @@ namespace CalsaLia.Device.DeviceManagement
                     break;
                 case OP_CODE.UTOPIA_DEVICE_INFO:
                     DeviceInfo = body;
+                    AbilityLevel = JObject.Parse(body).Value<string>("ability_level") ?? string.Empty;
                     break;
                 case OP_CODE.UTOPIA_PROVISION_SERVER:
                     ProvisionServer = body;
