@@ -5,7 +5,6 @@
 
 namespace CalsaLia.DataAccess { }
 namespace CalsaLia.Device.Configuration { }
-namespace CalsaLia.Device.DeviceDetector { }
 namespace CalsaLia.Device.DeviceManagement.HighEndDevice { }
 namespace CalsaLia.Device.DeviceMessage { }
 namespace CalsaLia.Device.DeviceUpgrade.WhiteUpgrade { }
