@@ -18,7 +18,11 @@ namespace CalsaLia.Device
         Miscellaneous,
         NetworkSettings,
         Provision,
-        Reset
+        Reset,
+
+        // The pages of a Slash and of a VoxBox (the device list opens them).
+        Slash,
+        VoxBox
     }
     #endregion
 }

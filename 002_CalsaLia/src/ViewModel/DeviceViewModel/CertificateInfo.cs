@@ -58,7 +58,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                 DateTime expTime;
                 //Try yyyy-MM-dd format
                 var newTimeFormat = string.Empty;
-                var givenTimeFormat = ExpirationTime.Split(' ');
+                var givenTimeFormat = ExpirationTime.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 if (givenTimeFormat.Length == 5)
                 {
                     newTimeFormat = $"{givenTimeFormat[3]}-{givenTimeFormat[0]}-{givenTimeFormat[1]}";

@@ -366,6 +366,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
         private List<ComboBoxDataItem> _networkModeList = new List<ComboBoxDataItem>
         {
             new ComboBoxDataItem(Resources.FROM_SELECTION_ETHERNET, "Ethernet"),
+            new ComboBoxDataItem(Resources.FROM_SELECTION_WIFI, "Wi-Fi"),
             new ComboBoxDataItem(Resources.LABEL_NONE, "None"),
         };
 
@@ -642,17 +643,6 @@ namespace CalsaLia.ViewModel.DeviceViewModel
             }
         }
 
-        private string _anonymousIdentity = string.Empty;
-        public string AnonymousIdentity
-        {
-            get { return _anonymousIdentity; }
-            set
-            {
-                Set(ref _anonymousIdentity, value);
-                RaisePropertyChanged(() => AnonymousIdentity);
-            }
-        }
-
 
         private string _caCert = string.Empty;
         public string CaCert
@@ -783,17 +773,6 @@ namespace CalsaLia.ViewModel.DeviceViewModel
             {
                 Set(ref _epapMethodItem, value);
                 RaisePropertyChanged(() => EPAPMethodItem);
-            }
-        }
-
-        private string _ethernetIdentify = string.Empty;
-        public string EthernetIdentify
-        {
-            get { return _ethernetIdentify; }
-            set
-            {
-                Set(ref _ethernetIdentify, value);
-                RaisePropertyChanged(() => EthernetIdentify);
             }
         }
 

@@ -295,7 +295,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                     break;
             }
         }
-        void UtopiaAdminViewModel_DeviceRemovalEvent(object sender, DeviceEventArgs.DeviceChangeEventArgs args)
+        void UtopiaAdminViewModel_DeviceRemovalEvent(object sender, CalsaLia.Device.DeviceEventArgs.DeviceChangeEventArgs args)
         {
 
             if(TargetDevice == null || TargetDevice.upgrader == null)

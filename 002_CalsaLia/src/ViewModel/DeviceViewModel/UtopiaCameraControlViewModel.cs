@@ -432,7 +432,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                     int step = 0;
                     int defaultValue = 0;
                     CameraControlFlags flag;
-                    cc.GetRange(CameraControlProperty.Zoom, out min, out max, out step, out defaultValue, out flag);
+                    cc.GetRange(CameraControlProperty.Pan, out min, out max, out step, out defaultValue, out flag);
                     int val = 0;
                     cc.Get(CameraControlProperty.Zoom, out val, out flag);
                     if (TargetDevice as CYDEZOWhite != null)
@@ -468,7 +468,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                     int step = 0;
                     int defaultValue = 0;
                     CameraControlFlags flag;
-                    cc.GetRange(CameraControlProperty.Zoom, out min, out max, out step, out defaultValue, out flag);
+                    cc.GetRange(CameraControlProperty.Pan, out min, out max, out step, out defaultValue, out flag);
                     int val = 0;
                     cc.Get(CameraControlProperty.Zoom, out val, out flag);
                     if (TargetDevice as CYDEZOWhite != null)
@@ -502,7 +502,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                     int step = 0;
                     int defaultValue = 0;
                     CameraControlFlags flag;
-                    cc.GetRange(CameraControlProperty.Zoom, out min, out max, out step, out defaultValue, out flag);
+                    cc.GetRange(CameraControlProperty.Tilt, out min, out max, out step, out defaultValue, out flag);
                     int val = 0;
                     cc.Get(CameraControlProperty.Zoom, out val, out flag);
                     if (TargetDevice as CYDEZOWhite != null)
@@ -536,7 +536,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                     int step = 0;
                     int defaultValue = 0;
                     CameraControlFlags flag;
-                    cc.GetRange(CameraControlProperty.Zoom, out min, out max, out step, out defaultValue, out flag);
+                    cc.GetRange(CameraControlProperty.Tilt, out min, out max, out step, out defaultValue, out flag);
                     int val = 0;
                     cc.Get(CameraControlProperty.Zoom, out val, out flag);
                     if (TargetDevice as CYDEZOWhite != null)
