@@ -32,6 +32,7 @@ namespace CalsaLia.ViewCommand
             {
                 proType = (string)param[5];
             }
+            utopia.OnCYDEZODeviceAsyncInputReport += new OnPLCMUSBDeviceAsyncDataEvent(Utopia_OnCYDEZODeviceAsyncInputReport);
             if (proType == "AcousticFence" && utopia.AbilityLevel != "1.0" && utopia.AbilityLevel != "0.9")
             {
                 string audio_fence = (string)param[2];

@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using System.Windows;
+using System.Windows.Input;
+using Microsoft.Win32;
+using CalsaLia.Device.DeviceManagement;
+using CalsaLia.LogTool;
+
+namespace CalsaLia.ViewCommand
+{
+    // Picks a configuration file on this computer and puts it on the device.
+    // Parameter: the CYDEZOHighEndDevice.
+    public class ImportFromLocalFileCommand : ICommand
+    {
+        public event EventHandler CanExecuteChanged;
+
+        public bool CanExecute(object parameter)
+        {
+            return true;
+        }
+
+        public void Execute(object parameter)
+        {
+            CYDEZOHighEndDevice highendDevice = parameter as CYDEZOHighEndDevice;
+            if (highendDevice == null)
+            {
+                return;
+            }
+
+            OpenFileDialog openConfigFileDlg = new OpenFileDialog();
+            openConfigFileDlg.CheckFileExists = true;
+            openConfigFileDlg.CheckPathExists = true;
+            openConfigFileDlg.Multiselect = false;
+            openConfigFileDlg.Filter = "All Files (.*)|*.*";
+            if (openConfigFileDlg.ShowDialog(Application.Current.MainWindow) != true)
+            {
+                return;
+            }
+
+            try
+            {
+                highendDevice.TrigPutConfig(File.ReadAllText(openConfigFileDlg.FileName));
+            }
+            catch (Exception e)
+            {
+                LogHelper.Error("ImportFromLocalFileCommand: cannot read {0}", openConfigFileDlg.FileName);
+                LogHelper.Exception(e);
+            }
+        }
+    }
+}
