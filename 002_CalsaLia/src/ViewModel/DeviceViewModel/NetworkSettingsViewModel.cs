@@ -643,6 +643,17 @@ namespace CalsaLia.ViewModel.DeviceViewModel
             }
         }
 
+        private string _anonymousIdentity = string.Empty;
+        public string AnonymousIdentity
+        {
+            get { return _anonymousIdentity; }
+            set
+            {
+                Set(ref _anonymousIdentity, value);
+                RaisePropertyChanged(() => AnonymousIdentity);
+            }
+        }
+
 
         private string _caCert = string.Empty;
         public string CaCert
@@ -773,6 +784,17 @@ namespace CalsaLia.ViewModel.DeviceViewModel
             {
                 Set(ref _epapMethodItem, value);
                 RaisePropertyChanged(() => EPAPMethodItem);
+            }
+        }
+
+        private string _ethernetIdentify = string.Empty;
+        public string EthernetIdentify
+        {
+            get { return _ethernetIdentify; }
+            set
+            {
+                Set(ref _ethernetIdentify, value);
+                RaisePropertyChanged(() => EthernetIdentify);
             }
         }
 
