@@ -7,7 +7,6 @@ namespace CalsaLia.DataAccess { }
 namespace CalsaLia.Device.Configuration { }
 namespace CalsaLia.Device.DeviceManagement.HighEndDevice { }
 namespace CalsaLia.Device.DeviceMessage { }
-namespace CalsaLia.Device.DeviceUpgrade.WhiteUpgrade { }
 namespace CalsaLia.Device.HIDLibrary { }
 namespace CalsaLia.Device.MachineSpecificInfo.ParameterInstance { }
 namespace CalsaLia.EnvironmentManagement { }
@@ -15,7 +14,6 @@ namespace CalsaLia.Event { }
 namespace CalsaLia.Extensions { }
 namespace CalsaLia.GlobalConfig { }
 namespace CalsaLia.image { }
-namespace CalsaLia.Model { }
 namespace CalsaLia.MVVM.Services { }
 namespace CalsaLia.NavigationService { }
 namespace CalsaLia.Pair { }
