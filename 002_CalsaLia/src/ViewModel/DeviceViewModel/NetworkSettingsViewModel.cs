@@ -366,6 +366,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
         private List<ComboBoxDataItem> _networkModeList = new List<ComboBoxDataItem>
         {
             new ComboBoxDataItem(Resources.FROM_SELECTION_ETHERNET, "Ethernet"),
+            new ComboBoxDataItem(Resources.FROM_SELECTION_WIFI, "Wi-Fi"),
             new ComboBoxDataItem(Resources.LABEL_NONE, "None"),
         };
 
