@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using CalsaLia.Device.DeviceManagement;
 using CalsaLia.LogTool;
 using CalsaLia.Model;
 using CalsaLia.ViewModel.DeviceViewModel;
@@ -74,11 +75,11 @@ namespace CalsaLia.View.DeviceTemplate
         }
 
         /// <summary>
-        /// The page shown asks the device for its Wi-Fi list and state.
+        /// The page shown asks a Utopia for its Wi-Fi list and state (a White's network page asks once it is on Wi-Fi).
         /// </summary>
         private void WifiPage_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            if (IsVisible && m_utopia != null && m_utopia.TargetDevice != null)
+            if (IsVisible && m_utopia != null && m_utopia.TargetDevice is CYDEZOUtopia)
             {
                 m_utopia.InitWifiSettings();
             }
