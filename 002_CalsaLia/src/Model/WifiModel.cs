@@ -65,8 +65,8 @@ namespace CalsaLia.Model
     /// </summary>
     public class WifiSSIDInfo
     {
-        public string ssid;
-        public string encryptionType;
+        public string ssid { get; set; }
+        public string encryptionType { get; set; }
     }
 
     /// <summary>
