@@ -58,6 +58,20 @@ namespace CalsaLia.Tests
             }
         }
 
+        [Fact]
+        public void TheSlashPageStartsUncheckedForEachDevice()
+        {
+            SlashViewModel page = new SlashViewModel();
+            page.SetDevice(new CYDEZOSlash(null));
+            Assert.Equal(FWUpdateStatus.CheckFailed, page.DeviceUpgrade.FirmwareUpdateStatus);
+            Assert.Equal("Collapsed", page.DeviceUpgrade.UpToDateVisibility);
+
+            // The result found for one device is not shown for the next.
+            page.DeviceUpgrade.FirmwareDetectionStatus = FWDetectionStatus.WaitingForUpdate;
+            page.SetDevice(new CYDEZOSlash(null));
+            Assert.Equal(FWUpdateStatus.CheckFailed, page.DeviceUpgrade.FirmwareUpdateStatus);
+        }
+
         #endregion
 
         #region Device list

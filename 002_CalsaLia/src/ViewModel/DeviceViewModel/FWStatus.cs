@@ -25,6 +25,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
     /// </summary>
     public enum FWDetectionStatus
     {
+        None,               // not checked yet: the page offers the check
         UpToDate,
         WaitingForUpdate,
         CheckFailed,

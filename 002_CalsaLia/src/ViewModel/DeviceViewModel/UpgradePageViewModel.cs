@@ -57,11 +57,13 @@ namespace CalsaLia.ViewModel.DeviceViewModel
 
         /// <summary>
         /// The update page can upgrade the device when the device allows it (the same test the update page makes).
+        /// The page starts unchecked for each device shown: no earlier result, of this device or another, is shown as its own.
         /// </summary>
         public override void SetDevice(PLCMUSBDevice device)
         {
             base.SetDevice(device);
             DeviceUpgrade.SetDevice(device);
+            DeviceUpgrade.FirmwareDetectionStatus = FWDetectionStatus.None;
             DeviceUpgrade.ShowUpdatePage(device.CanUpgrade);
         }
 
@@ -70,6 +72,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
             base.SetDevice(device);
             FirmwareVersion = device.Revision;
             DeviceUpgrade.SetDevice(device);
+            DeviceUpgrade.FirmwareDetectionStatus = FWDetectionStatus.None;
             DeviceUpgrade.ShowUpdatePage(device.DeviceMode == DeviceMode.Mode550p60);
         }
 
