@@ -197,7 +197,8 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                         var body = JObject.Parse(args.ReportBody);
                         NetworkStatus = body.Value<bool>("network_status");
                         var anItem = NetworkModeList.Find(p => p.DataItem == body.Value<string>("network_mode"));
-                        NetworkModeItem = anItem == null ? NetworkModeList.Find(p => p.DataItem == "None") : anItem;
+                        // The device's own mode: shown, not sent back to it as the setter does for a choice in the view.
+                        Set("NetworkModeItem", ref _networkModeItem, anItem == null ? NetworkModeList.Find(p => p.DataItem == "None") : anItem);
                         var EthernetIpJ = body.GetValue("IPV4setting");
                         if (EthernetIpJ != null)
                         {
@@ -276,6 +277,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                             if (SSIDJ != null)
                             {
                                 WIFI_SSID = SSIDJ.Value<string>("ssid");
+                                RaisePropertyChanged(() => WIFI_SSID);
                                 var WIFI_IP = SSIDJ.Value<string>("main_ip_address");
 
                                 LogHelper.Debug("NetworkStatus: {0}, ssid: {1}, WIFI_IP: {2}", NetworkStatus, WIFI_SSID, WIFI_IP);
