@@ -31,6 +31,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
     {
         private ComboBoxDataItem _provisionMode;
         private ComboBoxDataItem _serverType;
+        private List<ComboBoxDataItem> _serverTypeList;
         private bool _putProvisionSettingResult;
         private ushort _DHCPOption;
         private bool _isDHCPOptionValid;
@@ -523,12 +524,13 @@ namespace CalsaLia.ViewModel.DeviceViewModel
         {
             get
             {
-                return new List<ComboBoxDataItem>() {
+                // One list: a ComboBox shows ServerType only if it is one of the items it lists.
+                return _serverTypeList ?? (_serverTypeList = new List<ComboBoxDataItem>() {
                                 new ComboBoxDataItem(Properties.Resources.FORM_SELECTION_CLOUD,"cloud"),
                                 new ComboBoxDataItem(Properties.Resources.FORM_SELECTION_HTTPS,"https"),
                                 new ComboBoxDataItem(Properties.Resources.FORM_SELECTION_FTPS,"ftps"),
 
-                        };
+                        });
             }
         }
 

@@ -230,6 +230,10 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                 new ComboBoxDataItem(Properties.Resources.MENU_ITEM_CAMERA_MOVMENT_CUT,"0"),
             };
             RaisePropertyChanged(() => TrackingSpeedOptions);
+            RaisePropertyChanged(() => TrackingFrameOptions);
+            RaisePropertyChanged(() => TrackingModeOptions);
+            RaisePropertyChanged(() => FramingSizeOptions);
+            RaisePropertyChanged(() => CameraMovementOptions);
         }
         
         private string GetUid(string devicePath)
@@ -697,8 +701,8 @@ namespace CalsaLia.ViewModel.DeviceViewModel
             {
                 Set<ComboBoxDataItem>("TrackingMode", ref _trackingMode, value);
                 RaisePropertyChanged(() => TrackingMode);
-                CurrentTrackingModeStr = value.DataItem;
-                LogHelper.Debug("Set CurrentTrackingModeStr to {0}", value.DataItem);
+                CurrentTrackingModeStr = value?.DataItem;
+                LogHelper.Debug("Set CurrentTrackingModeStr to {0}", value?.DataItem);
             }
         }
         public List<ComboBoxDataItem> TrackingFrameOptions { get; set; }
