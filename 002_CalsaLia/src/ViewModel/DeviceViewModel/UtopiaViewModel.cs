@@ -348,6 +348,20 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                         device.TrigGetInstalledCertificates();
                     }
                     break;
+                case OP_CODE.UTOPIA_WIFI:
+                    // A network joined or forgotten: the Wi-Fi page shows the state and lists again.
+                    if (succeeded)
+                    {
+                        InitWifiSettings();
+                    }
+                    break;
+                case OP_CODE.UTOPIA_LOGIN:
+                    // The password page shows the simple-password setting (the OOB asks for it itself).
+                    if (succeeded && device != null && device.NeedOOB == false)
+                    {
+                        device.TrigGetSimplePasswordSetting();
+                    }
+                    break;
             }
 
             if (succeeded && device != null && device.NeedOOB != false && IsOOBStepDone(OOB.CurrentStage, code))
