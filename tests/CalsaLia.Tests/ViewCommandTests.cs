@@ -77,6 +77,20 @@ namespace CalsaLia.Tests
 
         #endregion
 
+        #region CancelDownloadFirmwareCommand
+
+        // The update page binds its Cancel button while the device is idle, and the command never raises CanExecuteChanged.
+        [Fact]
+        public void CancelIsEnabledBeforeTheDownloadStarts()
+        {
+            ICommand cancel = CompanionCommandManager.GetInstance().CancelDownloadFirmwareCommand;
+
+            Assert.True(cancel.CanExecute(new WhiteUnderTest()));
+            Assert.False(cancel.CanExecute(null));
+        }
+
+        #endregion
+
         #region SetCameraTrackingCommand
 
         [Theory]

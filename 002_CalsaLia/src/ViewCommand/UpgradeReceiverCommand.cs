@@ -25,8 +25,8 @@ namespace CalsaLia.ViewCommand
 
 		public bool CanExecute(object parameter)
 		{
-			PLCMUSBDevice device = parameter as PLCMUSBDevice;
-			return device != null && device.upgrader.CurrentUpgradeStage == FirmwareUpgradeState.DownloadInProgress;
+			// The button asks once, before any download, and CanExecuteChanged is never raised: Execute checks the state.
+			return parameter is PLCMUSBDevice;
 		}
 
 		public event EventHandler CanExecuteChanged;
