@@ -28,6 +28,8 @@ namespace CalsaLia.View
             }            
 
             var result = _window.ShowDialog();
+            // Closed by any means (its title bar too): a closed window cannot be shown or closed again.
+            _window = null;
             Application.Current.MainWindow.Opacity = 1.0;
             return result;
         }

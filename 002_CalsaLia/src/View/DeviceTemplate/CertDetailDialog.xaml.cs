@@ -30,6 +30,8 @@ namespace CalsaLia.View.DeviceTemplate
             _window.tbDetail.Text = detail;
             _window.certType = type;
             _window.ShowDialog();
+            // Closed by any means (its title bar too): a closed window cannot be closed again.
+            _window = null;
         }
 
         public static void CloseCertDetailDialog()
