@@ -88,6 +88,8 @@ namespace CalsaLia.View
                     return;
                 }
                 Close();
+                // The result opens before ShowCertPasswordDialog returns: CloseDialog must not close this one again.
+                _dialog = null;
                 InstallCertResultDialog.ShowInstallCertResultDialog(device, succeeded);
             }));
         }

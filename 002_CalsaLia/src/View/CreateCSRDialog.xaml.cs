@@ -86,6 +86,8 @@ namespace CalsaLia.View
         private void Download_Click(object sender, RoutedEventArgs e)
         {
             Close();
+            // The save dialog opens before ShowCreateCSRDialog returns: CloseDialog must not close this one again.
+            _dialog = null;
             _admin.GetCSRCommand.Execute(null);
         }
 

@@ -113,6 +113,8 @@ namespace CalsaLia.View
                     return;
                 }
                 Close();
+                // The next dialog opens before ShowInstallCertDialog returns: CloseDialog must not close this one again.
+                _dialog = null;
                 if (needPassword)
                 {
                     CertPasswordDialog.ShowCertPasswordDialog(device);
