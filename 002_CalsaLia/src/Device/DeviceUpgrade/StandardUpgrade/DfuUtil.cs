@@ -34,7 +34,6 @@ namespace CalsaLia.Device.DeviceUpgrade.StandardUpgrade
         public const byte STATE_DFU_DNLOAD_IDLE = 5;
         public const byte STATE_DFU_MANIFEST_SYNC = 6;
         public const byte STATE_DFU_MANIFEST = 7;
-        public const byte STATE_DFU_MANIFEST_WAIT_RESET = 8;
         public const byte STATE_DFU_ERROR = 10;
 
         // The DFU suffix: bcdDevice, idProduct, idVendor, bcdDFU, "UFD", bLength, dwCRC.
@@ -43,6 +42,7 @@ namespace CalsaLia.Device.DeviceUpgrade.StandardUpgrade
         private const int DFUSE_PREFIX_LENGTH = 11;
 
         private const byte DESCRIPTOR_TYPE_CONFIGURATION = 2;
+        private const byte DESCRIPTOR_TYPE_INTERFACE = 4;
         private const byte DESCRIPTOR_TYPE_DFU_FUNCTIONAL = 0x21;
         private const int DEFAULT_TRANSFER_SIZE = 1024;
         private const ushort DEFAULT_DETACH_TIMEOUT = 1000;
@@ -179,9 +179,15 @@ namespace CalsaLia.Device.DeviceUpgrade.StandardUpgrade
                 }
                 byte[] config = new byte[transferred];
                 Marshal.Copy(buffer, config, 0, transferred);
+                // A HID descriptor has the same type 0x21: take the one that follows a DFU interface descriptor (class 0xFE, subclass 1).
+                bool dfuInterface = false;
                 for (int offset = 0; offset + 1 < config.Length && config[offset] > 0; offset += config[offset])
                 {
-                    if (config[offset + 1] == DESCRIPTOR_TYPE_DFU_FUNCTIONAL && config[offset] >= 7 && offset + 7 <= config.Length)
+                    if (config[offset + 1] == DESCRIPTOR_TYPE_INTERFACE && offset + 7 <= config.Length)
+                    {
+                        dfuInterface = config[offset + 5] == 0xFE && config[offset + 6] == 0x01;
+                    }
+                    else if (dfuInterface && config[offset + 1] == DESCRIPTOR_TYPE_DFU_FUNCTIONAL && config[offset] >= 7 && offset + 7 <= config.Length)
                     {
                         detachTimeout = BitConverter.ToUInt16(config, offset + 3);
                         transferSize = BitConverter.ToUInt16(config, offset + 5);
