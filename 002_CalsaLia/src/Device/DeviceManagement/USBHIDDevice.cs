@@ -26,7 +26,6 @@ namespace CalsaLia.Device.DeviceManagement
 
         private int inputReportByteLength;
         private int outputReportByteLength;
-        private int featureReportByteLength;
 
         #endregion
 
@@ -211,9 +210,8 @@ namespace CalsaLia.Device.DeviceManagement
                 {
                     inputReportByteLength = caps.InputReportByteLength;
                     outputReportByteLength = caps.OutputReportByteLength;
-                    featureReportByteLength = caps.FeatureReportByteLength;
                     LogHelper.Debug("[{0}][USBHIDDevice.PopulateCaps] input {1}, output {2}, feature {3} bytes", SerialNumber,
-                        inputReportByteLength, outputReportByteLength, featureReportByteLength);
+                        inputReportByteLength, outputReportByteLength, caps.FeatureReportByteLength);
                 }
                 else
                 {

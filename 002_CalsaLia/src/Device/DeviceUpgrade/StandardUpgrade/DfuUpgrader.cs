@@ -327,12 +327,7 @@ namespace CalsaLia.Device.DeviceUpgrade.StandardUpgrade
         /// (returns whether the download and validation succeeded). isFromDfu true: flash the image on the
         /// DFU-mode interface (downloading it first when none is kept).
         /// </summary>
-        public Task<bool> UpgradeDevice(bool isFromDfu)
-        {
-            return RunUpgrade(isFromDfu);
-        }
-
-        private async Task<bool> RunUpgrade(bool isFromDfu)
+        public async Task<bool> UpgradeDevice(bool isFromDfu)
         {
             LogHelper.Info("[{0}][DfuUpgrader.UpgradeDevice] isFromDfu {1}, local {2}", SerialNumber, isFromDfu, DfuUtil.IsLocalUpdate);
             if (isFromDfu && firmwarePayload != null)
