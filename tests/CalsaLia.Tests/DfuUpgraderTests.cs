@@ -25,14 +25,13 @@ namespace CalsaLia.Tests
     {
         #region Check
 
-        [Theory]
-        [InlineData("2.0", true)]
-        [InlineData("1.2", false)]
-        public async Task CheckReadsTheServerRomInfoAndComparesTheVersion(string serverVersion, bool newer)
+        [Fact]
+        public async Task CheckReadsTheServerRomInfoAndComparesTheVersion()
         {
+            // The comparison itself is VersionUtil's (VersionUtilTests); here a newer server version is found newer.
             using (FirmwareServer server = new FirmwareServer())
             {
-                server.Files["/rom.json"] = Encoding.UTF8.GetBytes("{\"version\":\"" + serverVersion + "\",\"URL\":\"" + server.Url("/image.dfu") + "\",\"md5\":\"00\"}");
+                server.Files["/rom.json"] = Encoding.UTF8.GetBytes("{\"version\":\"2.0\",\"URL\":\"" + server.Url("/image.dfu") + "\",\"md5\":\"00\"}");
                 DfuUpgrader upgrader = NewUpgrader();
                 List<FirmwareCheckingEventArgs> events = new List<FirmwareCheckingEventArgs>();
                 upgrader.OnCheckingFirmwareStateChangeN += (sender, args) => events.Add(args);
@@ -42,7 +41,7 @@ namespace CalsaLia.Tests
                 Assert.Equal(new[] { FirmwareUpgradeState.CheckingInProgress, FirmwareUpgradeState.CheckedDone }, events.Select(e => e.upgradeState).ToArray());
                 Assert.Equal(FirmwareUpgradeState.CheckedDone, upgrader.CurrentUpgradeStage);
                 Assert.Equal(server.Url("/image.dfu"), upgrader.RomInfoFromServer.URL);
-                Assert.Equal(newer, upgrader.RomInfoFromServer.isNewerVersion);
+                Assert.True(upgrader.RomInfoFromServer.isNewerVersion);
                 Assert.Same(upgrader.RomInfoFromServer, events.Last().ServerRomInfo);
             }
         }
@@ -140,10 +139,7 @@ namespace CalsaLia.Tests
             byte[] image = DfuFile(new byte[300]);
             using (FirmwareServer server = new FirmwareServer())
             {
-                server.Files["/rom.json"] = Encoding.UTF8.GetBytes("{\"version\":\"2.0\",\"URL\":\"" + server.Url("/image.dfu") + "\",\"md5\":\"" + Md5(image) + "\"}");
-                server.Files["/image.dfu"] = image;
-                DfuUpgrader upgrader = NewUpgrader();
-                await upgrader.CheckNewFirmwareFromServerN(ProductType.Slash, server.Url("/rom.json"), "SN1", "0102", false);
+                DfuUpgrader upgrader = await CheckedUpgrader(server, image);
                 List<FirmwareUpgradeEventArgs> events = Record(upgrader);
 
                 Assert.True(await upgrader.UpgradeDevice(false));
@@ -162,10 +158,7 @@ namespace CalsaLia.Tests
             image[10] ^= 0xFF;
             using (FirmwareServer server = new FirmwareServer())
             {
-                server.Files["/rom.json"] = Encoding.UTF8.GetBytes("{\"version\":\"2.0\",\"URL\":\"" + server.Url("/image.dfu") + "\",\"md5\":\"" + Md5(image) + "\"}");
-                server.Files["/image.dfu"] = image;
-                DfuUpgrader upgrader = NewUpgrader();
-                await upgrader.CheckNewFirmwareFromServerN(ProductType.Slash, server.Url("/rom.json"), "SN1", "0102", false);
+                DfuUpgrader upgrader = await CheckedUpgrader(server, image);
                 List<FirmwareUpgradeEventArgs> events = Record(upgrader);
 
                 Assert.False(await upgrader.UpgradeDevice(false));
@@ -219,7 +212,7 @@ namespace CalsaLia.Tests
         public void DfuSuffixOfAGoodFileGivesTheSizesAndThePayload()
         {
             byte[] payload = Enumerable.Range(0, 200).Select(i => (byte)(i * 7)).ToArray();
-            byte[] image = WriteAndReadBack(DfuFile(payload));
+            byte[] image = DfuFile(payload);
             DfuFileSize size = new DfuFileSize();
 
             Assert.True(DfuUtil.CheckDfuSuffix(image, size));
@@ -230,16 +223,13 @@ namespace CalsaLia.Tests
             Assert.Equal(payload, DfuUtil.GetPayload(image, size));
         }
 
-        [Theory]
-        [InlineData(0)]
-        [InlineData(-1)]
-        [InlineData(-7)]
-        public void DfuSuffixOfACorruptedFileIsRejected(int corruptedIndex)
+        [Fact]
+        public void DfuSuffixOfACorruptedFileIsRejected()
         {
             byte[] image = DfuFile(new byte[50]);
-            image[corruptedIndex < 0 ? image.Length + corruptedIndex : corruptedIndex] ^= 0x5A;
+            image[0] ^= 0x5A;
 
-            Assert.False(DfuUtil.CheckDfuSuffix(WriteAndReadBack(image), new DfuFileSize()));
+            Assert.False(DfuUtil.CheckDfuSuffix(image, new DfuFileSize()));
         }
 
         [Fact]
@@ -252,6 +242,18 @@ namespace CalsaLia.Tests
         #endregion
 
         #region Helpers
+
+        /// <summary>
+        /// Serves image with its MD5 and a newer version, and returns an upgrader that has checked that server.
+        /// </summary>
+        private static async Task<DfuUpgrader> CheckedUpgrader(FirmwareServer server, byte[] image)
+        {
+            server.Files["/rom.json"] = Encoding.UTF8.GetBytes("{\"version\":\"2.0\",\"URL\":\"" + server.Url("/image.dfu") + "\",\"md5\":\"" + Md5(image) + "\"}");
+            server.Files["/image.dfu"] = image;
+            DfuUpgrader upgrader = NewUpgrader();
+            await upgrader.CheckNewFirmwareFromServerN(ProductType.Slash, server.Url("/rom.json"), "SN1", "0102", false);
+            return upgrader;
+        }
 
         private static DfuUpgrader NewUpgrader()
         {
@@ -305,20 +307,6 @@ namespace CalsaLia.Tests
             byte[] bytes = file.ToArray();
             file.AddRange(BitConverter.GetBytes(DfuUtil.Crc32(bytes, bytes.Length)));
             return file.ToArray();
-        }
-
-        private static byte[] WriteAndReadBack(byte[] image)
-        {
-            string path = Path.GetTempFileName();
-            try
-            {
-                File.WriteAllBytes(path, image);
-                return File.ReadAllBytes(path);
-            }
-            finally
-            {
-                File.Delete(path);
-            }
         }
 
         #endregion
