@@ -126,7 +126,7 @@ namespace CalsaLia.Device.DeviceManagement
             if (upgrader != null) //Sometime OfflineMode mess up
             {
                 LogHelper.Debug("CheckIfHasNewFirmware:: Revision is null? {0}", string.IsNullOrEmpty(Revision));
-                upgrader.CheckNewFirmwareFromServerN(ProductType.Utopia, this.GetRomURL(), SerialNumber, Revision, false);
+                upgrader.CheckNewFirmwareFromServerN(ProductType, this.GetRomURL(), SerialNumber, Revision, false);
             }
         }
 

@@ -4,7 +4,6 @@ namespace CalsaLia.Device.DeviceManagement
     using System.Management;
 
     using CalsaLia.Device.DeviceUSBCommonAPI;
-    using CalsaLia.LogTool;
 
     using Newtonsoft.Json.Linq;
 
@@ -17,7 +16,8 @@ namespace CalsaLia.Device.DeviceManagement
     public class CYDEZOWhite : CYDEZOHighEndDevice
     {
         #region "Resources and keys of the White requests"
-        // The device's resource names (the "url" of a request) and the JSON keys that a White adds.
+        // The device's resource names (the "url" of a request) and the JSON keys that a White adds;
+        // the replies carry the same keys, which UtopiaViewModel reads.
         private const string URL_NETWORK_STATUS = "network_status";
         private const string URL_NETWORK_CONNECT = "network_connect";
         private const string URL_NETWORK_IPV4 = "network_ipv4";
@@ -28,13 +28,13 @@ namespace CalsaLia.Device.DeviceManagement
         private const string URL_PRESET_4 = "preset_4";
         private const string URL_EXTENSION_FEATURES = "extension_features";
 
-        private const string KEY_USB_INJECTOR = "usb_injector";
-        private const string KEY_COMPATIBLE_MODE = "compatible_mode";
-        private const string KEY_MICROPHONE_ENABLE = "microphone_enable";
-        private const string KEY_STEREO_AUDIO = "stereo_audio";
-        private const string KEY_SKIN_ENHANCEMENT = "skin_enhancement";
-        private const string KEY_WIDE_DYNAMIC_RANGE = "wide_dynamic_range";
-        private const string KEY_PARTICIPANT_COUNT = "participant_count";
+        public const string KEY_USB_INJECTOR = "usb_injector";
+        public const string KEY_COMPATIBLE_MODE = "compatible_mode";
+        public const string KEY_MICROPHONE_ENABLE = "microphone_enable";
+        public const string KEY_STEREO_AUDIO = "stereo_audio";
+        public const string KEY_SKIN_ENHANCEMENT = "skin_enhancement";
+        public const string KEY_WIDE_DYNAMIC_RANGE = "wide_dynamic_range";
+        public const string KEY_PARTICIPANT_COUNT = "participant_count";
         #endregion
 
         public CYDEZOWhite(ManagementBaseObject mgmtObj) : base(mgmtObj)
@@ -45,16 +45,6 @@ namespace CalsaLia.Device.DeviceManagement
         public override string GetRomURL()
         {
             return AppConfig.WHITE_IMAGE_CONFIG_URL;
-        }
-
-        //check if the device is on the latest version, as a White.
-        public override void CheckIfHasNewFirmware()
-        {
-            if (upgrader != null)
-            {
-                LogHelper.Debug("CYDEZOWhite::CheckIfHasNewFirmware Revision is null? {0}", string.IsNullOrEmpty(Revision));
-                upgrader.CheckNewFirmwareFromServerN(ProductType.White, this.GetRomURL(), SerialNumber, Revision, false);
-            }
         }
 
         #region "Network"

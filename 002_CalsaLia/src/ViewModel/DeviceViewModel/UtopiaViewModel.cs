@@ -25,15 +25,6 @@ namespace CalsaLia.ViewModel.DeviceViewModel
     {
         #region Fields
 
-        // JSON keys of the White's replies (named as CYDEZOWhite names them in its requests).
-        private const string KEY_USB_INJECTOR = "usb_injector";
-        private const string KEY_COMPATIBLE_MODE = "compatible_mode";
-        private const string KEY_MICROPHONE_ENABLE = "microphone_enable";
-        private const string KEY_STEREO_AUDIO = "stereo_audio";
-        private const string KEY_SKIN_ENHANCEMENT = "skin_enhancement";
-        private const string KEY_WIDE_DYNAMIC_RANGE = "wide_dynamic_range";
-        private const string KEY_PARTICIPANT_COUNT = "participant_count";
-
         private string _utopiaRegion = string.Empty;
         private string _utopiaName = string.Empty;
         private bool _wifiConnecting;
@@ -221,7 +212,6 @@ namespace CalsaLia.ViewModel.DeviceViewModel
             }
 
             base.SetDevice(device);
-            device.OnCYDEZODeviceAsyncInputReport -= Device_OnCYDEZODeviceAsyncInputReport;
             device.OnCYDEZODeviceAsyncInputReport += Device_OnCYDEZODeviceAsyncInputReport;
 
             WifiSSIDList = new List<WifiSSIDInfo>();
@@ -451,9 +441,9 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                     break;
                 case OP_CODE.WHITE_EXTENSION_FEATURES:
                     JObject features = JObject.Parse(body);
-                    SetIfPresent(features, KEY_SKIN_ENHANCEMENT, v => CameraControl.SkinEnhancementEnable = v);
-                    SetIfPresent(features, KEY_WIDE_DYNAMIC_RANGE, v => CameraControl.WideDynamicRangeEnable = v);
-                    SetIfPresent(features, KEY_PARTICIPANT_COUNT, v => CameraControl.ParticipantCountEnable = v);
+                    SetIfPresent(features, CYDEZOWhite.KEY_SKIN_ENHANCEMENT, v => CameraControl.SkinEnhancementEnable = v);
+                    SetIfPresent(features, CYDEZOWhite.KEY_WIDE_DYNAMIC_RANGE, v => CameraControl.WideDynamicRangeEnable = v);
+                    SetIfPresent(features, CYDEZOWhite.KEY_PARTICIPANT_COUNT, v => CameraControl.ParticipantCountEnable = v);
                     break;
                 case OP_CODE.UTOPIA_WIFI_AVAILABLE_SSID:
                     WifiSSIDList = FindArray(JToken.Parse(body))?.ToObject<List<WifiSSIDInfo>>() ?? new List<WifiSSIDInfo>();
@@ -469,10 +459,10 @@ namespace CalsaLia.ViewModel.DeviceViewModel
 
         private void OnMiscellaneous(JObject settings)
         {
-            SetIfPresent(settings, KEY_USB_INJECTOR, v => UtopiaAdmin.USBInjector = v);
-            SetIfPresent(settings, KEY_COMPATIBLE_MODE, v => UtopiaAdmin.CompatibleMode = v);
-            SetIfPresent(settings, KEY_MICROPHONE_ENABLE, v => UtopiaAdmin.MicrophoneEnable = v);
-            SetIfPresent(settings, KEY_STEREO_AUDIO, v => UtopiaAdmin.StereoAudio = v);
+            SetIfPresent(settings, CYDEZOWhite.KEY_USB_INJECTOR, v => UtopiaAdmin.USBInjector = v);
+            SetIfPresent(settings, CYDEZOWhite.KEY_COMPATIBLE_MODE, v => UtopiaAdmin.CompatibleMode = v);
+            SetIfPresent(settings, CYDEZOWhite.KEY_MICROPHONE_ENABLE, v => UtopiaAdmin.MicrophoneEnable = v);
+            SetIfPresent(settings, CYDEZOWhite.KEY_STEREO_AUDIO, v => UtopiaAdmin.StereoAudio = v);
         }
 
         /// <summary>
