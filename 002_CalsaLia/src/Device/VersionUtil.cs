@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using CalsaLia.Device.DeviceManagement;
 
 namespace CalsaLia.Device
 {
@@ -7,7 +8,7 @@ namespace CalsaLia.Device
     /// <summary>
     /// Firmware versions and ability levels: dotted numbers ("1.2", "1.2.0.345") compared component by component.
     /// </summary>
-    public static partial class VersionUtil
+    public static class VersionUtil
     {
         /// <summary>
         /// Turns the USB bcdDevice revision, as its 4 hex digits ("0102"), into the dotted form "1.2"
@@ -52,6 +53,15 @@ namespace CalsaLia.Device
                 return false;
             }
             return CompareVersions(abilityLevel, minLevel) >= 0;
+        }
+
+        /// <summary>
+        /// True when the device is a high-end device whose ability level is at least minLevel.
+        /// </summary>
+        public static bool CheckDeviceAbilityLevel(PLCMUSBDFUCompatibleDevice device, string minLevel)
+        {
+            CYDEZOHighEndDevice highEndDevice = device as CYDEZOHighEndDevice;
+            return highEndDevice != null && CheckVersionAbilityLevel(highEndDevice.AbilityLevel, minLevel);
         }
 
         #region Helpers
