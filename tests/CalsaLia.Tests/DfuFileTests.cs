@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using CalsaLia.Device.DeviceUpgrade.StandardUpgrade;
 using CalsaLia.Device.DeviceUpgrade.WhiteUpgrade;
 using Xunit;
 
@@ -15,16 +16,7 @@ namespace CalsaLia.Tests
             Array.Copy(body, file, body.Length);
             byte[] suffix = { 0x01, 0x00, 0x34, 0x12, 0x5D, 0x09, 0x00, 0x01, (byte)'U', (byte)'F', (byte)'D', 16 };
             Array.Copy(suffix, 0, file, body.Length, suffix.Length);
-            uint crc = 0xFFFFFFFF;
-            for (int i = 0; i < file.Length - 4; i++)
-            {
-                crc ^= file[i];
-                for (int k = 0; k < 8; k++)
-                {
-                    crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
-                }
-            }
-            BitConverter.GetBytes(crc).CopyTo(file, file.Length - 4);
+            BitConverter.GetBytes(DfuUtil.Crc32(file, file.Length - 4)).CopyTo(file, file.Length - 4);
             return file;
         }
 
@@ -48,15 +40,7 @@ namespace CalsaLia.Tests
             string error;
             Assert.False(DfuFile.IsValidExternDFUFile(null, out error));
             Assert.NotEmpty(error);
-            Assert.False(DfuFile.IsValidExternDFUFile(new byte[10], out error));
-
-            byte[] badCrc = MakeDfuFile("firmware");
-            badCrc[0] ^= 0xFF;
-            Assert.False(DfuFile.IsValidExternDFUFile(badCrc, out error));
-
-            byte[] noSignature = MakeDfuFile("firmware");
-            noSignature[noSignature.Length - 7] = (byte)'X';
-            Assert.False(DfuFile.IsValidExternDFUFile(noSignature, out error));
+            // Which suffixes DfuUtil.CheckDfuSuffix refuses is DfuUpgraderTests' part.
 
             string os, osVersion;
             DfuFile.GetWhiteFirmwareFileInfo(MakeDfuFile("firmware"), out os, out osVersion);

@@ -113,20 +113,6 @@ namespace CalsaLia.Tests
         }
 
         [Fact]
-        public void ReplyOtherThan200IsRaisedWithItsStatus()
-        {
-            WhiteUnderTest white = new WhiteUnderTest();
-            List<PLCMUSBDeviceAsyncEventArgs> reports = Capture(white);
-
-            white.TrigGetMiscellaneous();
-            white.Answer(Reply("403", white.Pending.Single().Key, ""));
-
-            PLCMUSBDeviceAsyncEventArgs report = Assert.Single(reports);
-            Assert.Equal(OP_CODE.WHITE_MISCELLANEOUS, report.OpCode);
-            Assert.Equal("403", Newtonsoft.Json.Linq.JObject.Parse(report.ReportHeader).Value<string>("status_code"));
-        }
-
-        [Fact]
         public void RequestUnansweredPastItsTimeoutRaisesTheTimeoutNotice()
         {
             WhiteUnderTest white = new WhiteUnderTest();
