@@ -278,6 +278,10 @@ namespace CalsaLia.Device.DeviceUpgrade.StandardUpgrade
             if (!IsMd5Valid(image, romInfo.md5))
             {
                 EndUpgrade(FirmwareUpgradeState.MD5ValidateFailed, 0);
+                if (upgradeFollows)
+                {
+                    EndFailedUpgrade(FirmwareUpgradeState.UpgradeError);
+                }
                 return null;
             }
             ReportState(FirmwareUpgradeState.MD5ValidateSucceed, 0, 0, 100);
@@ -432,6 +436,7 @@ namespace CalsaLia.Device.DeviceUpgrade.StandardUpgrade
             if (!DfuUtil.CheckDfuSuffix(image, size))
             {
                 EndUpgrade(FirmwareUpgradeState.CrcValidateFailed, 0);
+                EndFailedUpgrade(FirmwareUpgradeState.UpgradeError);
                 return false;
             }
             firmwarePayload = DfuUtil.GetPayload(image, size);
@@ -574,6 +579,19 @@ namespace CalsaLia.Device.DeviceUpgrade.StandardUpgrade
             ReportState(state, 0, 0, percentage);
         }
 
+        /// <summary>
+        /// After the failure of a PLCMUSBDevice's upgrade is reported, reports the state on which its device class
+        /// ends the upgrade: UpgradeError after a failed MD5 or CRC check, DeviceNotBack after DetachTimeout.
+        /// A USBDeviceManager's device ends its upgrade itself.
+        /// </summary>
+        private void EndFailedUpgrade(FirmwareUpgradeState endState)
+        {
+            if (owner != null)
+            {
+                ReportState(endState, 0, 0, 0);
+            }
+        }
+
         private void StartWaitTimer(int timeoutMs, FirmwareUpgradeState timeoutState)
         {
             lock (timerLock)
@@ -609,6 +627,10 @@ namespace CalsaLia.Device.DeviceUpgrade.StandardUpgrade
             }
             LogHelper.Error("[{0}][DfuUpgrader.OnWaitTimeout] {1}", SerialNumber, timeoutState);
             EndUpgrade((FirmwareUpgradeState)timeoutState, 0);
+            if ((FirmwareUpgradeState)timeoutState == FirmwareUpgradeState.DetachTimeout)
+            {
+                EndFailedUpgrade(FirmwareUpgradeState.DeviceNotBack);
+            }
         }
 
         private void RaiseChecking(bool ownerEvent, FirmwareCheckingEventArgs args)
