@@ -67,6 +67,12 @@ namespace CalsaLia.ViewModel.DeviceViewModel
 
         public override void SetDevice(PLCMUSBDevice device)
         {
+            // The page follows only the device it shows.
+            if (TargetDevice != null)
+            {
+                TargetDevice.OnCheckingFirmwareStateChange -= new OnCheckingNewFirmwareChangeEvent(OnCheckingFirmwareStateChange);
+                TargetDevice.OnDeviceUpgradeStateChange -= new OnFirmwareStateChangeEvent(OnDeviceUpgradeStateChange);
+            }
             base.SetDevice(device);
 
             device.OnCheckingFirmwareStateChange -= new OnCheckingNewFirmwareChangeEvent(OnCheckingFirmwareStateChange);
