@@ -1,0 +1,95 @@
+using System;
+using System.Diagnostics;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using CalsaLia.Device;
+using CalsaLia.Device.DeviceManagement;
+using CalsaLia.Device.DeviceUpgrade;
+using CalsaLia.ViewModel.DeviceViewModel;
+using Xunit;
+
+namespace CalsaLia.Tests
+{
+    /// <summary>
+    /// A failed firmware update ends: the device class leaves update mode, and the update page follows only its device.
+    /// </summary>
+    public class FailedUpgradeTests
+    {
+        #region Device class
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task AFailedCheckOfTheImageLeavesTheDeviceUpgradableAndRemovable(bool md5Matches)
+        {
+            // The image has no DFU suffix: with a matching MD5 it fails the CRC check, else the MD5 check.
+            byte[] image = new byte[100];
+            using (FirmwareServer server = new FirmwareServer())
+            {
+                string md5 = md5Matches ? BitConverter.ToString(MD5.Create().ComputeHash(image)).Replace("-", "") : "00";
+                server.Files["/rom.json"] = Encoding.UTF8.GetBytes("{\"version\":\"2.0\",\"URL\":\"" + server.Url("/image.dfu") + "\",\"md5\":\"" + md5 + "\"}");
+                server.Files["/image.dfu"] = image;
+                CYDEZOSlash slash = new CYDEZOSlash(null);
+                slash.SetUSBDevice(new USBDFURTDevice { SerialNumber = "SN1", SerialNumberWithHW = "SN1::HW", Revision = "0102", ProductName = "Slash" });
+                Assert.True(WaitUntil(() => slash.CanUpgrade));
+                await slash.upgrader.CheckNewFirmwareFromServerN(ProductType.Slash, server.Url("/rom.json"), "SN1", "0102", false);
+                bool locked = false;
+                slash.PropertyChanged += (sender, e) => locked |= e.PropertyName == "CanUpgrade" && !slash.CanUpgrade;
+
+                slash.TrigUpgrade();
+
+                // The upgrade locks the device, then its failure unlocks it.
+                Assert.True(WaitUntil(() => locked && slash.CanUpgrade));
+                // The firmware-update page's row shows its failure text for UpgradeError.
+                Assert.Equal(FirmwareUpgradeState.UpgradeError, slash.upgrader.CurrentUpgradeStage);
+                Assert.True(slash.IsNormalMode());
+                Assert.True(slash.CanRemove());
+            }
+        }
+
+        #endregion
+
+        #region Update page
+
+        [Fact]
+        public void APageSetToASecondDeviceIgnoresTheFirstOnesEvents()
+        {
+            // The page's handlers show WPF popups, which Mono cannot load: the test reads who receives the events.
+            CYDEZOSlash first = new CYDEZOSlash(null);
+            CYDEZOSlash second = new CYDEZOSlash(null);
+            DeviceUpgradeViewModel page = new DeviceUpgradeViewModel();
+            page.SetDevice(first);
+            page.SetDevice(second);
+
+            foreach (string eventName in new[] { "OnCheckingFirmwareStateChange", "OnDeviceUpgradeStateChange" })
+            {
+                Assert.Null(Handlers(first, eventName));
+                Assert.Same(page, Assert.Single(Handlers(second, eventName).GetInvocationList()).Target);
+            }
+        }
+
+        #endregion
+
+        private static Delegate Handlers(PLCMUSBDFUCompatibleDevice device, string eventName)
+        {
+            return (Delegate)typeof(PLCMUSBDFUCompatibleDevice).GetField(eventName, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(device);
+        }
+
+        private static bool WaitUntil(Func<bool> condition)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > 10000)
+                {
+                    return false;
+                }
+                Thread.Sleep(10);
+            }
+            return true;
+        }
+    }
+}
