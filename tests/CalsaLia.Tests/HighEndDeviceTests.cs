@@ -298,7 +298,7 @@ namespace CalsaLia.Tests
         /// <summary>
         /// The feature report (ID 5) of a one-PDU reply: payload length, flags, header and body lengths, body type 0, header, body.
         /// </summary>
-        private static byte[] Reply(string statusCode, string msgId, string body)
+        internal static byte[] Reply(string statusCode, string msgId, string body)
         {
             byte[] header = Encoding.UTF8.GetBytes("{\"status_code\":\"" + statusCode + "\",\"msg_id\":\"" + msgId + "\"}");
             byte[] bodyBytes = Encoding.UTF8.GetBytes(body);

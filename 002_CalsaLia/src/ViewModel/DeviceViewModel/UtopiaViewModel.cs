@@ -45,6 +45,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
             OOB = new OOBViewModel();
             AudioMeter = new AudioMeterViewModel();
             CameraControl = new UtopiaCameraControlViewModel();
+            DeviceSettings = new DeviceSettingsViewModel();
 
             MessengerInstance.Register<CurrentUIViewChangedMessage>(this, OnCurrentUIViewChanged);
         }
@@ -66,11 +67,16 @@ namespace CalsaLia.ViewModel.DeviceViewModel
 
         public UtopiaCameraControlViewModel CameraControl { get; private set; }
 
+        /// <summary>
+        /// The values of the General, Bluetooth, Audio settings and Sign-in pages, as the device replies them.
+        /// </summary>
+        public DeviceSettingsViewModel DeviceSettings { get; private set; }
+
         private IEnumerable<BaseViewModel> Parts
         {
             get
             {
-                return new BaseViewModel[] { UtopiaAdmin, NetworkSettingVM, OOB, AudioMeter, CameraControl };
+                return new BaseViewModel[] { UtopiaAdmin, NetworkSettingVM, OOB, AudioMeter, CameraControl, DeviceSettings };
             }
         }
 
