@@ -215,10 +215,12 @@ namespace CalsaLia.ViewModel.DeviceViewModel
             if (TargetDevice != null)
             {
                 TargetDevice.OnCYDEZODeviceAsyncInputReport -= Device_OnCYDEZODeviceAsyncInputReport;
+                TargetDevice.OnCYDEZODeviceNotification -= Device_OnCYDEZODeviceNotification;
             }
 
             base.SetDevice(device);
             device.OnCYDEZODeviceAsyncInputReport += Device_OnCYDEZODeviceAsyncInputReport;
+            device.OnCYDEZODeviceNotification += Device_OnCYDEZODeviceNotification;
 
             WifiSSIDList = new List<WifiSSIDInfo>();
             KnownSSIDList = new List<string>();
@@ -345,7 +347,8 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                     }
                     break;
                 case OP_CODE.UTOPIA_WIFI:
-                    // A network joined or forgotten: the Wi-Fi page shows the state and lists again.
+                case OP_CODE.WHITE_NETWORK_CONNECT:
+                    // A network joined or forgotten (a Utopia's "wifi", a White's "network_connect"): the state and lists are shown again.
                     if (succeeded)
                     {
                         InitWifiSettings();
@@ -459,7 +462,25 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                     break;
                 case OP_CODE.UTOPIA_WIFI_STATUS:
                     WifiStatus = JObject.Parse(body);
+                    // A White's Wi-Fi state comes with its network status (NetworkSettingsViewModel).
+                    if (device is CYDEZOUtopia)
+                    {
+                        SetIfPresent(WifiStatus, "enable", v => WifiEnabled = v);
+                        WifiConnecting = WifiStatus.Value<string>("status") == "connecting";
+                    }
                     break;
+            }
+        }
+
+        /// <summary>
+        /// The device's Wi-Fi changed by itself (a join that completed or failed later): the Wi-Fi page shows it.
+        /// </summary>
+        private void Device_OnCYDEZODeviceNotification(object sender, PLCMUSBDeviceNotificationEventArgs args)
+        {
+            if (args.NotifyType == NOTIFY_TYPE.UTOPIA_WIFI)
+            {
+                LogHelper.Info("UtopiaViewModel: Wi-Fi notification");
+                InitWifiSettings();
             }
         }
 
