@@ -1,13 +1,8 @@
 using System;
-using System.IO;
-using System.Windows;
 using System.Windows.Input;
-using Microsoft.Win32;
-using Newtonsoft.Json.Linq;
 using CalsaLia.Device;
-using CalsaLia.Device.DeviceEventArgs;
 using CalsaLia.Device.DeviceManagement;
-using CalsaLia.LogTool;
+using CalsaLia.Properties;
 
 namespace CalsaLia.ViewCommand
 {
@@ -15,8 +10,6 @@ namespace CalsaLia.ViewCommand
     // Parameter: the CYDEZOHighEndDevice.
     public class ExportToLocalFileCommand : ICommand
     {
-        private string m_saveFilePath;
-
         public event EventHandler CanExecuteChanged;
 
         public bool CanExecute(object parameter)
@@ -32,42 +25,18 @@ namespace CalsaLia.ViewCommand
                 return;
             }
 
-            SaveFileDialog saveConfigFileDlg = new SaveFileDialog();
-            saveConfigFileDlg.Filter = "All Files (.*)|*.*";
-            saveConfigFileDlg.FileName = highendDevice.Name;
-            if (saveConfigFileDlg.ShowDialog(Application.Current.MainWindow) != true)
+            string saveFilePath = ReplyToast.AskSaveFilePath(highendDevice.Name);
+            if (saveFilePath != null)
             {
-                return;
+                Export(highendDevice, saveFilePath);
             }
-
-            m_saveFilePath = saveConfigFileDlg.FileName;
-            highendDevice.OnCYDEZODeviceAsyncInputReport += new OnPLCMUSBDeviceAsyncDataEvent(Device_OnCYDEZODeviceAsyncInputReport);
-            highendDevice.TrigGetConfig();
         }
 
-        // Runs on the device's report thread; only the reply to the configuration GET is ours.
-        private void Device_OnCYDEZODeviceAsyncInputReport(object sender, PLCMUSBDeviceAsyncEventArgs args)
+        public void Export(CYDEZOHighEndDevice highendDevice, string saveFilePath)
         {
-            if (args.OpCode != OP_CODE.UTOPIA_CONFIG || args.OpType != OP_TYPE.UTOPIA_GET)
-            {
-                return;
-            }
-            args.Device.OnCYDEZODeviceAsyncInputReport -= new OnPLCMUSBDeviceAsyncDataEvent(Device_OnCYDEZODeviceAsyncInputReport);
-
-            if (JObject.Parse(args.ReportHeader).Value<string>("status_code") != "200")
-            {
-                LogHelper.Warn("ExportToLocalFileCommand: the device refused the configuration, header {0}", args.ReportHeader);
-                return;
-            }
-            try
-            {
-                File.WriteAllText(m_saveFilePath, args.ReportBody);
-            }
-            catch (Exception e)
-            {
-                LogHelper.Error("ExportToLocalFileCommand: cannot write {0}", m_saveFilePath);
-                LogHelper.Exception(e);
-            }
+            new ReplyToast(highendDevice, OP_TYPE.UTOPIA_GET, OP_CODE.UTOPIA_CONFIG, saveFilePath,
+                Resources.LABEL_TIP_EXPORTCONFIG_SUCCEED, Resources.LABEL_TIP_EXPORTCONFIG_FAILED);
+            highendDevice.TrigGetConfig();
         }
     }
 }

@@ -3,8 +3,12 @@ using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Win32;
+using GalaSoft.MvvmLight.Messaging;
+using CalsaLia.Device;
 using CalsaLia.Device.DeviceManagement;
 using CalsaLia.LogTool;
+using CalsaLia.Properties;
+using CalsaLia.ViewModel;
 
 namespace CalsaLia.ViewCommand
 {
@@ -37,15 +41,26 @@ namespace CalsaLia.ViewCommand
                 return;
             }
 
+            string file;
             try
             {
-                highendDevice.TrigPutConfig(File.ReadAllText(openConfigFileDlg.FileName));
+                file = File.ReadAllText(openConfigFileDlg.FileName);
             }
             catch (Exception e)
             {
                 LogHelper.Error("ImportFromLocalFileCommand: cannot read {0}", openConfigFileDlg.FileName);
                 LogHelper.Exception(e);
+                Messenger.Default.Send(new ToastWindowPopupMessage(false, Resources.LABEL_TIP_IMPORTCONFIG_FAILED));
+                return;
             }
+            Import(highendDevice, file);
+        }
+
+        public void Import(CYDEZOHighEndDevice highendDevice, string file)
+        {
+            new ReplyToast(highendDevice, OP_TYPE.UTOPIA_PUT, OP_CODE.UTOPIA_CONFIG, null,
+                Resources.LABEL_TIP_IMPORTCONFIG_SUCCEED, Resources.LABEL_TIP_IMPORTCONFIG_FAILED);
+            highendDevice.TrigPutConfig(file);
         }
     }
 }

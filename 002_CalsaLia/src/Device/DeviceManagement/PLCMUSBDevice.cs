@@ -341,7 +341,7 @@ namespace CalsaLia.Device.DeviceManagement
                     byte[] buffer = report.GetMessageBinaryBody();
                     if(report.GetMessageBodyType()==ReportPDUParser.MESSAGE_BODY_TYPE_OTHER)
                     {
-                        json = System.Text.Encoding.ASCII.GetString(buffer);
+                        json = System.Text.Encoding.UTF8.GetString(buffer);
                     }
                     else
                     {
