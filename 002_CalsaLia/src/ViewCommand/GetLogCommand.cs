@@ -2,6 +2,7 @@ using System;
 using System.Windows.Input;
 using CalsaLia.Device.DeviceManagement;
 using CalsaLia.Device;
+using CalsaLia.Properties;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 
@@ -18,9 +19,20 @@ namespace CalsaLia.ViewCommand
                 ProductType productType = currentDevice.ProductType;
                 if (productType == ProductType.Utopia)
                 {
-                    ((CYDEZOHighEndDevice)currentDevice).TrigGetGeneralSettings();
+                    string saveFilePath = ReplyToast.AskSaveFilePath(currentDevice.Name);
+                    if (saveFilePath != null)
+                    {
+                        SaveLog((CYDEZOHighEndDevice)currentDevice, saveFilePath);
+                    }
                 }
             }
+        }
+
+        public void SaveLog(CYDEZOHighEndDevice device, string saveFilePath)
+        {
+            new ReplyToast(device, OP_TYPE.UTOPIA_GET, OP_CODE.UTOPIA_SYSTEM_LOG, saveFilePath,
+                Resources.LABEL_TIP_SAVELOG_SUCCEED, Resources.LABEL_TIP_SAVELOG_FAILED);
+            device.TrigGetSystemLog();
         }
 
         public bool CanExecute(object parameter)
