@@ -17,6 +17,7 @@ namespace CalsaLia.View
         #region Fields
 
         private CYDEZOHighEndDevice _device;
+        private ProcessingDialogType _type;
 
         #endregion
 
@@ -31,9 +32,11 @@ namespace CalsaLia.View
 
         #region Show
 
-        public static void ShowProcessingDialog(ProcessingDialogType type)
+        /// <param name="start">Sends the job's request once the dialog listens for its reply (optional).</param>
+        public static void ShowProcessingDialog(ProcessingDialogType type, System.Action start = null)
         {
             ProcessingDialog dialog = new ProcessingDialog();
+            dialog._type = type;
             dialog.Owner = Application.Current.MainWindow;
             dialog._device = ServiceLocator.Current.GetInstance<UtopiaViewModel>().TargetDevice as CYDEZOHighEndDevice;
 
@@ -43,12 +46,17 @@ namespace CalsaLia.View
                     dialog.Title = Properties.Resources.LABEL_DIALOG_AUDIODIAGNOSTICS;
                     dialog.tbContent.Text = Properties.Resources.LABEL_TIP_RECORDING;
                     break;
+                case ProcessingDialogType.AudioDiagnosticPackaging:
+                    dialog.Title = Properties.Resources.LABEL_DIALOG_AUDIODIAGNOSTICS;
+                    dialog.tbContent.Text = Properties.Resources.LABEL_TIP_AUDIOTEST_PACKAGING + "\n" + Properties.Resources.LABEL_TIP_AUDIOTEST_PACKAGING_TIP;
+                    break;
             }
 
             if (dialog._device != null)
             {
                 dialog._device.OnCYDEZODeviceAsyncInputReport += dialog.Device_OnCYDEZODeviceAsyncInputReport;
             }
+            start?.Invoke();
             Application.Current.MainWindow.Opacity = 0.8;
             dialog.ShowDialog();
             Application.Current.MainWindow.Opacity = 1.0;
@@ -64,15 +72,26 @@ namespace CalsaLia.View
 
         private void Stop_Click(object sender, RoutedEventArgs e)
         {
-            _device?.TrigAudioDiagStop();
+            if (_type == ProcessingDialogType.AudioDiagnosticRecording)
+            {
+                _device?.TrigAudioDiagStop();
+            }
         }
 
         /// <summary>
         /// The recording ends with the device's answer to the start (or stop) request, on the report thread.
+        /// The packed recording is being saved from the moment its reply starts to come, and is saved when it has come.
         /// </summary>
         private void Device_OnCYDEZODeviceAsyncInputReport(object sender, PLCMUSBDeviceAsyncEventArgs args)
         {
-            if (args.OpCode == OP_CODE.UTOPIA_AUDIO_DIAG_START || args.OpCode == OP_CODE.UTOPIA_AUDIO_DIAG_STOP)
+            bool packaging = _type == ProcessingDialogType.AudioDiagnosticPackaging;
+            if (packaging && args.OpCode == OP_CODE.UTOPIA_AUDIO_DIAG_FILE
+                && args.DataType == OP_NOTIFY_DATA_TYPE.UTOPIA_NOTIFY_DATA_RESPONSE_COMMING)
+            {
+                Dispatcher.BeginInvoke(new System.Action(() => tbContent.Text = Properties.Resources.LABEL_TIP_AUDIOTEST_SAVING));
+            }
+            else if (packaging ? args.OpCode == OP_CODE.UTOPIA_AUDIO_DIAG_FILE
+                : args.OpCode == OP_CODE.UTOPIA_AUDIO_DIAG_START || args.OpCode == OP_CODE.UTOPIA_AUDIO_DIAG_STOP)
             {
                 Dispatcher.BeginInvoke(new System.Action(() =>
                 {

@@ -1,4 +1,6 @@
+using CalsaLia.Device;
 using CalsaLia.Device.DeviceManagement;
+using CalsaLia.Properties;
 using CalsaLia.ViewModel;
 using CalsaLia.View;
 using System;
@@ -20,6 +22,20 @@ namespace CalsaLia.ViewCommand
             CYDEZOHighEndDevice device = (CYDEZOHighEndDevice)parameter;
             device.TrigAudioDiagStart(350);
             CommonUtils.ShowProcessingDialog(ProcessingDialogType.AudioDiagnosticRecording);
+
+            // The recording has ended: the device packs it and sends it to the file the user picks.
+            string saveFilePath = ReplyToast.AskSaveFilePath(device.Name);
+            if (saveFilePath != null)
+            {
+                CommonUtils.ShowProcessingDialog(ProcessingDialogType.AudioDiagnosticPackaging, () => SaveRecording(device, saveFilePath));
+            }
+        }
+
+        public void SaveRecording(CYDEZOHighEndDevice device, string saveFilePath)
+        {
+            new ReplyToast(device, OP_TYPE.UTOPIA_GET, OP_CODE.UTOPIA_AUDIO_DIAG_FILE, saveFilePath,
+                Resources.LABEL_SETTINGS_SAVESUCCEED, Resources.LABEL_SETTINGS_SAVEFAILED);
+            device.TrigGetAudioDiagnosticRecord();
         }
     }
 }

@@ -51,9 +51,9 @@ namespace CalsaLia.ViewModel
             OnUIThread(() => RestartDialog.CloseDialog());
         }
 
-        public static void ShowProcessingDialog(ProcessingDialogType type)
+        public static void ShowProcessingDialog(ProcessingDialogType type, Action start = null)
         {
-            OnUIThread(() => ProcessingDialog.ShowProcessingDialog(type));
+            OnUIThread(() => ProcessingDialog.ShowProcessingDialog(type, start));
         }
 
         public static void ShowWindowProgressIndicator(bool show)

@@ -18,7 +18,8 @@ namespace CalsaLia.ViewModel
     /// </summary>
     public enum ProcessingDialogType
     {
-        AudioDiagnosticRecording
+        AudioDiagnosticRecording,
+        AudioDiagnosticPackaging
     }
 
     #endregion

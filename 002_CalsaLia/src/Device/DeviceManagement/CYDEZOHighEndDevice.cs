@@ -1966,7 +1966,8 @@ namespace CalsaLia.Device.DeviceManagement
                         OP_TYPE rOPType = mr.GetTriggedRequestType();
                         OP_CODE rOPCode = mr.GetTriggedRequestCode();
                         if (rOPCode == OP_CODE.UTOPIA_AUDIO_DIAG_START
-                            || rOPCode == OP_CODE.UTOPIA_AUDIO_DIAG_STOP)
+                            || rOPCode == OP_CODE.UTOPIA_AUDIO_DIAG_STOP
+                            || rOPCode == OP_CODE.UTOPIA_AUDIO_DIAG_FILE)
                         {
                             NotifyCYDEZODeviceAsyncInput(hdr, rOPType, rOPCode, OP_NOTIFY_DATA_TYPE.UTOPIA_NOTIFY_DATA_RESPONSE_COMMING);
                         }
