@@ -11,6 +11,7 @@ namespace CalsaLia.Device
         Utopia,
         AudioMeter,
         AudioTest,
+        OSD,
         Camera,
         CameraTracking,
         Lab,

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using Newtonsoft.Json.Linq;
+using GalaSoft.MvvmLight.CommandWpf;
 using CalsaLia.Device;
 using CalsaLia.Device.DeviceEventArgs;
 using CalsaLia.Device.DeviceManagement;
@@ -33,6 +34,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
         private List<WifiSSIDInfo> _wifiSSIDList = new List<WifiSSIDInfo>();
         private List<string> _knownSSIDList = new List<string>();
         private JObject _wifiStatus;
+        private bool _osdEnable;
 
         #endregion
 
@@ -192,6 +194,32 @@ namespace CalsaLia.ViewModel.DeviceViewModel
             }
         }
 
+        /// <summary>
+        /// Whether the device shows its on-screen display (its "osd" reply).
+        /// </summary>
+        public bool OSDEnable
+        {
+            get
+            {
+                return _osdEnable;
+            }
+            set
+            {
+                Set(ref _osdEnable, value);
+            }
+        }
+
+        /// <summary>
+        /// Sends OSDEnable to the device (the OSD check box, once it has set OSDEnable).
+        /// </summary>
+        public ICommand SetOSDCommand
+        {
+            get
+            {
+                return new RelayCommand(() => (TargetDevice as CYDEZOHighEndDevice)?.TrigPutOSD(OSDEnable));
+            }
+        }
+
         public ICommand StartAudioTestCommand
         {
             get
@@ -282,6 +310,9 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                     break;
                 case PageType.Lab:
                     TrigGetCameraSettings(device);
+                    break;
+                case PageType.OSD:
+                    device.TrigGetOSD();
                     break;
             }
         }
@@ -438,6 +469,9 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                     break;
                 case OP_CODE.UTOPIA_PRESENTER_MODE:
                     SetIfPresent(JObject.Parse(body), "enable", v => CameraControl.PresenterMode = v);
+                    break;
+                case OP_CODE.UTOPIA_OSD:
+                    SetIfPresent(JObject.Parse(body), "enable", v => OSDEnable = v);
                     break;
                 case OP_CODE.WHITE_EXTENSION_FEATURES:
                     JObject features = JObject.Parse(body);
