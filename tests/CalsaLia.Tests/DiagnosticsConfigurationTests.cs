@@ -29,8 +29,7 @@ namespace CalsaLia.Tests
             // Only the texts of these items: other tests' toasts come on their own threads.
             string[] texts = { Resources.LABEL_TIP_SAVELOG_SUCCEED, Resources.LABEL_TIP_SAVELOG_FAILED,
                 Resources.LABEL_TIP_EXPORTCONFIG_SUCCEED, Resources.LABEL_TIP_EXPORTCONFIG_FAILED,
-                Resources.LABEL_TIP_IMPORTCONFIG_SUCCEED, Resources.LABEL_TIP_IMPORTCONFIG_FAILED,
-                Resources.LABEL_SETTINGS_SAVESUCCEED, Resources.LABEL_SETTINGS_SAVEFAILED };
+                Resources.LABEL_TIP_IMPORTCONFIG_SUCCEED, Resources.LABEL_TIP_IMPORTCONFIG_FAILED };
             Messenger.Default.Register<ToastWindowPopupMessage>(this, m =>
             {
                 if (texts.Contains(m.Message))
@@ -97,7 +96,7 @@ namespace CalsaLia.Tests
             // The header's notice (the processing dialog's "saving") comes first and writes nothing.
             Assert.Equal(new List<OP_NOTIFY_DATA_TYPE> { OP_NOTIFY_DATA_TYPE.UTOPIA_NOTIFY_DATA_RESPONSE_COMMING, OP_NOTIFY_DATA_TYPE.UTOPIA_NOTIFY_DATA_RESPONSE_DATA_READY }, events);
             Assert.Equal(recording, File.ReadAllBytes(file));
-            AssertToast(Resources.LABEL_SETTINGS_SAVESUCCEED);
+            AssertToast(Resources.LABEL_TIP_SAVELOG_SUCCEED);
         }
 
         #region Helpers

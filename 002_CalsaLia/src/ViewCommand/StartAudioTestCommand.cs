@@ -34,7 +34,7 @@ namespace CalsaLia.ViewCommand
         public void SaveRecording(CYDEZOHighEndDevice device, string saveFilePath)
         {
             new ReplyToast(device, OP_TYPE.UTOPIA_GET, OP_CODE.UTOPIA_AUDIO_DIAG_FILE, saveFilePath,
-                Resources.LABEL_SETTINGS_SAVESUCCEED, Resources.LABEL_SETTINGS_SAVEFAILED);
+                Resources.LABEL_TIP_SAVELOG_SUCCEED, Resources.LABEL_TIP_SAVELOG_FAILED);
             device.TrigGetAudioDiagnosticRecord();
         }
     }
