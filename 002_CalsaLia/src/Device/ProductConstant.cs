@@ -16,18 +16,23 @@ namespace CalsaLia.Device
             { ProductType.Utopia, (int)CYDEZOConstants.CYDEZO_PID.PID_UTOPIA_BT_D40 },
             { ProductType.UtopiaDFU, (int)CYDEZOConstants.CYDEZO_PID.PID_UTOPIA_BT_D41 },
             { ProductType.White, (int)CYDEZOConstants.CYDEZO_PID.PID_WHITE_BT_D40 },
-            { ProductType.WhiteDFU, (int)CYDEZOConstants.CYDEZO_PID.PID_WHITE_BT_D41 }
+            { ProductType.WhiteDFU, (int)CYDEZOConstants.CYDEZO_PID.PID_WHITE_BT_D41 },
+            { ProductType.VoxBox, (int)USBProductId.VoxBox },
+            { ProductType.VoxBoxDFU, (int)USBProductId.VoxDFU }
         };
 
         /// <summary>
         /// HID usage page the app talks to, per product: the vendor page 0xFFA0 that the device manager
-        /// requires of the Utopia and White HID collections (taken for Slash as well).
+        /// requires of the Utopia and White HID collections (taken for Slash as well, and for the VoxBox,
+        /// whose report table in HIDControl names usages but no page).
         /// </summary>
         public static readonly Dictionary<ProductType, int> SupportedUsagePageDict = new Dictionary<ProductType, int>
         {
             { ProductType.Slash, 0xFFA0 },
             { ProductType.Utopia, 0xFFA0 },
-            { ProductType.White, 0xFFA0 }
+            { ProductType.White, 0xFFA0 },
+            { ProductType.VoxBox, 0xFFA0 },
+            { ProductType.VoxBoxDFU, 0xFFA0 }
         };
 
         /// <summary>

@@ -198,6 +198,13 @@ namespace CalsaLia.Device.DeviceManagement {
                     devID = @"\\?\" + devID.ToLower().Replace(@"\", "#") + "#" + HIDConstants.GUID_DEVINTERFACE_HID.ToString("B");
                     device.ProductType = ProductType.White;
                 }
+                else if (pid == (int)USBProductId.VoxBox || pid == (int)USBProductId.VoxDFU)
+                {
+                    devID = @"\\?\" + devID.ToLower().Replace(@"\", "#") + "#" + HIDConstants.GUID_DEVINTERFACE_HID.ToString("B");
+                    device.ProductType = pid == (int)USBProductId.VoxBox ? ProductType.VoxBox : ProductType.VoxBoxDFU;
+                    // A VoxBox is upgraded as a plain USB device: the update page takes one in this mode (DeviceUpgradeViewModel)
+                    device.DeviceMode = DeviceMode.Mode550p60;
+                }
                 if ((hardwareIdProp != null) && (hardwareIdProp.GetType().IsArray))
                 {
                     string[] arrayProps =
