@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Windows.Input;
 using System.Windows.Threading;
 using GalaSoft.MvvmLight;
@@ -14,6 +15,7 @@ namespace CalsaLia.ViewModel
     /// <summary>
     /// The device list page: the connected devices, kept in step with the device manager's
     /// arrival and removal events; choosing one shows that product's page.
+    /// A device is a PLCMUSBDevice or a plain USBDevice (a VoxBox).
     /// </summary>
     public class DeviceListViewModel : ViewModelBase
     {
@@ -32,17 +34,17 @@ namespace CalsaLia.ViewModel
         public DeviceListViewModel()
         {
             USBDeviceManager manager = DeviceManager<USBDeviceManager>.GetInstance();
-            DeviceList = new ObservableCollection<PLCMUSBDevice>(manager.GetAllDevices().ToArray());
+            DeviceList = new ObservableCollection<object>(manager.GetAllDevices().Cast<object>().Concat(manager.GetUSBDevices()).ToArray());
             manager.DeviceArrivalEvent += DeviceListViewModel_DeviceArrivalEvent;
             manager.DeviceRemovalEvent += DeviceListViewModel_DeviceRemovalEvent;
-            SelectDeviceCommand = new RelayCommand<PLCMUSBDevice>(SelectDevice);
+            SelectDeviceCommand = new RelayCommand<object>(SelectDevice);
         }
 
         #endregion
 
         #region Properties
 
-        public ObservableCollection<PLCMUSBDevice> DeviceList { get; private set; }
+        public ObservableCollection<object> DeviceList { get; private set; }
 
         /// <summary>
         /// Shows the page of the device given as parameter.
@@ -55,16 +57,17 @@ namespace CalsaLia.ViewModel
 
         private void DeviceListViewModel_DeviceArrivalEvent(object sender, DeviceChangeEventArgs args)
         {
-            PLCMUSBDevice device = args.CYDEZODevice;
+            object device = (object)args.CYDEZODevice ?? args.USBDevice;
             if (device == null)
             {
                 return;
             }
 
-            LogHelper.Debug("DeviceListViewModel::DeviceArrival SN {0}", device.SerialNumber);
+            LogHelper.Debug("DeviceListViewModel::DeviceArrival SN {0}", args.CYDEZODevice?.SerialNumber ?? args.USBDevice.SerialNumber);
             RunOnUIThread(() =>
             {
-                if (!DeviceList.Contains(device))
+                // By reference: a VoxBox and its DFU-mode interface are Equal (DeviceObject: same serial number)
+                if (!DeviceList.Any(listed => ReferenceEquals(listed, device)))
                 {
                     DeviceList.Add(device);
                 }
@@ -73,14 +76,14 @@ namespace CalsaLia.ViewModel
 
         private void DeviceListViewModel_DeviceRemovalEvent(object sender, DeviceChangeEventArgs args)
         {
-            PLCMUSBDevice device = args.CYDEZODevice;
+            object device = (object)args.CYDEZODevice ?? args.USBDevice;
             if (device == null)
             {
                 return;
             }
 
-            LogHelper.Debug("DeviceListViewModel::DeviceRemoval SN {0}", device.SerialNumber);
-            RunOnUIThread(() => DeviceList.Remove(device));
+            LogHelper.Debug("DeviceListViewModel::DeviceRemoval SN {0}", args.CYDEZODevice?.SerialNumber ?? args.USBDevice.SerialNumber);
+            RunOnUIThread(() => DeviceList.Remove(DeviceList.FirstOrDefault(listed => ReferenceEquals(listed, device))));
         }
 
         private void RunOnUIThread(Action action)
@@ -99,14 +102,16 @@ namespace CalsaLia.ViewModel
 
         #region Selection
 
-        private void SelectDevice(PLCMUSBDevice device)
+        private void SelectDevice(object device)
         {
-            if (device == null)
+            PLCMUSBDevice product = device as PLCMUSBDevice;
+            USBDevice usbDevice = device as USBDevice;
+            if (product == null && usbDevice == null)
             {
                 return;
             }
 
-            MessengerInstance.Send(new ViewNavigationMessage(GetProductPage(device.ProductType), device));
+            MessengerInstance.Send(new ViewNavigationMessage(GetProductPage(product != null ? product.ProductType : usbDevice.ProductType), device));
         }
 
         /// <summary>

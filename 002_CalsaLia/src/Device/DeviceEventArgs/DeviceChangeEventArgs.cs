@@ -11,6 +11,11 @@ namespace CalsaLia.Device.DeviceEventArgs
     public class DeviceChangeEventArgs : EventArgs
     {
         public PLCMUSBDevice CYDEZODevice { get; set; }
+
+        /// <summary>
+        /// A plain USB device that arrived or was removed (a VoxBox), when the change is not a PLCMUSBDevice's.
+        /// </summary>
+        public USBDevice USBDevice { get; set; }
     }
     #endregion
 

@@ -118,6 +118,18 @@ namespace CalsaLia.Device.DeviceManagement
 
                     product.RemoveStaleInterface();
                 }
+
+                // The plain USB devices (VoxBox) that detection no longer sees
+                for (int i = DeviceCollection.Count - 1; i >= 0; i--)
+                {
+                    USBDevice usbDevice = DeviceCollection[i] as USBDevice;
+                    if (usbDevice != null && (usbDevice.HeartBeat + 2) < USBDetector.GetInstance().HeartBeatCount)
+                    {
+                        DeviceCollection.RemoveAt(i);
+                        usbDevice.StopReadingData();
+                        base.OnDeviceRemoval(this, new DeviceChangeEventArgs { USBDevice = usbDevice });
+                    }
+                }
             }
             catch (Exception ex)
             {
@@ -173,6 +185,12 @@ namespace CalsaLia.Device.DeviceManagement
                     return;
                 }
                 if (!ProductConstant.SupportedPidDict.ContainsValue(device.Pid)) return;
+
+                if (device.ProductType == ProductType.VoxBox || device.ProductType == ProductType.VoxBoxDFU)
+                {
+                    KeepVoxBox((USBHIDDevice)device);
+                    return;
+                }
 
                 //2017/05/02 发现White出现在Slash节点（MI0-4)，并且interface的属性显示PID为Slash的（12289）现象
                 //解决，在属性不匹配时，丢弃掉，等待host reset后，White节点出现
@@ -240,6 +258,44 @@ namespace CalsaLia.Device.DeviceManagement
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// A VoxBox is a plain USBHIDDevice, kept in DeviceCollection where its upgrade finds it by serial number:
+        /// its interface on the product's usage page is marked as seen when already kept, else opened, kept and
+        /// raised to the device list. RemoveStaleDevice drops it once detection no longer sees it.
+        /// </summary>
+        private void KeepVoxBox(USBHIDDevice device)
+        {
+            if (device.UsagePage != ProductConstant.SupportedUsagePageDict[device.ProductType]) return;
+            lock (deviceCollectionLock)
+            {
+                USBDevice kept = DeviceCollection.Find(p => p.DeviceID == device.DeviceID) as USBDevice;
+                if (kept != null)
+                {
+                    kept.HeartBeat = USBDetector.GetInstance().HeartBeatCount;
+                    return;
+                }
+                if (device.OpenDevice() == false)
+                {
+                    LogHelper.Debug("Failed to open device:" + device.ToString());
+                    return;
+                }
+                device.HeartBeat = USBDetector.GetInstance().HeartBeatCount;
+                // The replies of a running upgrade, also from the interface the VoxBox re-enumerates in DFU mode
+                device.OnDfuInputReport += UpgradeDevice_OnHIDInputReport;
+                DeviceCollection.Add(device);
+                LogHelper.Debug("dev.SN:{0}", device.SerialNumber);
+                base.OnDeviceArrival(this, new DeviceChangeEventArgs { USBDevice = device });
+            }
+        }
+
+        /// <summary>
+        /// The plain USB devices kept (VoxBox), which GetAllDevices does not hold.
+        /// </summary>
+        public List<DeviceObject> GetUSBDevices()
+        {
+            return DeviceCollection;
         }
 
         private void Dev_OnDFUInterfaceChange(object sender, DFUInterfaceEventArgs args)
