@@ -28,6 +28,11 @@ namespace CalsaLia.Device
         /// URL of the JSON that describes the latest firmware of the Utopia's remote controller.
         /// </summary>
         public static string REMOTE_CONTROLLER_IMAGE_CONFIG_URL = ConfigurationManager.AppSettings["REMOTE_CONTROLLER_IMAGE_CONFIG_URL"];
+
+        /// <summary>
+        /// URL of the JSON that describes the latest VoxBox firmware (a hex-record image).
+        /// </summary>
+        public static string VOXBOX_IMAGE_CONFIG_URL = ConfigurationManager.AppSettings["VOXBOX_IMAGE_CONFIG_URL"];
     }
     #endregion
 }

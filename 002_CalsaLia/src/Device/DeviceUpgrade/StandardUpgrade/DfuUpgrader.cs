@@ -141,12 +141,13 @@ namespace CalsaLia.Device.DeviceUpgrade.StandardUpgrade
         }
 
         /// <summary>
-        /// Checks the firmware server (romUrl, by default AppConfig.SLASH_IMAGE_CONFIG_URL) for the device;
-        /// results go out through OnCheckingFirmwareStateChange.
+        /// Checks the firmware server (romUrl, by default AppConfig.VOXBOX_IMAGE_CONFIG_URL for a VoxBox,
+        /// else AppConfig.SLASH_IMAGE_CONFIG_URL) for the device; results go out through OnCheckingFirmwareStateChange.
         /// </summary>
         public Task CheckNewFirmwareFromServer(DeviceObject device, bool silentMode, string romUrl = null)
         {
-            return CheckFromServer(device.ProductType, romUrl ?? AppConfig.SLASH_IMAGE_CONFIG_URL, device.SerialNumber,
+            romUrl = romUrl ?? (device.ProductType == ProductType.VoxBox ? AppConfig.VOXBOX_IMAGE_CONFIG_URL : AppConfig.SLASH_IMAGE_CONFIG_URL);
+            return CheckFromServer(device.ProductType, romUrl, device.SerialNumber,
                 (device as USBDevice)?.Revision, silentMode, false);
         }
 
