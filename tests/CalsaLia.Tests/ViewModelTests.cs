@@ -18,6 +18,7 @@ namespace CalsaLia.Tests
     /// The OOB and the Utopia page build WPF objects (Application.Current, BitmapImage), which Mono lacks,
     /// so the OOB's walk is tested through the rule that moves it.
     /// </summary>
+    [Collection(DeviceManagerEvents.Name)]
     public class ViewModelTests
     {
         #region Navigation
