@@ -16,6 +16,7 @@ namespace CalsaLia.Tests
     /// <summary>
     /// A failed firmware update ends: the device class leaves update mode, and the update page follows only its device.
     /// </summary>
+    [Collection(DeviceManagerEvents.Name)]
     public class FailedUpgradeTests
     {
         #region Device class

@@ -99,11 +99,12 @@ namespace CalsaLia.Tests
                     voxBox.Reply(HIDConstants.COMMAND_UPDATE_TRIGGER[0], 0, 0, 0);
                     Assert.True(SpinWait.SpinUntil(() => Written(written).Length == 128, 5000));
                     Assert.Equal(Padded(HIDConstants.OUTPUT_REPORT_UPDATE_TRIGGER).Concat(Padded(HIDConstants.OUTPUT_REPORT_UPDATE_RESET)), Written(written));
+                    // The reset written, the manager reports the VoxBox waiting for its DFU mode (Initial).
+                    Assert.True(SpinWait.SpinUntil(() => { lock (states) { return states.Last() == FirmwareUpgradeState.Initial; } }, 5000));
                     lock (states)
                     {
                         Assert.Contains(FirmwareUpgradeState.DownloadDone, states);
                         Assert.Contains(FirmwareUpgradeState.UpgradeInProgress, states);
-                        Assert.Equal(FirmwareUpgradeState.Initial, states.Last());
                     }
                 }
             }
