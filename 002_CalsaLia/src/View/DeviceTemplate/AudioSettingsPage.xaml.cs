@@ -1,7 +1,4 @@
-using System.Windows;
 using System.Windows.Controls;
-using CalsaLia.Device.DeviceManagement;
-using CalsaLia.ViewModel.DeviceViewModel;
 
 namespace CalsaLia.View.DeviceTemplate
 {
@@ -15,22 +12,6 @@ namespace CalsaLia.View.DeviceTemplate
         public AudioSettingsPage()
         {
             InitializeComponent();
-        }
-
-        #endregion
-
-        #region The device's values
-
-        /// <summary>
-        /// The page shown asks the device for its audio settings; the reply fills UtopiaViewModel.DeviceSettings.
-        /// </summary>
-        private void AudioSettingsPage_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
-        {
-            CYDEZOHighEndDevice device = (DataContext as UtopiaViewModel)?.TargetDevice as CYDEZOHighEndDevice;
-            if (IsVisible && device != null)
-            {
-                device.TrigGetAudioSetting();
-            }
         }
 
         #endregion

@@ -322,6 +322,15 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                 case PageType.OSD:
                     device.TrigGetOSD();
                     break;
+                case PageType.General:
+                    device.TrigGetGeneralSettings();
+                    break;
+                case PageType.Bluetooth:
+                    device.TrigGetBluetoothSettings();
+                    break;
+                case PageType.AudioSettings:
+                    device.TrigGetAudioSetting();
+                    break;
             }
         }
 
