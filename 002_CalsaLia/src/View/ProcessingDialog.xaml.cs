@@ -85,13 +85,18 @@ namespace CalsaLia.View
         private void Device_OnCYDEZODeviceAsyncInputReport(object sender, PLCMUSBDeviceAsyncEventArgs args)
         {
             bool packaging = _type == ProcessingDialogType.AudioDiagnosticPackaging;
-            if (packaging && args.OpCode == OP_CODE.UTOPIA_AUDIO_DIAG_FILE
-                && args.DataType == OP_NOTIFY_DATA_TYPE.UTOPIA_NOTIFY_DATA_RESPONSE_COMMING)
+            bool ours = packaging ? args.OpCode == OP_CODE.UTOPIA_AUDIO_DIAG_FILE
+                : args.OpCode == OP_CODE.UTOPIA_AUDIO_DIAG_START || args.OpCode == OP_CODE.UTOPIA_AUDIO_DIAG_STOP;
+            if (!ours)
+            {
+                return;
+            }
+
+            if (packaging && args.DataType == OP_NOTIFY_DATA_TYPE.UTOPIA_NOTIFY_DATA_RESPONSE_COMMING)
             {
                 Dispatcher.BeginInvoke(new System.Action(() => tbContent.Text = Properties.Resources.LABEL_TIP_AUDIOTEST_SAVING));
             }
-            else if (packaging ? args.OpCode == OP_CODE.UTOPIA_AUDIO_DIAG_FILE
-                : args.OpCode == OP_CODE.UTOPIA_AUDIO_DIAG_START || args.OpCode == OP_CODE.UTOPIA_AUDIO_DIAG_STOP)
+            else
             {
                 Dispatcher.BeginInvoke(new System.Action(() =>
                 {
