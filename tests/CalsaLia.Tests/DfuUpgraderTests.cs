@@ -289,7 +289,7 @@ namespace CalsaLia.Tests
             return new ServerRomInfo { version = "2.0", URL = server.Url(path), md5 = md5 };
         }
 
-        private static string Md5(byte[] data)
+        internal static string Md5(byte[] data)
         {
             using (MD5 md5 = MD5.Create())
             {

@@ -52,7 +52,7 @@ namespace CalsaLia.Tests
 
             string msgId = Pending("UTOPIA_GET UTOPIA_SYSTEM_LOG");
             string log = "boot ok\nmic réglé\n";
-            utopia.Answer(Reply(msgId, 0, Encoding.UTF8.GetBytes(log)));
+            utopia.Answer(HighEndDeviceTests.Reply("200", msgId, 0, Encoding.UTF8.GetBytes(log)));
 
             Assert.Equal(log, File.ReadAllText(file));
             AssertToast(Resources.LABEL_TIP_SAVELOG_SUCCEED);
@@ -65,7 +65,7 @@ namespace CalsaLia.Tests
 
             string msgId = Pending("UTOPIA_GET UTOPIA_CONFIG");
             byte[] config = Encoding.UTF8.GetBytes("room_name=Salle réunion\n");
-            utopia.Answer(Reply(msgId, 1, config));
+            utopia.Answer(HighEndDeviceTests.Reply("200", msgId, 1, config));
 
             Assert.Equal(config, File.ReadAllBytes(file));
             AssertToast(Resources.LABEL_TIP_EXPORTCONFIG_SUCCEED);
@@ -77,7 +77,7 @@ namespace CalsaLia.Tests
             new ImportFromLocalFileCommand().Import(utopia, "room_name=Salle réunion\n");
 
             string msgId = Pending("UTOPIA_PUT UTOPIA_CONFIG");
-            utopia.Answer(Reply(msgId, 0, new byte[0]));
+            utopia.Answer(HighEndDeviceTests.Reply("200", msgId, 0, new byte[0]));
 
             AssertToast(Resources.LABEL_TIP_IMPORTCONFIG_SUCCEED);
         }
@@ -91,7 +91,7 @@ namespace CalsaLia.Tests
 
             string msgId = Pending("UTOPIA_GET UTOPIA_AUDIO_DIAG_FILE");
             byte[] recording = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
-            utopia.Answer(Reply(msgId, 1, recording));
+            utopia.Answer(HighEndDeviceTests.Reply("200", msgId, 1, recording));
 
             // The header's notice (the processing dialog's "saving") comes first and writes nothing.
             Assert.Equal(new List<OP_NOTIFY_DATA_TYPE> { OP_NOTIFY_DATA_TYPE.UTOPIA_NOTIFY_DATA_RESPONSE_COMMING, OP_NOTIFY_DATA_TYPE.UTOPIA_NOTIFY_DATA_RESPONSE_DATA_READY }, events);
@@ -113,27 +113,6 @@ namespace CalsaLia.Tests
             ToastWindowPopupMessage toast = Assert.Single(toasts);
             Assert.True(toast.Success);
             Assert.Equal(message, toast.Message);
-        }
-
-        /// <summary>
-        /// The feature report (ID 5) of a one-PDU 200 reply with a body of the given type (0 JSON, 1 other).
-        /// </summary>
-        private static byte[] Reply(string msgId, byte bodyType, byte[] body)
-        {
-            byte[] header = Encoding.UTF8.GetBytes("{\"status_code\":\"200\",\"msg_id\":\"" + msgId + "\"}");
-            byte[] report = new byte[2048];
-            int payload = 8 + header.Length + body.Length;
-            report[0] = 0x05;
-            report[1] = (byte)(payload % 256);
-            report[2] = (byte)(payload / 256);
-            report[3] = 0x1F; // MsgStart, HeadData, HeadFin, BodyData, BodyFin
-            report[4] = (byte)(header.Length % 256);
-            report[5] = (byte)(header.Length / 256);
-            BitConverter.GetBytes(body.Length).CopyTo(report, 6);
-            report[10] = bodyType;
-            header.CopyTo(report, 11);
-            body.CopyTo(report, 11 + header.Length);
-            return report;
         }
 
         #endregion

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -30,7 +29,7 @@ namespace CalsaLia.Tests
             byte[] image = new byte[100];
             using (FirmwareServer server = new FirmwareServer())
             {
-                string md5 = md5Matches ? BitConverter.ToString(MD5.Create().ComputeHash(image)).Replace("-", "") : "00";
+                string md5 = md5Matches ? DfuUpgraderTests.Md5(image) : "00";
                 server.Files["/rom.json"] = Encoding.UTF8.GetBytes("{\"version\":\"2.0\",\"URL\":\"" + server.Url("/image.dfu") + "\",\"md5\":\"" + md5 + "\"}");
                 server.Files["/image.dfu"] = image;
                 CYDEZOSlash slash = new CYDEZOSlash(null);

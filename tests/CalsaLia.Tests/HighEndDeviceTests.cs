@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using CalsaLia.Device;
@@ -174,7 +173,7 @@ namespace CalsaLia.Tests
             using (FirmwareServer server = new FirmwareServer())
             {
                 byte[] image = Enumerable.Range(0, 5000).Select(i => (byte)(i * 13)).ToArray();
-                ServeRemoteImage(server, image, Md5(image));
+                ServeRemoteImage(server, image, DfuUpgraderTests.Md5(image));
                 UtopiaUnderTest utopia = new UtopiaUnderTest();
                 List<FirmwareUpgradeState> states = CaptureRemoteStates(utopia);
 
@@ -287,33 +286,33 @@ namespace CalsaLia.Tests
             AppConfig.REMOTE_CONTROLLER_IMAGE_CONFIG_URL = server.Url("/remote.json");
         }
 
-        private static string Md5(byte[] data)
-        {
-            using (MD5 md5 = MD5.Create())
-            {
-                return BitConverter.ToString(md5.ComputeHash(data)).Replace("-", string.Empty);
-            }
-        }
-
         /// <summary>
-        /// The feature report (ID 5) of a one-PDU reply: payload length, flags, header and body lengths, body type 0, header, body.
+        /// The feature report (ID 5) of a one-PDU reply with a JSON body.
         /// </summary>
         internal static byte[] Reply(string statusCode, string msgId, string body)
         {
+            return Reply(statusCode, msgId, 0, Encoding.UTF8.GetBytes(body));
+        }
+
+        /// <summary>
+        /// The feature report (ID 5) of a one-PDU reply: payload length, flags, header and body lengths,
+        /// body type (0 JSON, 1 other), header, body.
+        /// </summary>
+        internal static byte[] Reply(string statusCode, string msgId, byte bodyType, byte[] body)
+        {
             byte[] header = Encoding.UTF8.GetBytes("{\"status_code\":\"" + statusCode + "\",\"msg_id\":\"" + msgId + "\"}");
-            byte[] bodyBytes = Encoding.UTF8.GetBytes(body);
             byte[] report = new byte[2048];
-            int payload = 8 + header.Length + bodyBytes.Length;
+            int payload = 8 + header.Length + body.Length;
             report[0] = 0x05;
             report[1] = (byte)(payload % 256);
             report[2] = (byte)(payload / 256);
             report[3] = 0x1F; // MsgStart, HeadData, HeadFin, BodyData, BodyFin
             report[4] = (byte)(header.Length % 256);
             report[5] = (byte)(header.Length / 256);
-            BitConverter.GetBytes(bodyBytes.Length).CopyTo(report, 6);
-            report[10] = 0;
+            BitConverter.GetBytes(body.Length).CopyTo(report, 6);
+            report[10] = bodyType;
             header.CopyTo(report, 11);
-            bodyBytes.CopyTo(report, 11 + header.Length);
+            body.CopyTo(report, 11 + header.Length);
             return report;
         }
 

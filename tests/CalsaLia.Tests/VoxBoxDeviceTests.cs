@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using GalaSoft.MvvmLight.Ioc;
@@ -71,7 +70,7 @@ namespace CalsaLia.Tests
         {
             byte[] header = new byte[34];
             Encoding.ASCII.GetBytes("VBX1").CopyTo(header, 1);
-            byte[] image = Encoding.ASCII.GetBytes(string.Join("\n", Frame(header.Concat(Encoding.ASCII.GetBytes("VoxBox;Version=1.2.3;BuildID=45")).ToArray()), Frame(0x03, 0xAA)));
+            byte[] image = Encoding.ASCII.GetBytes(string.Join("\n", VoxBoxUpgraderTests.Frame(header.Concat(Encoding.ASCII.GetBytes("VoxBox;Version=1.2.3;BuildID=45")).ToArray()), VoxBoxUpgraderTests.Frame(0x03, 0xAA)));
             string written = Path.Combine(folder, "out.bin");
             List<FirmwareUpgradeState> states = ListenToManager();
             // No context to post to: the test's thread waits while the check and the download go on.
@@ -81,7 +80,7 @@ namespace CalsaLia.Tests
             {
                 using (FirmwareServer server = new FirmwareServer())
                 {
-                    server.Files["/voxbox.json"] = Encoding.UTF8.GetBytes("{\"version\":\"1.2.3\",\"URL\":\"" + server.Url("/voxbox.hex") + "\",\"md5\":\"" + Md5(image) + "\"}");
+                    server.Files["/voxbox.json"] = Encoding.UTF8.GetBytes("{\"version\":\"1.2.3\",\"URL\":\"" + server.Url("/voxbox.hex") + "\",\"md5\":\"" + DfuUpgraderTests.Md5(image) + "\"}");
                     server.Files["/voxbox.hex"] = image;
                     AppConfig.VOXBOX_IMAGE_CONFIG_URL = server.Url("/voxbox.json");
                     VoxBoxUnderTest voxBox = new VoxBoxUnderTest("VOX-UPGRADE", written);
@@ -158,32 +157,6 @@ namespace CalsaLia.Tests
             byte[] padded = new byte[64];
             report.CopyTo(padded, 0);
             return padded;
-        }
-
-        /// <summary>
-        /// A hex-record line: STX, the payload with DLE before 0x01/0x04/0x10, ETX, in hexadecimal.
-        /// </summary>
-        private static string Frame(params byte[] payload)
-        {
-            List<byte> frame = new List<byte> { 0x01 };
-            foreach (byte b in payload)
-            {
-                if (b == 0x01 || b == 0x04 || b == 0x10)
-                {
-                    frame.Add(0x10);
-                }
-                frame.Add(b);
-            }
-            frame.Add(0x04);
-            return BitConverter.ToString(frame.ToArray()).Replace("-", "");
-        }
-
-        private static string Md5(byte[] data)
-        {
-            using (MD5 md5 = MD5.Create())
-            {
-                return BitConverter.ToString(md5.ComputeHash(data)).Replace("-", "");
-            }
         }
 
         #endregion

@@ -112,7 +112,7 @@ namespace CalsaLia.Tests
         /// <summary>
         /// A record line: STX, the payload with DLE before 0x01/0x04/0x10, ETX, in hexadecimal.
         /// </summary>
-        private static string Frame(params byte[] payload)
+        internal static string Frame(params byte[] payload)
         {
             List<byte> frame = new List<byte> { 0x01 };
             foreach (byte b in payload)
