@@ -300,7 +300,7 @@ namespace CalsaLia.Tests
         /// <summary>
         /// payload + DFU 1.0 suffix (bcdDevice, idProduct, idVendor, bcdDFU, "UFD", bLength 16, dwCRC).
         /// </summary>
-        private static byte[] DfuFile(byte[] payload)
+        internal static byte[] DfuFile(byte[] payload)
         {
             List<byte> file = new List<byte>(payload);
             file.AddRange(new byte[] { 0xFF, 0xFF, 0x01, 0x30, 0x5D, 0x09, 0x00, 0x01, (byte)'U', (byte)'F', (byte)'D', 16 });

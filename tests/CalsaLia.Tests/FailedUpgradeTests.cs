@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using CalsaLia.Device;
 using CalsaLia.Device.DeviceManagement;
 using CalsaLia.Device.DeviceUpgrade;
+using CalsaLia.Device.DeviceUpgrade.StandardUpgrade;
 using CalsaLia.ViewModel.DeviceViewModel;
 using Xunit;
 
@@ -50,9 +51,58 @@ namespace CalsaLia.Tests
             }
         }
 
+        [Fact]
+        public async Task ADeviceNotBackAfterItsDetachIsReportedOnceAndLeavesUpdateMode()
+        {
+            byte[] image = DfuUpgraderTests.DfuFile(new byte[100]);
+            using (FirmwareServer server = new FirmwareServer())
+            {
+                server.Files["/rom.json"] = Encoding.UTF8.GetBytes("{\"version\":\"2.0\",\"URL\":\"" + server.Url("/image.dfu") + "\",\"md5\":\"" + DfuUpgraderTests.Md5(image) + "\"}");
+                server.Files["/image.dfu"] = image;
+                CYDEZOSlash slash = new CYDEZOSlash(null);
+                slash.SetUSBDevice(new USBDFURTDevice { SerialNumber = "SN2", SerialNumberWithHW = "SN2::HW", Revision = "0102", ProductName = "Slash" });
+                Assert.True(WaitUntil(() => slash.CanUpgrade));
+                await slash.upgrader.CheckNewFirmwareFromServerN(ProductType.Slash, server.Url("/rom.json"), "SN2", "0102", false);
+                int notBack = 0;
+                slash.OnDeviceUpgradeStateChange += (sender, args) => { if (args.Type == FirmwareUpgradeState.DeviceNotBack) Interlocked.Increment(ref notBack); };
+
+                slash.TrigUpgrade();
+
+                // Detached, its DFU-mode interface never arrives: the wait (60 s) is cut short.
+                Assert.True(WaitUntil(() => slash.upgrader.CurrentUpgradeStage == FirmwareUpgradeState.Detach));
+                typeof(DfuUpgrader).GetMethod("StartWaitTimer", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(slash.upgrader, new object[] { 1, FirmwareUpgradeState.DetachTimeout });
+
+                Assert.True(WaitUntil(() => notBack > 0 && slash.IsNormalMode()));
+                Assert.Equal(1, notBack);
+                Assert.True(slash.CanRemove());
+            }
+        }
+
         #endregion
 
         #region Update page
+
+        [Fact]
+        public async Task ASlashPageDoesNotFollowTheManagersCheckOfAVoxBox()
+        {
+            // The page's handlers name WPF dialogs, which Mono cannot load: reaching them throws here.
+            CYDEZOSlash slash = new CYDEZOSlash(null);
+            slash.SetUSBDevice(new USBDFURTDevice { SerialNumber = "SN3", SerialNumberWithHW = "SN3::HW", Revision = "0102", ProductName = "Slash" });
+            DeviceUpgradeViewModel slashPage = new DeviceUpgradeViewModel();
+            slashPage.SetDevice(slash);
+            USBHIDDevice voxBox = new USBHIDDevice(DeviceMode.Mode550p60) { SerialNumber = "VOX-PAGE", Revision = "0100", ProductType = ProductType.VoxBox };
+            using (FirmwareServer server = new FirmwareServer())
+            {
+                server.Files["/voxbox.json"] = Encoding.UTF8.GetBytes("{\"version\":\"1.6\",\"URL\":\"" + server.Url("/voxbox.hex") + "\",\"md5\":\"00\"}");
+                AppConfig.VOXBOX_IMAGE_CONFIG_URL = server.Url("/voxbox.json");
+
+                await DeviceManager<USBDeviceManager>.GetInstance().CheckIfHasNewFirmware(voxBox);
+            }
+
+            Assert.True(voxBox.upgrader.RomInfoFromServer.isNewerVersion);
+            Assert.Null(slashPage.FirmwareNewVersion);
+        }
 
         [Fact]
         public void APageSetToASecondDeviceIgnoresTheFirstOnesEvents()

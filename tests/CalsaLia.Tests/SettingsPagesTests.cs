@@ -67,6 +67,27 @@ namespace CalsaLia.Tests
         }
 
         [Fact]
+        public void ASecondDeviceStartsFromEmptyValuesNotTheFirstOnes()
+        {
+            UtopiaUnderTest first = new UtopiaUnderTest();
+            UtopiaUnderTest second = new UtopiaUnderTest();
+            DeviceSettingsViewModel settings = new DeviceSettingsViewModel();
+            settings.SetDevice(first);
+            Answer(first, () => first.TrigGetGeneralSettings(), "200", "{\"device_name\":\"Room 7\"}");
+            Answer(first, () => first.TrigGetAudioSetting(), "200", "{\"bass\":true}");
+
+            // The second device refuses its "general" GET: nothing of the first may be shown, or saved to it.
+            settings.SetDevice(second);
+            Answer(second, () => second.TrigGetGeneralSettings(), "401", "{}");
+
+            Assert.Equal(string.Empty, settings.DeviceName);
+            Assert.False(settings.Bass);
+            // Its declined bass restart puts back its own value, not the first device's.
+            Messenger.Default.Send(new NotificationMessage("ResetBass"));
+            Assert.False(settings.Bass);
+        }
+
+        [Fact]
         public void SignInShowsTheRefusalThenTheAcceptance()
         {
             UtopiaUnderTest utopia = new UtopiaUnderTest();

@@ -47,6 +47,12 @@ namespace CalsaLia.Tests
             {
                 Keep(voxBox);
                 Assert.Contains(voxBox, list.DeviceList);
+                // Its DFU-mode interface (as during its upgrade) is kept for the upgrade, not listed.
+                VoxBoxUnderTest dfuMode = new VoxBoxUnderTest("VOX-LIST", Path.Combine(folder, "dfu.bin")) { ProductType = ProductType.VoxBoxDFU };
+                dfuMode.DeviceID = dfuMode.DeviceID.Replace("pid_0130", "pid_0131");
+                Keep(dfuMode);
+                Assert.Same(voxBox, Assert.Single(list.DeviceList.OfType<USBDevice>(), listed => listed.SerialNumber == "VOX-LIST"));
+                Assert.Same(voxBox, Assert.Single(manager.GetUSBDevices(), kept => kept.SerialNumber == "VOX-LIST"));
 
                 list.SelectDeviceCommand.Execute(voxBox);
                 VoxBoxViewModel page = SimpleIoc.Default.GetInstance<VoxBoxViewModel>();

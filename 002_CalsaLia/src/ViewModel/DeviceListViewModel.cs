@@ -128,7 +128,6 @@ namespace CalsaLia.ViewModel
                 case ProductType.SlashDFU:
                     return PageType.Slash;
                 case ProductType.VoxBox:
-                case ProductType.VoxBoxDFU:
                     return PageType.VoxBox;
                 default:
                     return PageType.DeviceUpgrade;

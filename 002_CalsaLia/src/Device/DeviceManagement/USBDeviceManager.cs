@@ -127,7 +127,8 @@ namespace CalsaLia.Device.DeviceManagement
                     {
                         DeviceCollection.RemoveAt(i);
                         usbDevice.StopReadingData();
-                        base.OnDeviceRemoval(this, new DeviceChangeEventArgs { USBDevice = usbDevice });
+                        if (usbDevice.ProductType == ProductType.VoxBox)
+                            base.OnDeviceRemoval(this, new DeviceChangeEventArgs { USBDevice = usbDevice });
                     }
                 }
             }
@@ -262,8 +263,9 @@ namespace CalsaLia.Device.DeviceManagement
 
         /// <summary>
         /// A VoxBox is a plain USBHIDDevice, kept in DeviceCollection where its upgrade finds it by serial number:
-        /// its interface on the product's usage page is marked as seen when already kept, else opened, kept and
-        /// raised to the device list. RemoveStaleDevice drops it once detection no longer sees it.
+        /// its interface on the product's usage page is marked as seen when already kept, else opened, kept and,
+        /// in normal mode, raised to the device list (the DFU-mode interface serves only the running upgrade).
+        /// RemoveStaleDevice drops it once detection no longer sees it.
         /// </summary>
         private void KeepVoxBox(USBHIDDevice device)
         {
@@ -284,18 +286,21 @@ namespace CalsaLia.Device.DeviceManagement
                 device.HeartBeat = USBDetector.GetInstance().HeartBeatCount;
                 // The replies of a running upgrade, also from the interface the VoxBox re-enumerates in DFU mode
                 device.OnDfuInputReport += UpgradeDevice_OnHIDInputReport;
+                // The name the device list and the page show, as a PLCMUSBDevice takes its ProductName
+                device.Name = device.ProductName;
                 DeviceCollection.Add(device);
                 LogHelper.Debug("dev.SN:{0}", device.SerialNumber);
-                base.OnDeviceArrival(this, new DeviceChangeEventArgs { USBDevice = device });
+                if (device.ProductType == ProductType.VoxBox)
+                    base.OnDeviceArrival(this, new DeviceChangeEventArgs { USBDevice = device });
             }
         }
 
         /// <summary>
-        /// The plain USB devices kept (VoxBox), which GetAllDevices does not hold.
+        /// The plain USB devices kept in normal mode (VoxBox), which GetAllDevices does not hold.
         /// </summary>
         public List<DeviceObject> GetUSBDevices()
         {
-            return DeviceCollection;
+            return DeviceCollection.FindAll(p => p.ProductType == ProductType.VoxBox);
         }
 
         private void Dev_OnDFUInterfaceChange(object sender, DFUInterfaceEventArgs args)

@@ -228,6 +228,9 @@ namespace CalsaLia.ViewModel.DeviceViewModel
 
             base.SetDevice(device);
             device.OnCYDEZODeviceAsyncInputReport += Device_OnCYDEZODeviceAsyncInputReport;
+            // A newly shown device starts from empty values, until its own replies come
+            DeviceName = Region = NtpMode = NtpServer = string.Empty;
+            VividMode = BluetoothEnable = AutoPairEnable = BleEnable = NoiseBlocker = AcousticBeam = Stereo = Bass = _deviceBass = false;
             SignInAccepted = null;
         }
 

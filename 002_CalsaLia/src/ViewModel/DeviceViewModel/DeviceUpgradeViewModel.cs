@@ -40,8 +40,9 @@ namespace CalsaLia.ViewModel.DeviceViewModel
 
         public DeviceUpgradeViewModel()
         {
-            deviceManager.OnCheckingFirmwareStateChange += new OnCheckingNewFirmwareChangeEvent(OnCheckingFirmwareStateChange);
-            deviceManager.OnDeviceUpgradeStateChange += new OnFirmwareStateChangeEvent(OnDeviceUpgradeStateChange);
+            // The device manager raises the check and upgrade of every plain USB device: the page follows only its own.
+            deviceManager.OnCheckingFirmwareStateChange += (sender, args) => { if (activeDevice != null && args.SerialNumber == activeDevice.SerialNumber) OnCheckingFirmwareStateChange(sender, args); };
+            deviceManager.OnDeviceUpgradeStateChange += (sender, args) => { if (activeDevice != null && args.SerialNumber == activeDevice.SerialNumber) OnDeviceUpgradeStateChange(sender, args); };
             FirmwareUpdateCommand = new RelayCommand(() =>
             {
                 if (this.FirmwareUpdateStatus == FWUpdateStatus.Downloading)

@@ -37,6 +37,17 @@ namespace CalsaLia.ViewModel.DeviceViewModel
         public DeviceUpgradeViewModel DeviceUpgrade { get; private set; }
 
         /// <summary>
+        /// The device the page shows, for its name and serial number: a PLCMUSBDevice (TargetDevice) or a plain USB device.
+        /// </summary>
+        public object ShownDevice
+        {
+            get
+            {
+                return (object)TargetDevice ?? activeDevice;
+            }
+        }
+
+        /// <summary>
         /// False while a check, download or installation runs: the page's menu is locked.
         /// </summary>
         public bool MenuEnabled
@@ -62,6 +73,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
         public override void SetDevice(PLCMUSBDevice device)
         {
             base.SetDevice(device);
+            RaisePropertyChanged(() => ShownDevice);
             DeviceUpgrade.SetDevice(device);
             DeviceUpgrade.FirmwareDetectionStatus = FWDetectionStatus.None;
             DeviceUpgrade.ShowUpdatePage(device.CanUpgrade);
@@ -70,6 +82,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
         public override void SetDevice(USBDevice device)
         {
             base.SetDevice(device);
+            RaisePropertyChanged(() => ShownDevice);
             FirmwareVersion = device.Revision;
             DeviceUpgrade.SetDevice(device);
             DeviceUpgrade.FirmwareDetectionStatus = FWDetectionStatus.None;

@@ -87,6 +87,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
 
         void UpgradeViewModel_DeviceRemovalEvent(object sender, DeviceChangeEventArgs args)
         {
+            if (args.CYDEZODevice == null) return; // a plain USB device (VoxBox)
             if (UpgradeDeviceList.Count > 0 && UpgradeDeviceList.Contains(args.CYDEZODevice))
             {
                 Application.Current.Dispatcher.Invoke(() =>
@@ -115,6 +116,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
 
         void UpgradeViewModel_DeviceArrivalEvent(object sender, DeviceChangeEventArgs args)
         {
+            if (args.CYDEZODevice == null) return; // a plain USB device (VoxBox)
             LogHelper.Debug("UpgradeViewModel_DeviceArrivalEvent::Device SN is {0}", args.CYDEZODevice.SerialNumber);
             Application.Current.Dispatcher.Invoke(() =>
             {

@@ -299,7 +299,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
         void UtopiaAdminViewModel_DeviceRemovalEvent(object sender, CalsaLia.Device.DeviceEventArgs.DeviceChangeEventArgs args)
         {
 
-            if(TargetDevice == null || TargetDevice.upgrader == null)
+            if(args.CYDEZODevice == null || TargetDevice == null || TargetDevice.upgrader == null)
             {
                 return;
             }

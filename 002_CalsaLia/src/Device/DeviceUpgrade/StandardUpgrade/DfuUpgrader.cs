@@ -582,7 +582,7 @@ namespace CalsaLia.Device.DeviceUpgrade.StandardUpgrade
 
         /// <summary>
         /// After the failure of a PLCMUSBDevice's upgrade is reported, reports the state on which its device class
-        /// ends the upgrade: UpgradeError after a failed MD5 or CRC check, DeviceNotBack after DetachTimeout.
+        /// ends the upgrade: UpgradeError after a failed MD5 or CRC check.
         /// A USBDeviceManager's device ends its upgrade itself.
         /// </summary>
         private void EndFailedUpgrade(FirmwareUpgradeState endState)
@@ -627,11 +627,9 @@ namespace CalsaLia.Device.DeviceUpgrade.StandardUpgrade
                 waitTimer = null;
             }
             LogHelper.Error("[{0}][DfuUpgrader.OnWaitTimeout] {1}", SerialNumber, timeoutState);
-            EndUpgrade((FirmwareUpgradeState)timeoutState, 0);
-            if ((FirmwareUpgradeState)timeoutState == FirmwareUpgradeState.DetachTimeout)
-            {
-                EndFailedUpgrade(FirmwareUpgradeState.DeviceNotBack);
-            }
+            // A PLCMUSBDevice's device class leaves update mode on DeviceNotBack, and reports it once
+            bool endsAsNotBack = owner != null && (FirmwareUpgradeState)timeoutState == FirmwareUpgradeState.DetachTimeout;
+            EndUpgrade(endsAsNotBack ? FirmwareUpgradeState.DeviceNotBack : (FirmwareUpgradeState)timeoutState, 0);
         }
 
         private void RaiseChecking(bool ownerEvent, FirmwareCheckingEventArgs args)
