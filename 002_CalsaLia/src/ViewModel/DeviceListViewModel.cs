@@ -66,7 +66,7 @@ namespace CalsaLia.ViewModel
             LogHelper.Debug("DeviceListViewModel::DeviceArrival SN {0}", args.CYDEZODevice?.SerialNumber ?? args.USBDevice.SerialNumber);
             RunOnUIThread(() =>
             {
-                // By reference: a VoxBox and its DFU-mode interface are Equal (DeviceObject: same serial number)
+                // By reference: DeviceObject's Equals takes an interface with the same serial number for the same device
                 if (!DeviceList.Any(listed => ReferenceEquals(listed, device)))
                 {
                     DeviceList.Add(device);

@@ -41,8 +41,8 @@ namespace CalsaLia.ViewModel.DeviceViewModel
         public DeviceUpgradeViewModel()
         {
             // The device manager raises the check and upgrade of every plain USB device: the page follows only its own.
-            deviceManager.OnCheckingFirmwareStateChange += (sender, args) => { if (activeDevice != null && args.SerialNumber == activeDevice.SerialNumber) OnCheckingFirmwareStateChange(sender, args); };
-            deviceManager.OnDeviceUpgradeStateChange += (sender, args) => { if (activeDevice != null && args.SerialNumber == activeDevice.SerialNumber) OnDeviceUpgradeStateChange(sender, args); };
+            deviceManager.OnCheckingFirmwareStateChange += (sender, args) => { if (IsActiveDevice(args.SerialNumber)) OnCheckingFirmwareStateChange(sender, args); };
+            deviceManager.OnDeviceUpgradeStateChange += (sender, args) => { if (IsActiveDevice(args.SerialNumber)) OnDeviceUpgradeStateChange(sender, args); };
             FirmwareUpdateCommand = new RelayCommand(() =>
             {
                 if (this.FirmwareUpdateStatus == FWUpdateStatus.Downloading)
@@ -87,6 +87,11 @@ namespace CalsaLia.ViewModel.DeviceViewModel
         {
             activeDevice = device;
             this.FirmwareVersion = device.Revision;
+        }
+
+        private bool IsActiveDevice(string serialNumber)
+        {
+            return activeDevice != null && serialNumber == activeDevice.SerialNumber;
         }
 
         public delegate void OnDeviceNotFoundEvent();

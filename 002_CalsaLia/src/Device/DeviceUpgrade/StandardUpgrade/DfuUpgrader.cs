@@ -281,7 +281,7 @@ namespace CalsaLia.Device.DeviceUpgrade.StandardUpgrade
                 EndUpgrade(FirmwareUpgradeState.MD5ValidateFailed, 0);
                 if (upgradeFollows)
                 {
-                    EndFailedUpgrade(FirmwareUpgradeState.UpgradeError);
+                    EndFailedUpgrade();
                 }
                 return null;
             }
@@ -437,7 +437,7 @@ namespace CalsaLia.Device.DeviceUpgrade.StandardUpgrade
             if (!DfuUtil.CheckDfuSuffix(image, size))
             {
                 EndUpgrade(FirmwareUpgradeState.CrcValidateFailed, 0);
-                EndFailedUpgrade(FirmwareUpgradeState.UpgradeError);
+                EndFailedUpgrade();
                 return false;
             }
             firmwarePayload = DfuUtil.GetPayload(image, size);
@@ -581,15 +581,14 @@ namespace CalsaLia.Device.DeviceUpgrade.StandardUpgrade
         }
 
         /// <summary>
-        /// After the failure of a PLCMUSBDevice's upgrade is reported, reports the state on which its device class
-        /// ends the upgrade: UpgradeError after a failed MD5 or CRC check.
-        /// A USBDeviceManager's device ends its upgrade itself.
+        /// After a failed MD5 or CRC check of a PLCMUSBDevice's upgrade is reported, reports UpgradeError,
+        /// on which its device class ends the upgrade. A USBDeviceManager's device ends its upgrade itself.
         /// </summary>
-        private void EndFailedUpgrade(FirmwareUpgradeState endState)
+        private void EndFailedUpgrade()
         {
             if (owner != null)
             {
-                ReportState(endState, 0, 0, 0);
+                ReportState(FirmwareUpgradeState.UpgradeError, 0, 0, 0);
             }
         }
 
