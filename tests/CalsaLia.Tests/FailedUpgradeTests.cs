@@ -30,13 +30,7 @@ namespace CalsaLia.Tests
             byte[] image = new byte[100];
             using (FirmwareServer server = new FirmwareServer())
             {
-                string md5 = md5Matches ? DfuUpgraderTests.Md5(image) : "00";
-                server.Files["/rom.json"] = Encoding.UTF8.GetBytes("{\"version\":\"2.0\",\"URL\":\"" + server.Url("/image.dfu") + "\",\"md5\":\"" + md5 + "\"}");
-                server.Files["/image.dfu"] = image;
-                CYDEZOSlash slash = new CYDEZOSlash(null);
-                slash.SetUSBDevice(new USBDFURTDevice { SerialNumber = "SN1", SerialNumberWithHW = "SN1::HW", Revision = "0102", ProductName = "Slash" });
-                Assert.True(WaitUntil(() => slash.CanUpgrade));
-                await slash.upgrader.CheckNewFirmwareFromServerN(ProductType.Slash, server.Url("/rom.json"), "SN1", "0102", false);
+                CYDEZOSlash slash = await CheckedSlash(server, image, md5Matches ? DfuUpgraderTests.Md5(image) : "00", "SN1");
                 bool locked = false;
                 slash.PropertyChanged += (sender, e) => locked |= e.PropertyName == "CanUpgrade" && !slash.CanUpgrade;
 
@@ -57,12 +51,7 @@ namespace CalsaLia.Tests
             byte[] image = DfuUpgraderTests.DfuFile(new byte[100]);
             using (FirmwareServer server = new FirmwareServer())
             {
-                server.Files["/rom.json"] = Encoding.UTF8.GetBytes("{\"version\":\"2.0\",\"URL\":\"" + server.Url("/image.dfu") + "\",\"md5\":\"" + DfuUpgraderTests.Md5(image) + "\"}");
-                server.Files["/image.dfu"] = image;
-                CYDEZOSlash slash = new CYDEZOSlash(null);
-                slash.SetUSBDevice(new USBDFURTDevice { SerialNumber = "SN2", SerialNumberWithHW = "SN2::HW", Revision = "0102", ProductName = "Slash" });
-                Assert.True(WaitUntil(() => slash.CanUpgrade));
-                await slash.upgrader.CheckNewFirmwareFromServerN(ProductType.Slash, server.Url("/rom.json"), "SN2", "0102", false);
+                CYDEZOSlash slash = await CheckedSlash(server, image, DfuUpgraderTests.Md5(image), "SN2");
                 int notBack = 0;
                 slash.OnDeviceUpgradeStateChange += (sender, args) => { if (args.Type == FirmwareUpgradeState.DeviceNotBack) Interlocked.Increment(ref notBack); };
 
@@ -87,8 +76,7 @@ namespace CalsaLia.Tests
         public async Task ASlashPageDoesNotFollowTheManagersCheckOfAVoxBox()
         {
             // The page's handlers name WPF dialogs, which Mono cannot load: reaching them throws here.
-            CYDEZOSlash slash = new CYDEZOSlash(null);
-            slash.SetUSBDevice(new USBDFURTDevice { SerialNumber = "SN3", SerialNumberWithHW = "SN3::HW", Revision = "0102", ProductName = "Slash" });
+            CYDEZOSlash slash = NewSlash("SN3");
             DeviceUpgradeViewModel slashPage = new DeviceUpgradeViewModel();
             slashPage.SetDevice(slash);
             USBHIDDevice voxBox = new USBHIDDevice(DeviceMode.Mode550p60) { SerialNumber = "VOX-PAGE", Revision = "0100", ProductType = ProductType.VoxBox };
@@ -122,6 +110,26 @@ namespace CalsaLia.Tests
         }
 
         #endregion
+
+        /// <summary>
+        /// A Slash on its DFU-runtime interface that has checked the server for image (version 2.0, the given MD5).
+        /// </summary>
+        private static async Task<CYDEZOSlash> CheckedSlash(FirmwareServer server, byte[] image, string md5, string serialNumber)
+        {
+            server.Files["/rom.json"] = Encoding.UTF8.GetBytes("{\"version\":\"2.0\",\"URL\":\"" + server.Url("/image.dfu") + "\",\"md5\":\"" + md5 + "\"}");
+            server.Files["/image.dfu"] = image;
+            CYDEZOSlash slash = NewSlash(serialNumber);
+            Assert.True(WaitUntil(() => slash.CanUpgrade));
+            await slash.upgrader.CheckNewFirmwareFromServerN(ProductType.Slash, server.Url("/rom.json"), serialNumber, "0102", false);
+            return slash;
+        }
+
+        private static CYDEZOSlash NewSlash(string serialNumber)
+        {
+            CYDEZOSlash slash = new CYDEZOSlash(null);
+            slash.SetUSBDevice(new USBDFURTDevice { SerialNumber = serialNumber, SerialNumberWithHW = serialNumber + "::HW", Revision = "0102", ProductName = "Slash" });
+            return slash;
+        }
 
         private static Delegate Handlers(PLCMUSBDFUCompatibleDevice device, string eventName)
         {
