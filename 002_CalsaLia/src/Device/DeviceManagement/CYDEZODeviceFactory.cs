@@ -336,18 +336,13 @@ namespace CalsaLia.Device.DeviceManagement {
                 {
                     if (Win32Api.WinUsb_Initialize(safeHandle, ref IntPtrHandle))
                     {
-                        SafeFileHandle safeHandleWinUsb = new SafeFileHandle(IntPtrHandle, false);
-
                         // Get Interface Decriptor
                         InterfaceDescriptor usbDfuSettingInterface = new InterfaceDescriptor();
 
-                        if (Win32Api.WinUsb_QueryInterfaceSettings(safeHandleWinUsb, 0, ref usbDfuSettingInterface))
+                        if (Win32Api.WinUsb_QueryInterfaceSettings(IntPtrHandle, 0, ref usbDfuSettingInterface))
                         {
                             ret = (usbDfuSettingInterface.InterfaceClass == 0xfe && usbDfuSettingInterface.InterfaceSubClass == 0x01);
                         }
-
-                        // Cleanup
-                        safeHandleWinUsb.Close();
                     }
                 }
             }
@@ -356,7 +351,7 @@ namespace CalsaLia.Device.DeviceManagement {
             }
             finally
             {
-                Win32Api.CloseHandle(IntPtrHandle);
+                Win32Api.WinUsb_Free(IntPtrHandle);
                 if (safeHandle != null && !safeHandle.IsInvalid && !safeHandle.IsClosed)
                 {
                     safeHandle.Close();

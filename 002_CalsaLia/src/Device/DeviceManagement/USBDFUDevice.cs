@@ -40,7 +40,7 @@ namespace CalsaLia.Device.DeviceManagement
 
         private bool GetDescriptor(byte descriptorType, byte index, short langId, IntPtr buffer, int bufferLength, out int transferLength)
         {
-            Win32Api.WinUsb_GetDescriptor(new Microsoft.Win32.SafeHandles.SafeFileHandle(DfuInterfaceHandle, false), descriptorType, index, (UInt16)langId, buffer, bufferLength, out transferLength);
+            Win32Api.WinUsb_GetDescriptor(DfuInterfaceHandle, descriptorType, index, (UInt16)langId, buffer, bufferLength, out transferLength);
             return true;
         }
 
@@ -131,6 +131,7 @@ namespace CalsaLia.Device.DeviceManagement
                     LogHelper.Error("WinUsb_Initialize failed, error code is:" + Marshal.GetLastWin32Error());
                     flag = false;
                     isDeviceOpened = false; // Device is not opened any more.
+                    safeFileHandle.Close();
                 }
 
 

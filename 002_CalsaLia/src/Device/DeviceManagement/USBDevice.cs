@@ -132,7 +132,7 @@ namespace CalsaLia.Device.DeviceManagement
             try
             {
                 int transferred;
-                if (Win32Api.WinUsb_GetDescriptor(new SafeFileHandle(winUsbInterfaceHandle, false), USB_DEVICE_DESCRIPTOR_TYPE, 0, 0, buffer, size, out transferred)
+                if (Win32Api.WinUsb_GetDescriptor(winUsbInterfaceHandle, USB_DEVICE_DESCRIPTOR_TYPE, 0, 0, buffer, size, out transferred)
                     && transferred == size)
                 {
                     deviceDescriptor = (UsbDeviceDescriptor)Marshal.PtrToStructure(buffer, typeof(UsbDeviceDescriptor));

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using CalsaLia.LogTool;
 using CalsaLia.Win32ApiWrap;
-using Microsoft.Win32.SafeHandles;
 
 namespace CalsaLia.Device.DeviceUpgrade.StandardUpgrade
 {
@@ -153,7 +152,7 @@ namespace CalsaLia.Device.DeviceUpgrade.StandardUpgrade
         public static byte GetInterfaceNumber(IntPtr winUsbHandle)
         {
             InterfaceDescriptor descriptor = new InterfaceDescriptor();
-            if (!Win32Api.WinUsb_QueryInterfaceSettings(new SafeFileHandle(winUsbHandle, false), 0, ref descriptor))
+            if (!Win32Api.WinUsb_QueryInterfaceSettings(winUsbHandle, 0, ref descriptor))
             {
                 LogHelper.Warn("[DfuUtil.GetInterfaceNumber] WinUsb_QueryInterfaceSettings failed, error {0}", Marshal.GetLastWin32Error());
             }
@@ -172,7 +171,7 @@ namespace CalsaLia.Device.DeviceUpgrade.StandardUpgrade
             try
             {
                 int transferred;
-                if (!Win32Api.WinUsb_GetDescriptor(new SafeFileHandle(winUsbHandle, false), DESCRIPTOR_TYPE_CONFIGURATION, 0, 0, buffer, bufferSize, out transferred))
+                if (!Win32Api.WinUsb_GetDescriptor(winUsbHandle, DESCRIPTOR_TYPE_CONFIGURATION, 0, 0, buffer, bufferSize, out transferred))
                 {
                     LogHelper.Warn("[DfuUtil.GetFunctionalDescriptor] Reading the configuration descriptor failed, using transfer size {0}", transferSize);
                     return;
