@@ -335,6 +335,7 @@ namespace CalsaLia.Device.DeviceManagement
             if (_usbHIDDevice != null)
             {
                 HIDCap = false;
+                _usbHIDDevice.Dispose();
                 _usbHIDDevice = null;
             }
         }
@@ -554,25 +555,29 @@ namespace CalsaLia.Device.DeviceManagement
             string devInfoPath = @"SYSTEM\CurrentControlSet\Enum\USB";
             try
             {
-                RegistryKey temp_driverInfo_key = Registry.LocalMachine.OpenSubKey(devInfoPath, false);
-                if (temp_driverInfo_key != null && temp_driverInfo_key.SubKeyCount > 0)
+                using (RegistryKey temp_driverInfo_key = Registry.LocalMachine.OpenSubKey(devInfoPath, false))
                 {
-                    string dfu_id = _usbDFURTDevice.Properties["DeviceID"].ToString();
-                    string subkeyParter = dfu_id.Substring(dfu_id.IndexOf("\\") + 1, 17);
-                    LogHelper.Debug("GetParentIdPrefix:: device id is {0}, subkeyParter is {1}", dfu_id, subkeyParter);
-                    RegistryKey subkey = temp_driverInfo_key.OpenSubKey(subkeyParter, false);
-                    subkey = subkey.OpenSubKey(SerialNumberWithHW, false);
-                    ParentIdPrefix = (string)subkey.GetValue("ParentIdPrefix");
-                    if (string.IsNullOrEmpty(ParentIdPrefix))
+                    if (temp_driverInfo_key != null && temp_driverInfo_key.SubKeyCount > 0)
                     {
-                        LogHelper.Error("GetParentIdPrefix failed!");
-                        ParentIdPrefix = string.Empty;
-                    }
-                    else
-                    {
-                        LogHelper.Debug("GetParentIdPrefix:: ParentIdPrefix id is {0}", ParentIdPrefix);
-                    }
+                        string dfu_id = _usbDFURTDevice.Properties["DeviceID"].ToString();
+                        string subkeyParter = dfu_id.Substring(dfu_id.IndexOf("\\") + 1, 17);
+                        LogHelper.Debug("GetParentIdPrefix:: device id is {0}, subkeyParter is {1}", dfu_id, subkeyParter);
+                        using (RegistryKey subkey = temp_driverInfo_key.OpenSubKey(subkeyParter, false))
+                        using (RegistryKey serialKey = subkey.OpenSubKey(SerialNumberWithHW, false))
+                        {
+                            ParentIdPrefix = (string)serialKey.GetValue("ParentIdPrefix");
+                        }
+                        if (string.IsNullOrEmpty(ParentIdPrefix))
+                        {
+                            LogHelper.Error("GetParentIdPrefix failed!");
+                            ParentIdPrefix = string.Empty;
+                        }
+                        else
+                        {
+                            LogHelper.Debug("GetParentIdPrefix:: ParentIdPrefix id is {0}", ParentIdPrefix);
+                        }
 
+                    }
                 }
             }
             catch (Exception e)
