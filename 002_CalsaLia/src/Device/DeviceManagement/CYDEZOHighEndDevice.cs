@@ -134,7 +134,10 @@ namespace CalsaLia.Device.DeviceManagement
         {
             bool result = base.SetUSBDFUDevice(usbDFUDevice);
 
-            ProductName = ProductName.TrimEnd(Encoding.ASCII.GetChars(Encoding.ASCII.GetBytes(", DFU")));
+            if (ProductName.EndsWith("DFU"))
+            {
+                ProductName = ProductName.Substring(0, ProductName.Length - 3).TrimEnd(',', ' ');
+            }
 
             return result;
         }
@@ -158,8 +161,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if(_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_WIFI_AVAILABLE_SSID, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
             
@@ -185,8 +188,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if(_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_GENERAL_SETTING, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
             
@@ -249,8 +252,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if(_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_PUT + " " + OP_CODE.UTOPIA_GENERAL_SETTING, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
 
@@ -276,8 +279,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if(_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_WIFI_STATUS, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
 
@@ -308,8 +311,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_PUT + " " + OP_CODE.UTOPIA_WIFI, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
 
@@ -335,8 +338,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if(_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_BLUETOOTH, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
 
@@ -366,8 +369,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if(_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_PUT + " " + OP_CODE.UTOPIA_BLUETOOTH, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
 
@@ -392,8 +395,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_CONFIG, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
 
@@ -453,8 +456,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if(_usbHIDDevice !=null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_PROVISION_STATUS, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
 
@@ -479,8 +482,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if(_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_PROVISION_SERVER, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
             return resCode;
@@ -509,8 +512,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if(_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_PUT + " " + OP_CODE.UTOPIA_PROVISION_SERVER, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
 
@@ -536,8 +539,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if(_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_DEVICE_INFO, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
 
@@ -591,7 +594,7 @@ namespace CalsaLia.Device.DeviceManagement
 
         public string TrigSetPassword(string password, int timeout = 0)
         {
-            string resCode = "200";
+            string resCode = "500";
             if (HIDCap)
             {
                 resCode = PutPassword(password, "admin", timeout);
@@ -636,7 +639,6 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     OP_CODE cmdcode = OP_CODE.UTOPIA_INVALID_CODE;
                     if (action.Equals("reset"))
                     {
@@ -647,6 +649,7 @@ namespace CalsaLia.Device.DeviceManagement
                         cmdcode = OP_CODE.UTOPIA_SYSTEM_RESTART;
                     }
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_PUT + " " + cmdcode, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
 
@@ -670,8 +673,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_WIFI_SAVED_SSID, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -781,8 +784,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_AUTO_TRACKING, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -826,8 +829,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_SMOOTH_TRANSITION, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -849,8 +852,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_PUT + " " + OP_CODE.UTOPIA_SMOOTH_TRANSITION, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -871,8 +874,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_MAXIMUM_ZOOM, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -894,8 +897,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_PUT + " " + OP_CODE.UTOPIA_MAXIMUM_ZOOM, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -918,8 +921,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_CONVERSATION_VIEW, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -943,8 +946,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_PUT + " " + OP_CODE.UTOPIA_CONVERSATION_VIEW, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -967,8 +970,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_PRESENTER_MODE, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -992,8 +995,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_PUT + " " + OP_CODE.UTOPIA_PRESENTER_MODE, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1065,8 +1068,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_PUT + " " + OP_CODE.UTOPIA_BLUETOOTH_PAIR, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1088,8 +1091,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_AUDIO_SETTING, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1130,8 +1133,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_PUT + " " + OP_CODE.UTOPIA_AUDIO_SETTING, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1175,8 +1178,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_PUT + " " + OP_CODE.UTOPIA_AUDIO_SETTING, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1198,8 +1201,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_AUDIO_DIAG_FILE, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1233,8 +1236,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_PUT + " " + OP_CODE.UTOPIA_OSD, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1255,8 +1258,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_OSD, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1277,8 +1280,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_AUDIO_DIAG_START, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1299,8 +1302,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_AUDIO_DIAG_STOP, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     if (RemovePendingAudioDiagStart())
                     {
                         LogHelper.Debug("Remove pending audio start command by msgId:{0}.", messgeId);
@@ -1330,8 +1333,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_INCALL_STATUS, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1352,8 +1355,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_OOB, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1374,8 +1377,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_GET_CORE_DUMP_FILE, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1396,8 +1399,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_COMMAND_CANCEL, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1418,8 +1421,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_ENABLE_PASSWORD, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1440,8 +1443,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_SIMPLE_PASSWORD, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1475,8 +1478,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_PUT + " " + OP_CODE.UTOPIA_SIMPLE_PASSWORD, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1517,8 +1520,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_PUT + " " + OP_CODE.UTOPIA_TIME_SYNC, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1540,8 +1543,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_CERT_INFO, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1586,8 +1589,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + cmdcode, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1624,8 +1627,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_PUT + " " + OP_CODE.UTOPIA_CERT_DELETE, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1651,8 +1654,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_PUT + " " + OP_CODE.UTOPIA_CSR_INFO, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1673,8 +1676,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.UTOPIA_CSR_FILE, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1696,8 +1699,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_GET + " " + OP_CODE.WHITE_CA_GET, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1800,8 +1803,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_PUT + " " + OP_CODE.UTOPIA_WIFI_CLIENT_PWD, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
@@ -1903,8 +1906,8 @@ namespace CalsaLia.Device.DeviceManagement
                 int len = HID_BUFF_LEN + 1;
                 if (_usbHIDDevice != null)
                 {
-                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                     AddPendingRequest(messgeId, OP_TYPE.UTOPIA_PUT + " " + OP_CODE.UTOPIA_PROVISION_CA_VALIDATION, timeout);
+                    _usbHIDDevice.SendFeatureReport(hidBuff, len);
                 }
             }
         }
