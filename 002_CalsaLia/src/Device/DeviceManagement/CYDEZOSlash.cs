@@ -58,7 +58,10 @@ namespace CalsaLia.Device.DeviceManagement
 		protected override bool SetUSBDFUDevice(USBDFUDevice usbDFUDevice)
 		{
 			bool ret = base.SetUSBDFUDevice(usbDFUDevice);
-			ProductName = ProductName.TrimEnd(System.Text.Encoding.ASCII.GetChars(System.Text.Encoding.ASCII.GetBytes("-DFU")));
+			if (ProductName.EndsWith("-DFU"))
+			{
+				ProductName = ProductName.Substring(0, ProductName.Length - 4);
+			}
 			return ret;
 		}
 
