@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using GalaSoft.MvvmLight.Messaging;
+using CalsaLia.Device;
 using CalsaLia.ViewModel.DeviceViewModel;
 using Xunit;
 
@@ -9,6 +11,7 @@ namespace CalsaLia.Tests
     /// <summary>
     /// The General, Bluetooth, Audio settings and Sign-in pages: the device's reply, fed to the real device and
     /// handled by UtopiaViewModel.DeviceSettings, sets what the pages bind and hand back to their Save commands.
+    /// The network page's answer to a saved 802.1x setting.
     /// The pages ask when shown (code-behind), and UtopiaViewModel, which keeps the Wi-Fi state, builds WPF objects
     /// (its camera part): neither runs here.
     /// </summary>
@@ -100,6 +103,33 @@ namespace CalsaLia.Tests
 
             Answer(utopia, () => utopia.TrigLogin("right"), "200", "{}");
             Assert.True(settings.SignInAccepted);
+        }
+
+        [Fact]
+        public void ARefused8021xReplyLeavesTheDialogOpen()
+        {
+            WhiteUnderTest white = new WhiteUnderTest();
+            NetworkSettingsViewModel network = new NetworkSettingsViewModel();
+            try
+            {
+                network.SetDevice(white);
+                // Closing the dialog needs WPF, which is not here: a page that went on to close it would stop the
+                // reply before the handlers after its own.
+                List<OP_CODE> after = new List<OP_CODE>();
+                white.OnCYDEZODeviceAsyncInputReport += (sender, args) => after.Add(args.OpCode);
+
+                white.TrigPutNetworkEthernet8021x("{\"Security_802_1_x\":{\"securityType\":\"802.1 x EAP\"}}");
+                string msgId = white.Pending.Keys.Single();
+                white.Answer(HighEndDeviceTests.Reply("400", msgId, "{}"));
+
+                Assert.Equal(OP_CODE.WHITE_NETWORK_ETHERNET_8021X, Assert.Single(after));
+                // Nor is the network status asked for again, as after a saved setting.
+                Assert.Empty(white.Pending);
+            }
+            finally
+            {
+                network.Cleanup();
+            }
         }
 
         /// <summary>

@@ -86,6 +86,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
             if (args.CYDEZODevice != null && (this.TargetDevice != null) && args.CYDEZODevice.SerialNumber == this.TargetDevice.SerialNumber)
             {
                 StopNetworkStatusTimer();
+                StopNetworkStatusLoadingTimer();
             }
         }
 
@@ -96,6 +97,8 @@ namespace CalsaLia.ViewModel.DeviceViewModel
 
         public override void SetDevice(PLCMUSBDevice device)
         {
+            if (TargetDevice != null)
+                TargetDevice.OnCYDEZODeviceAsyncInputReport -= Device_OnCYDEZODeviceAsyncInputReport;
             base.SetDevice(device);
             device.OnCYDEZODeviceAsyncInputReport -= Device_OnCYDEZODeviceAsyncInputReport;
             device.OnCYDEZODeviceAsyncInputReport += Device_OnCYDEZODeviceAsyncInputReport;
@@ -318,10 +321,16 @@ namespace CalsaLia.ViewModel.DeviceViewModel
 
             else if (args.OpCode == OP_CODE.WHITE_NETWORK_ETHERNET_8021X)
             {
-                CommonUtils.CloseEthernet8021xDialog();
-                
-                ((CYDEZOWhite)TargetDevice).TrigGetNetworkStatus();
-                StartNetworkStatusTimer();
+                JObject rj = JObject.Parse(args.ReportHeader);
+                if (rj.Value<string>("status_code") == "200")
+                {
+                    CommonUtils.CloseEthernet8021xDialog();
+
+                    ((CYDEZOWhite)TargetDevice).TrigGetNetworkStatus();
+                    StartNetworkStatusTimer();
+                }
+                else
+                    LogHelper.Debug($"WHITE_NETWORK_ETHERNET_8021X set error");
 
             }
 
