@@ -72,6 +72,8 @@ namespace CalsaLia.ViewModel
 
         public override void SetDevice(PLCMUSBDevice device)
         {
+            if (TargetDevice != null)
+                TargetDevice.OnCYDEZODeviceAsyncInputReport -= Device_OnCYDEZODeviceAsyncInputReport;
             base.SetDevice(device);
             InitOOBStage();
             var hedevice = device as CYDEZOHighEndDevice;
