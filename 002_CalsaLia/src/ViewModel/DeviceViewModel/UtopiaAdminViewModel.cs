@@ -115,6 +115,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
             });
 
             ConfirmRescueCommand = new RelayCommand(() => {
+                m_rescueFileDFUContent = null;
                 using (CabExtractor cab = new CabExtractor(RescueFileFullPath))
                 {
                     cab.ExtractCabFilesToMemory((data, fileName) => {
@@ -138,7 +139,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
 
                             }
                         }
-                        else
+                        else if (m_rescueFileDFUContent == null)
                         {
                             IsInvalidFirmwareFile = true;
                             RescueFileFullPath = string.Empty;
@@ -303,7 +304,8 @@ namespace CalsaLia.ViewModel.DeviceViewModel
             {
                 return;
             }
-            else if (TargetDevice.upgrader.CurrentUpgradeStage != FirmwareUpgradeState.UpgradeInProgress
+            else if (args.CYDEZODevice.SerialNumber == TargetDevice.SerialNumber
+                && TargetDevice.upgrader.CurrentUpgradeStage != FirmwareUpgradeState.UpgradeInProgress
                 && TargetDevice.upgrader.CurrentUpgradeStage != FirmwareUpgradeState.UpgradeError)
             {
                 CommonUtils.CloseRescueDialog();
