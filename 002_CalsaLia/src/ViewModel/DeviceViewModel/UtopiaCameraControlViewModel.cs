@@ -12,6 +12,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
     using System.Drawing;
     using System.IO;
     using System.Linq;
+    using System.Runtime.InteropServices;
     using System.Windows;
     using System.Windows.Forms;
     using System.Windows.Input;
@@ -332,6 +333,10 @@ namespace CalsaLia.ViewModel.DeviceViewModel
              if (CameraSource != null)
             {
                 CameraSourceMaskVisibility = System.Windows.Visibility.Collapsed;
+                if (cc != null)
+                {
+                    Marshal.ReleaseComObject(cc);
+                }
                 cc = GetCameraControl();
                 EnableRendering = true;
             }
@@ -572,6 +577,8 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                 {
                     int r = graph.AddSourceFilterForMoniker(CameraSource.Mon, null, CameraSource.Name, out IBaseFilter base_filter);
                     CameraControl = base_filter as IAMCameraControl;
+                    // The source filter is kept through CameraControl; the graph only served to create it.
+                    Marshal.ReleaseComObject(graph);
                 }
             }
             return CameraControl;
