@@ -23,6 +23,7 @@ namespace CalsaLia.Tests
         [Theory]
         [InlineData("0", "192.168.1.20", "255.255.255.0", "192.168.1.1", "8.8.8.8", "")]
         [InlineData("1", "not used", "not used", "not used", "", "8.8.4.4")]
+        [InlineData("", "", "", "", "8.8.8.8", "")]
         public void ValidIPv4SettingReachesTheWhitesRequest(string dhcp, string ip, string mask, string gateway, string dns1, string dns2)
         {
             WhiteUnderTest white = new WhiteUnderTest();

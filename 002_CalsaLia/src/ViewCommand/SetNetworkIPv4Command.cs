@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using CalsaLia.Device.DeviceManagement;
 using CalsaLia.ViewModel;
 using System;
+using System.Collections.Generic;
 using System.Dynamic;
 using System.Windows.Input;
 
@@ -25,7 +26,7 @@ namespace CalsaLia.ViewCommand
             {
                 setIpObj.dhcp = int.Parse(param[1] as string);
             }
-            if (setIpObj.dhcp == 0)
+            if (((IDictionary<string, object>)setIpObj).ContainsKey("dhcp") && setIpObj.dhcp == 0)
             {
                 if (param[2] == null || string.IsNullOrEmpty((param[2] as string)) || !CommonUtils.IsValidIP((param[2] as string)) || int.Parse((param[2] as string).Split('.')[3]) == 0)
                 {

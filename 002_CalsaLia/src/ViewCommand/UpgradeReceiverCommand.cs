@@ -94,7 +94,11 @@ namespace CalsaLia.ViewCommand
 		public void Execute(object parameter)
 		{
 			PLCMUSBDevice device = parameter as PLCMUSBDevice;
-				
+			if (device == null)
+			{
+				return;
+			}
+
 			if (device.upgrader.CurrentUpgradeStage == FirmwareUpgradeState.DownloadInProgress
 				|| device.upgrader.CurrentUpgradeStage == FirmwareUpgradeState.UpgradeInProgress)
 			{
