@@ -29,6 +29,8 @@ namespace CalsaLia.View
             _dialog.Owner = Application.Current.MainWindow;
             _dialog._device = device;
             Nullable<bool> result =  _dialog.ShowDialog();
+            Messenger.Default.Unregister<NotificationMessage>(_dialog);
+            _dialog = null;
             Application.Current.MainWindow.Opacity = 1.0;
             return result;
         }

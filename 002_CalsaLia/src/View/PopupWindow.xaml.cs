@@ -1164,6 +1164,7 @@ namespace CalsaLia.View
             {
                 dialog.IPSettingsPanel.Visibility = Visibility.Hidden;
                 dialog.IPStaticPanel.Visibility = Visibility.Hidden;
+                dialog.IPSettingsCombo.SelectedIndex = 0;
             }
         }
 

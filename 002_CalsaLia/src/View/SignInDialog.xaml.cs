@@ -104,9 +104,9 @@ namespace CalsaLia.View
                 }
                 else
                 {
+                    pwdBox.Clear();
                     tbError.Visibility = Visibility.Visible;
                     btnSignIn.IsEnabled = true;
-                    pwdBox.Clear();
                 }
             });
         }

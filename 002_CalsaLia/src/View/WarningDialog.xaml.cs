@@ -26,6 +26,7 @@ namespace CalsaLia.View
             }            
 
             var result = _dialog.ShowDialog();
+            _dialog = null;
             Application.Current.MainWindow.Opacity = 1.0;
             return result;
         }

@@ -43,6 +43,7 @@ namespace CalsaLia.ViewConverter
                             result = false;
                             break;
                         }
+                        result = canUpgrade;
                         break;
                     case "RemoteUpdate":
                         if (value[2] != null && value[2] != DependencyProperty.UnsetValue)
