@@ -182,10 +182,12 @@ namespace CompanionLogCollector
 
             try
             {
-                RegistryKey mailKey = Registry.CurrentUser.OpenSubKey(registeryPath, true);
-                if (mailKey != null && mailKey.SubKeyCount > 0)
+                using (RegistryKey mailKey = Registry.CurrentUser.OpenSubKey(registeryPath, true))
                 {
-                    found = true;
+                    if (mailKey != null && mailKey.SubKeyCount > 0)
+                    {
+                        found = true;
+                    }
                 }
 
             }

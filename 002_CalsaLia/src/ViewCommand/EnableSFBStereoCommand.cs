@@ -23,15 +23,16 @@ namespace CalsaLia.ViewCommand
             {
                 bool ifEnable = (bool)parameter;
 
-                RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\RTC\Engine");
-
-                if (ifEnable)
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\RTC\Engine"))
                 {
-                    key.SetValue("StereoConfiguration", 3, RegistryValueKind.DWord);
-                }
-                else
-                {
-                    key.DeleteValue("StereoConfiguration", false);
+                    if (ifEnable)
+                    {
+                        key.SetValue("StereoConfiguration", 3, RegistryValueKind.DWord);
+                    }
+                    else
+                    {
+                        key.DeleteValue("StereoConfiguration", false);
+                    }
                 }
 
                 CommonUtils.ShowConfimDialog(ConfirmDialogType.REBOOT_SFB, Properties.Resources.LABEL_TIP_REBOOT_SFB);

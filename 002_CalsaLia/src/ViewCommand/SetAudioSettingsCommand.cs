@@ -48,6 +48,10 @@ namespace CalsaLia.ViewCommand
 
         private void Utopia_OnCYDEZODeviceAsyncInputReport(object sender, PLCMUSBDeviceAsyncEventArgs args)
         {
+            if (!(args.OpCode == OP_CODE.UTOPIA_AUDIO_SETTING && args.OpType == OP_TYPE.UTOPIA_PUT) && args.OpCode != OP_CODE.UTOPIA_SYSTEM_RESTART)
+            {
+                return;
+            }
             CYDEZOUtopia utopia = (CYDEZOUtopia)args.Device;
             utopia.OnCYDEZODeviceAsyncInputReport -= new OnPLCMUSBDeviceAsyncDataEvent(Utopia_OnCYDEZODeviceAsyncInputReport);
             JObject headerRes = JObject.Parse(args.ReportHeader);
