@@ -122,7 +122,7 @@ namespace CalsaLia.Device.DeviceManagement
             if (outputFileStream != null && data != null && length > 0 && length <= outputReportByteLength)
             {
                 Array.Clear(outputReportdata, 0, this.outputReportByteLength);
-                data.CopyTo(outputReportdata, 0);
+                Array.Copy(data, outputReportdata, Math.Min(length, data.Length));
                 try 
                 {
                     LogHelper.Debug(string.Format("OUT Report:{0}", BitConverter.ToString(outputReportdata.Take(length < 12 ? length : 12).ToArray())));
@@ -166,6 +166,10 @@ namespace CalsaLia.Device.DeviceManagement
             while(offset != size)
             {
                 int currentRead = fileStream.Read(data, offset, size-offset);
+                if (currentRead == 0)
+                {
+                    throw new EndOfStreamException();
+                }
                 offset += currentRead;
             }
         }

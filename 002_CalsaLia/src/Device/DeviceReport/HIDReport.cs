@@ -60,7 +60,7 @@ namespace CalsaLia.Device.DeviceReport
         /* ReportType
          * Input, Output, Feature
          */
-        public HIDReportType Type
+        public virtual HIDReportType Type
         {
             get
             {
@@ -86,20 +86,20 @@ namespace CalsaLia.Device.DeviceReport
     {
         public HIDReportFeature(IReadOnlyList<byte> buffer) : base(buffer) { }
 
-        public new HIDReportType Type { get { return HIDReportType.Feature; } }
+        public override HIDReportType Type { get { return HIDReportType.Feature; } }
     }
 
     public class HIDReportIn : HIDReport
     {
         public HIDReportIn(IReadOnlyList<byte> buffer) : base(buffer) { }
 
-        public new HIDReportType Type { get { return HIDReportType.Input; } }
+        public override HIDReportType Type { get { return HIDReportType.Input; } }
     }
 
     public class HIDReportOut : HIDReport
     {
         public HIDReportOut(IReadOnlyList<byte> buffer) : base(buffer) { }
 
-        public new HIDReportType Type { get { return HIDReportType.Output; } }
+        public override HIDReportType Type { get { return HIDReportType.Output; } }
     }
 }
