@@ -34,7 +34,7 @@ namespace CalsaLia.Device.DeviceManagement
                 dwFlagsAndAttributes, System.IntPtr.Zero);
             if (handle != Win32Api.InvalidHandleValue)
             {
-                safeFileHandle = new SafeFileHandle(handle, false);
+                safeFileHandle = new SafeFileHandle(handle, true);
             }
             this.hidStream = hidStream;
             InitControl();
@@ -201,7 +201,10 @@ namespace CalsaLia.Device.DeviceManagement
                 uint index = System.Convert.ToUInt32(rule.usageId, 16);
                 uint id = System.Convert.ToUInt32(rule.reportId, 16);
                 int bitOffset = (int)System.Convert.ToUInt32(rule.bitOffset);
-                int intValue = (int)System.Convert.ToUInt32(value);
+                if (!string.IsNullOrEmpty(value))
+                {
+                    int intValue = (int)System.Convert.ToUInt32(value);
+                }
                 int command = (int)System.Convert.ToUInt32(deviceHIDConfigurationCommand[reportName], 16);
                 byte[] commandBuffer = new byte[] { (byte)id, (byte)command };
                 if (WriteData(commandBuffer, 2))
