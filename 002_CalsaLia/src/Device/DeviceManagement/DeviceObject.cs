@@ -83,12 +83,8 @@ namespace CalsaLia.Device.DeviceManagement
 
         public override int GetHashCode()
         {
-            unchecked // Overflow is fine, just wrap
-            {
-                int hash = 17;
-                hash = hash * 23 + ToString().GetHashCode();
-                return hash;
-            }
+            // Equals matches on the device ID or on the serial number alone, so neither can feed the hash.
+            return 17;
         }
 
     }

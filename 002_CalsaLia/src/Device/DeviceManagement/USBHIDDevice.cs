@@ -89,7 +89,11 @@ namespace CalsaLia.Device.DeviceManagement
             isDeviceOpened = true;
             PopulateBasicInfo();
             PopulateCaps();
-            OpenHIDStream(Shandle);
+            if (!OpenHIDStream(Shandle))
+            {
+                Dispose();
+                return false;
+            }
             return true;
         }
 
