@@ -141,6 +141,11 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                             this.FirmwareUpdateStatus = FWUpdateStatus.WaitingForUpdate;
                             this.FirmwareDetectionStatus = FWDetectionStatus.WaitingForUpdate;
                         }
+                        else
+                        {
+                            this.FirmwareUpdateStatus = FWUpdateStatus.Uncompleted;
+                            this.FirmwareDetectionStatus = FWDetectionStatus.Uncompleted;
+                        }
                     }
                     else
                     {
@@ -148,6 +153,11 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                         {
                             this.FirmwareUpdateStatus = FWUpdateStatus.UpToDate;
                             this.FirmwareDetectionStatus = FWDetectionStatus.UpToDate;
+                        }
+                        else
+                        {
+                            this.FirmwareUpdateStatus = FWUpdateStatus.Uncompleted;
+                            this.FirmwareDetectionStatus = FWDetectionStatus.Uncompleted;
                         }
                     }
 
@@ -172,6 +182,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                     {
                         this.FirmwareUpdateStatus = FWUpdateStatus.Uncompleted;
                         this.FirmwareDetectionStatus = FWDetectionStatus.Uncompleted;
+                        UpdateFirmwareView();
                     }
                     break;
             }
