@@ -105,6 +105,26 @@ namespace CalsaLia.Tests
             }
         }
 
+        [Fact]
+        public void ACancelledRemoteSignInOfADeviceNoLongerListedIsIgnored()
+        {
+            UpgradeViewModel upgrade = new UpgradeViewModel();
+            try
+            {
+                Messenger.Default.Send(new NotificationMessage<string>("UNPLUGGED", "CancelSignInRemote"));
+            }
+            finally
+            {
+                // Its arrival and removal handlers reach Application.Current, which Mono lacks: they leave the manager.
+                upgrade.Cleanup();
+                foreach (string eventName in new[] { "DeviceArrivalEvent", "DeviceRemovalEvent" })
+                {
+                    typeof(DeviceManager<USBDeviceManager>).GetEvent(eventName).RemoveEventHandler(DeviceManager<USBDeviceManager>.GetInstance(),
+                        Delegate.CreateDelegate(typeof(OnDeviceChangedEvent), upgrade, "UpgradeViewModel_" + eventName));
+                }
+            }
+        }
+
         /// <summary>
         /// Raises an event of the device manager as its detection does (DeviceManager.OnDeviceArrival / OnDeviceRemoval).
         /// </summary>

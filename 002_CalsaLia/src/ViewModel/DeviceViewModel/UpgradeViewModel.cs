@@ -105,6 +105,15 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                     }
                 });
             }
+            else if (args.CYDEZODevice is CYDEZOHighEndDevice)
+            {
+                // Still waiting for its OOB status: it leaves the pending list.
+                lock (updateListLock)
+                {
+                    args.CYDEZODevice.PropertyChanged -= HighEndDevice_PropertyChanged;
+                    m_pendingtoShowUtopia.Remove((CYDEZOHighEndDevice)args.CYDEZODevice);
+                }
+            }
             if (args.CYDEZODevice.ProductType == ProductType.Utopia ||
                 args.CYDEZODevice.ProductType == ProductType.UtopiaDFU ||
                 args.CYDEZODevice.ProductType == ProductType.White ||
@@ -208,6 +217,8 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                             {
                                 m_pendingtoShowUtopia.Remove(HEDevice);
                                 UpgradeDeviceList.Add(HEDevice);
+                                HEDevice.upgrader.PropertyChanged -= Upgrader_PropertyChanged;
+                                HEDevice.upgrader.PropertyChanged += Upgrader_PropertyChanged;
                             }
                             if (SimpleIoc.Default.GetInstance<MainViewModel>().ShowingPageType == PageType.DeviceUpgrade && HEDevice is CYDEZOUtopia)
                             {
@@ -243,7 +254,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                     }
                 case ("CancelSignInRemote"):
                     {
-                        var remote = UpgradeDeviceList.First(p => p.SerialNumber == message.Content) as CYDEZOUtopia;
+                        var remote = UpgradeDeviceList.FirstOrDefault(p => p.SerialNumber == message.Content) as CYDEZOUtopia;
                         if (remote != null)
                         {
                             var isCancelDownloadFirmware = false;
