@@ -101,6 +101,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                    //This call will list all the audio devices and will trigger microphone permission if required
                    MMDeviceEnumerator devEnum = new MMDeviceEnumerator();
                    MMDevice[] audioDevices = devEnum.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active).ToArray();
+                   devEnum.Dispose();
                    if (null == audioDevices || audioDevices.Count() == 0)
                    {
                        LogHelper.Error("EnumerateAudioEndPoints failed");
@@ -116,6 +117,10 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                        {
                            m_AudioDevice = tempAudioDevice;
                            m_Capture = new WasapiCapture(m_AudioDevice);
+                       }
+                       else
+                       {
+                           tempAudioDevice.Dispose();
                        }
                    }
                }
@@ -273,7 +278,8 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                float leftMeter = m_AudioDevice.AudioMeterInformation.PeakValues[0];
                LeftChannelMeter = Decibels.LinearToDecibels(leftMeter);
 
-               float rightMeter = m_AudioDevice.AudioMeterInformation.PeakValues[1];
+               // A mono microphone has one channel: both meters show it.
+               float rightMeter = m_AudioDevice.AudioMeterInformation.PeakValues.Count > 1 ? m_AudioDevice.AudioMeterInformation.PeakValues[1] : leftMeter;
                RightChannelMeter = Decibels.LinearToDecibels(rightMeter);
 
                if (DateTime.Now.Subtract(_lastLoggedAudioMeterTime).TotalSeconds > 5)
