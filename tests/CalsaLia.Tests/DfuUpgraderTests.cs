@@ -129,6 +129,43 @@ namespace CalsaLia.Tests
             }
         }
 
+        [Fact]
+        public async Task CancelAsTheDownloadEndsEndsInDownloadCancel()
+        {
+            byte[] image = DfuFile(new byte[5000]);
+            using (FirmwareServer server = new FirmwareServer())
+            {
+                server.Files["/image.dfu"] = image;
+                DfuUpgrader upgrader = NewUpgrader();
+                List<FirmwareUpgradeEventArgs> events = Record(upgrader);
+                // The last progress cancels; raised at once, it comes after the last bytes and before the transfer completes.
+                upgrader.OnUpgradeStateChange += (sender, args) =>
+                {
+                    if (args.Type == FirmwareUpgradeState.DownloadInProgress && args.Percentage == 100)
+                    {
+                        upgrader.CancelDownloadByResume();
+                    }
+                };
+
+                byte[] downloaded = await Task.Run(() =>
+                {
+                    SynchronizationContext.SetSynchronizationContext(new InlineContext());
+                    try
+                    {
+                        return upgrader.DownloadFirmwareImage(RomInfo(server, Md5(image)));
+                    }
+                    finally
+                    {
+                        SynchronizationContext.SetSynchronizationContext(null);
+                    }
+                });
+
+                Assert.Null(downloaded);
+                Assert.Equal(FirmwareUpgradeState.DownloadCancel, events.Last().Type);
+                Assert.False(upgrader.isInProgress);
+            }
+        }
+
         #endregion
 
         #region Upgrade
@@ -307,6 +344,17 @@ namespace CalsaLia.Tests
             byte[] bytes = file.ToArray();
             file.AddRange(BitConverter.GetBytes(DfuUtil.Crc32(bytes, bytes.Length)));
             return file.ToArray();
+        }
+
+        /// <summary>
+        /// Runs what is posted to it at once, on the posting thread.
+        /// </summary>
+        private sealed class InlineContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                d(state);
+            }
         }
 
         #endregion

@@ -261,6 +261,12 @@ namespace CalsaLia.Device.DeviceUpgrade.StandardUpgrade
                         failure = FirmwareUpgradeState.DownloadTimeout;
                     }
                 }
+                catch (OperationCanceledException ex)
+                {
+                    // A cancel that meets the end of the transfer ends the task as cancelled, without a WebException.
+                    LogHelper.Error("[{0}][DfuUpgrader.DownloadImage] {1}", SerialNumber, ex.Message);
+                    failure = cancel.IsCancellationRequested ? FirmwareUpgradeState.DownloadCancel : FirmwareUpgradeState.DownloadTimeout;
+                }
                 catch (UriFormatException ex)
                 {
                     LogHelper.Error("[{0}][DfuUpgrader.DownloadImage] {1}", SerialNumber, ex.Message);
