@@ -68,6 +68,17 @@ namespace CalsaLia.Tests
             }
         }
 
+        [Fact]
+        public async Task AnUpgradeThroughTheManagerThatCannotStartReturnsFalse()
+        {
+            // Not checked against the server, the DFU upgrader has no image to fetch: it ends in UpgradeError.
+            USBDeviceManager manager = DeviceManager<USBDeviceManager>.GetInstance();
+            USBHIDDevice device = new USBHIDDevice(DeviceMode.Noraml) { SerialNumber = "SN-NO-IMAGE", Revision = "0102", ProductType = ProductType.Slash };
+
+            Assert.False(await manager.UpgradeDevice(device));
+            Assert.False(manager.UpgradeDeviceSync(device, null, null));
+        }
+
         #endregion
 
         #region Update page

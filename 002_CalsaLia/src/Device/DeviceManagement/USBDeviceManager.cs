@@ -58,33 +58,37 @@ namespace CalsaLia.Device.DeviceManagement
         }
         public override async Task<List<DeviceObject>> SearchDrataviaDeviceTask()
         {
-            ManagementObjectCollection searcherRes = await USBDetector.GetInstance().SearchConnectedDevicesTask();
-            foreach (ManagementObject mgmtObj in searcherRes)
+            using (ManagementObjectCollection searcherRes = await USBDetector.GetInstance().SearchConnectedDevicesTask())
             {
-                USBDevice device = this.ParseMgmtobjToUSBDevice(mgmtObj);
-                if (device.Vid != 0x095D)
+                foreach (ManagementObject mgmtObj in searcherRes)
                 {
-                    continue;
-                }
+                    USBDevice device = this.ParseMgmtobjToUSBDevice(mgmtObj);
+                    if (device.Vid != 0x095D)
+                    {
+                        continue;
+                    }
 
-                device.ProductType = ParseProductTypeFromPid(device.Pid);
-                if (ProductConstant.SupportedPidDict.ContainsValue(device.Pid) == false) continue;
-                if (ProductConstant.SupportedUsagePageDict.ContainsKey(device.ProductType) == false) continue;
-                if (device._deviceType == DeviceType.INVALID) continue;
-                if (device.OpenDevice() == false) continue;
-                if (this.DeviceCollection.Contains(device) == false)
-                    this.DeviceCollection.Add(device);
+                    device.ProductType = ParseProductTypeFromPid(device.Pid);
+                    if (ProductConstant.SupportedPidDict.ContainsValue(device.Pid) == false) continue;
+                    if (ProductConstant.SupportedUsagePageDict.ContainsKey(device.ProductType) == false) continue;
+                    if (device._deviceType == DeviceType.INVALID) continue;
+                    if (device.OpenDevice() == false) continue;
+                    if (this.DeviceCollection.Contains(device) == false)
+                        this.DeviceCollection.Add(device);
+                }
             }
             return DeviceCollection;
         }
 
         private async Task<ManagementObject> SearchDrataviaDeviceByDeviceIdTask(string deviceId)
         {
-            ManagementObjectCollection searcherRes = await USBDetector.GetInstance().SearchConnectedDevicesTask();
-            foreach (ManagementObject mgmtObj in searcherRes)
+            using (ManagementObjectCollection searcherRes = await USBDetector.GetInstance().SearchConnectedDevicesTask())
             {
-                if (this.ParseMgmtobjToUSBDevice(mgmtObj).DeviceID == deviceId)
-                    return mgmtObj;
+                foreach (ManagementObject mgmtObj in searcherRes)
+                {
+                    if (this.ParseMgmtobjToUSBDevice(mgmtObj).DeviceID == deviceId)
+                        return mgmtObj;
+                }
             }
             return null;
         }
@@ -112,6 +116,7 @@ namespace CalsaLia.Device.DeviceManagement
                     if (product.CanRemove() && (product.HeartBeatCount + 2) < currentHb)  // 2s 
                     {
                         DeviceCollectionComp.RemoveAt(i);
+                        i--;
                         usbArgs.CYDEZODevice = product;
                         base.OnDeviceRemoval(this, usbArgs);
                     }
@@ -247,6 +252,7 @@ namespace CalsaLia.Device.DeviceManagement
                     if (devCYDEZO != null)
                     {
                         devCYDEZO.HeartBeatCount = USBDetector.GetInstance().HeartBeatCount;
+                        devCYDEZO.OnDFUInterfaceChange -= Dev_OnDFUInterfaceChange;
                         devCYDEZO.OnDFUInterfaceChange += Dev_OnDFUInterfaceChange;
                         devCYDEZO.SetUSBDevice(device);
                         if (deviceExist == false)
@@ -713,7 +719,7 @@ namespace CalsaLia.Device.DeviceManagement
                 upgradeDevice.upgrader = null;
                 OnDeviceUpgradeStateChange?.Invoke(this, new FirmwareUpgradeEventArgs(upgradeDevice.SerialNumber, FirmwareUpgradeState.UpgradeError, 0, 0, 0, ProductType.SlashDFU));
             }
-            return true;
+            return downloadSucceed;
         }
 
         private void DfuUpgrader_OnUpgradeStateChange(object sender, FirmwareUpgradeEventArgs args)
@@ -909,8 +915,9 @@ namespace CalsaLia.Device.DeviceManagement
                 return false; // We do not want to proceed un-null device
             }
             USBDevice upgradeDevice = device as USBDevice;
-            var upgrader = GetUpgrader(upgradeDevice).UpgradeDevice(false);
-            return true;
+            // Waited for on the thread pool: the download completes through the caller's context, which waits here
+            var upgrader = Task.Run(() => GetUpgrader(upgradeDevice).UpgradeDevice(false));
+            return upgrader.Result;
         }
         public void SetServerRoomInfo(string imageOnServerVersion, string serverUrl, Boolean bNewVersion, string md5OnServer)
         {
@@ -923,60 +930,61 @@ namespace CalsaLia.Device.DeviceManagement
 
         public override List<DeviceObject> SearchDrataviaDevice()
         {
-            ManagementObjectCollection searcherRes = USBDetector.GetInstance().SearchConnectedDevices();
-
-            foreach (ManagementObject mgmtObj in searcherRes)
+            using (ManagementObjectCollection searcherRes = USBDetector.GetInstance().SearchConnectedDevices())
             {
-                if (!CYDEZODeviceFactory.IsCYDEZODevice(mgmtObj)) continue;
-
-                USBDevice device = CYDEZODeviceFactory.GetUSBDevice(mgmtObj);
-                if (device == null) continue;
-                if (!ProductConstant.SupportedPidDict.ContainsValue(device.Pid)) continue;
-
-                if (Convert.ToInt32(USBProductId.Utopia) == device.Pid &&
-                    device._deviceType == DeviceType.Noraml &&
-                    device.UsagePage != 0xFFA0)
+                foreach (ManagementObject mgmtObj in searcherRes)
                 {
-                    continue;
-                }
+                    if (!CYDEZODeviceFactory.IsCYDEZODevice(mgmtObj)) continue;
 
-                bool addNewProduct = true;
-                foreach (var product in this.DeviceCollectionComp)
-                {
-                    if (product.MgmtNotifyAdd(device) == PLCMUSBDevice.Action.DEV_ADD)
+                    USBDevice device = CYDEZODeviceFactory.GetUSBDevice(mgmtObj);
+                    if (device == null) continue;
+                    if (!ProductConstant.SupportedPidDict.ContainsValue(device.Pid)) continue;
+
+                    if (Convert.ToInt32(USBProductId.Utopia) == device.Pid &&
+                        device._deviceType == DeviceType.Noraml &&
+                        device.UsagePage != 0xFFA0)
                     {
-                        //这里做添加而不是直接赋值是因为防止同一设备建立多次progess
-                        product.HeartBeatCount = USBDetector.GetInstance().HeartBeatCount;
-                        addNewProduct = false;
-                        break;
+                        continue;
                     }
-                }
 
-                if (addNewProduct == true)
-                {
-                    if (device.OpenDevice() == true)
+                    bool addNewProduct = true;
+                    foreach (var product in this.DeviceCollectionComp)
                     {
-                        PLCMUSBDevice devCYDEZO = null;
-                        bool deviceExist = false;
-                        foreach (var product in this.DeviceCollectionComp)
+                        if (product.MgmtNotifyAdd(device) == PLCMUSBDevice.Action.DEV_ADD)
                         {
-                            if (product.FunctionNotifyAdd(device) == PLCMUSBDevice.Action.DEV_ADD)
+                            //这里做添加而不是直接赋值是因为防止同一设备建立多次progess
+                            product.HeartBeatCount = USBDetector.GetInstance().HeartBeatCount;
+                            addNewProduct = false;
+                            break;
+                        }
+                    }
+
+                    if (addNewProduct == true)
+                    {
+                        if (device.OpenDevice() == true)
+                        {
+                            PLCMUSBDevice devCYDEZO = null;
+                            bool deviceExist = false;
+                            foreach (var product in this.DeviceCollectionComp)
                             {
-                                devCYDEZO = product;
-                                deviceExist = true;
-                                break;
+                                if (product.FunctionNotifyAdd(device) == PLCMUSBDevice.Action.DEV_ADD)
+                                {
+                                    devCYDEZO = product;
+                                    deviceExist = true;
+                                    break;
+                                }
                             }
-                        }
-                        if (devCYDEZO == null)
-                        {
-                            devCYDEZO = CYDEZODeviceFactory.GetCYDEZODevice(mgmtObj);
-                        }
-                        if (devCYDEZO != null)
-                        {
-                            devCYDEZO.SetUSBDevice(device);
-                            devCYDEZO.HeartBeatCount = USBDetector.GetInstance().HeartBeatCount;
-                            if (deviceExist == false)
-                                this.DeviceCollectionComp.Add(devCYDEZO);
+                            if (devCYDEZO == null)
+                            {
+                                devCYDEZO = CYDEZODeviceFactory.GetCYDEZODevice(mgmtObj);
+                            }
+                            if (devCYDEZO != null)
+                            {
+                                devCYDEZO.SetUSBDevice(device);
+                                devCYDEZO.HeartBeatCount = USBDetector.GetInstance().HeartBeatCount;
+                                if (deviceExist == false)
+                                    this.DeviceCollectionComp.Add(devCYDEZO);
+                            }
                         }
                     }
                 }
@@ -1017,6 +1025,10 @@ namespace CalsaLia.Device.DeviceManagement
             {
                 LogHelper.Debug("[USBDeviceManager.DfuUpgrader-CheckNewFirmwareFromServer]" + ex.Message);
                 OnCheckingFirmwareStateChange?.Invoke(this, new FirmwareCheckingEventArgs(deviceObject.SerialNumber, FirmwareUpgradeState.CheckingError, info, 0));
+            }
+            finally
+            {
+                client.Dispose();
             }
 
             return info;
