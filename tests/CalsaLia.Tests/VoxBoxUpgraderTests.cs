@@ -69,6 +69,26 @@ namespace CalsaLia.Tests
             WaitFor(() => Of(VoxBoxUpgradeEvent.Error).Any());
             Assert.Equal(reason, upgrader.AbortReason);
             Assert.Empty(Of(VoxBoxUpgradeEvent.WaitingForDfu));
+            Assert.False(upgrader.IsUpdateInProgress());
+        }
+
+        [Fact]
+        public void HeaderWithoutVersionOrWithRepeatedSeparatorsOrNoHeaderIsReadWithoutACrash()
+        {
+            Directory.CreateDirectory(folder);
+            byte[] header = new byte[34];
+            Encoding.ASCII.GetBytes("VBX1").CopyTo(header, 1);
+            string noVersion = Path.Combine(folder, "noversion.hex");
+            File.WriteAllLines(noVersion, new[] { Frame(header.Concat(Encoding.ASCII.GetBytes("VoxBox;BuildID=45")).ToArray()), Frame(0x03, 0xAA) });
+            string trailing = Path.Combine(folder, "trailing.hex");
+            File.WriteAllLines(trailing, new[] { Frame(header.Concat(Encoding.ASCII.GetBytes("VoxBox;Version=1.2.3;BuildID=45;;")).ToArray()), Frame(0x03, 0xAA) });
+            string noHeader = Path.Combine(folder, "noheader.hex");
+            File.WriteAllLines(noHeader, new[] { Frame(0x03, 0xAA), Frame(0x03, 0xBB) });
+            upgrader = new VoxBoxUpgrader("SN-VOX");
+
+            Assert.False(upgrader.GetFirmwareVersion(noVersion).Item1);
+            Assert.Equal("1.2.3.45_VoxBox", upgrader.GetFirmwareVersion(trailing).Item2);
+            Assert.False(upgrader.GetFirmwareVersion(noHeader).Item1);
         }
 
         [Fact]

@@ -40,6 +40,7 @@ namespace CalsaLia.Device.DeviceUpgrade.VoxBoxUpgrade
         private bool disposed = false;
         private bool isUpgradeInProgress = false;
         private bool isFrameTrasmissionStarted = false;
+        private readonly object hexRecordsLock = new object();
 
         private ActiveStateMachine<VoxBoxFSMState, VoxBoxFSMEvent> stateMachine;
 
@@ -65,7 +66,7 @@ namespace CalsaLia.Device.DeviceUpgrade.VoxBoxUpgrade
             string fwVersion = null;
             this.DecodeHexRecord(record.GetData(), out byte[] decodedData);
 
-            if (decodedData != null)
+            if (decodedData != null && decodedData.Length >= 34)
             {
                 byte[] byteData = new byte[4];
                 Array.Copy(decodedData, 1, byteData, 0, 4);
@@ -80,8 +81,8 @@ namespace CalsaLia.Device.DeviceUpgrade.VoxBoxUpgrade
                 LogHelper.Debug("[VoxBox Upgrader][{0:X12}][GetFirmwareVersionFromHexRecord]Headers : {1}", 0, fwVersionString);
                 if (!string.IsNullOrEmpty(fwVersionString))
                 {
-                    dict = fwVersionString.Split(';').Select(x => x.Split('=')).ToDictionary(x => x[0], x => x.Length == 2 ? x[1] : "");
-                    fwVersion = dict["Version"];
+                    dict = fwVersionString.Split(';').Select(x => x.Split('=')).GroupBy(x => x[0], (key, pairs) => pairs.First()).ToDictionary(x => x[0], x => x.Length == 2 ? x[1] : "");
+                    dict.TryGetValue("Version", out fwVersion);
                     if (dict.Count > 0 && dict.ContainsKey("Version") && dict.ContainsKey("BuildID"))
                     {
                         var productName = dict.Keys.ElementAt(0);
@@ -109,8 +110,8 @@ namespace CalsaLia.Device.DeviceUpgrade.VoxBoxUpgrade
             totalFrames = hexRecords.Count;
 
             // Start the upgrade by sending the update trigger to VoxBox so it enumerates in DFU mode.
-            this.stateMachine.Fire(VoxBoxFSMEvent.InitUpgrade);
             this.isUpgradeInProgress = true;
+            this.stateMachine.Fire(VoxBoxFSMEvent.InitUpgrade);
             LogHelper.Info(string.Format("[VoxBox Upgrader] Fire VoxBoxUpgradeEvent.InitUpgrade"));
         }
         
@@ -191,12 +192,13 @@ namespace CalsaLia.Device.DeviceUpgrade.VoxBoxUpgrade
                 stateMachine.Fire(VoxBoxFSMEvent.DownloadSuccess);
                 LogHelper.Info(string.Format("[VoxBox Upgrader] Fire VoxBoxUpgradeEvent.DownloadSuccess"));
             }
-            else if (data[1] == 0xf4 && data[2] == 0x00 )
+            else if (data[1] == 0xf4)
             {
 
                 if (data[2] != 0x00 || data[3] != 0x00)
                 {
                     LogHelper.Error("[VoxBox Upgrader]PSOC flashing failed!");
+                    stateMachine.Fire(VoxBoxFSMEvent.Error, VoxBoxUpgradeErrorType.InvalidResponse);
                 }
             }
             else if (isResponseOkay(data))
@@ -322,12 +324,12 @@ namespace CalsaLia.Device.DeviceUpgrade.VoxBoxUpgrade
 
                 this.cancelTokenSource.Cancel();
 
-                this.hexRecords.Clear();
+                this.hexRecords?.Clear();
                 this.hexRecords = null;
 
                 this.stopWatch.Stop();
-                this.hostReadyEmulationTimer.Stop();
-                this.hostReadyEmulationTimer.Dispose();
+                this.hostReadyEmulationTimer?.Stop();
+                this.hostReadyEmulationTimer?.Dispose();
                 if (fwTimeOut != null)
                 {
                     this.fwTimeOut.Stop();
@@ -450,17 +452,21 @@ namespace CalsaLia.Device.DeviceUpgrade.VoxBoxUpgrade
         /// </summary>
         private void TrasmitFrames()
         {
-            if (hexRecords.Count > 0)
+            // Called on the state machine's thread (host ready) and on the device's report thread (frame okay)
+            lock (hexRecordsLock)
             {
-                LogHelper.Info(String.Format("[VoxBox Upgrader]Sending {0}/{1} frame to Device start", totalFrames - hexRecords.Count + 1, totalFrames));
-                TransmitFrameData(hexRecords.Dequeue());
-                LogHelper.Info(String.Format("[VoxBox Upgrader]Sending {0}/{1} frame to Device end", totalFrames - hexRecords.Count + 1, totalFrames));
+                if (hexRecords.Count > 0)
+                {
+                    LogHelper.Info(String.Format("[VoxBox Upgrader]Sending {0}/{1} frame to Device start", totalFrames - hexRecords.Count + 1, totalFrames));
+                    TransmitFrameData(hexRecords.Dequeue());
+                    LogHelper.Info(String.Format("[VoxBox Upgrader]Sending {0}/{1} frame to Device end", totalFrames - hexRecords.Count + 1, totalFrames));
+                }
+                else
+                {
+                    LogHelper.Info("[VoxBox Upgrader]Firmware packet transmission done.");
+                    return;
+                }
             }
-            else
-            {
-                LogHelper.Info("[VoxBox Upgrader]Firmware packet transmission done.");
-                return;
-            }            
         }
 
         /// <summary>
@@ -470,6 +476,7 @@ namespace CalsaLia.Device.DeviceUpgrade.VoxBoxUpgrade
         {
             LogHelper.Error("[VoxBox Upgrader]Flashing is aborted");
             stopFWUpgradeTimeoutCheck();
+            this.isUpgradeInProgress = false;
             // Trigger the event so the Firmware Upgrader aborts the upgrade
             VoxBoxFirmwareUpgradeEventArgs e = new VoxBoxFirmwareUpgradeEventArgs(this.SerialNumber, VoxBoxUpgradeEvent.Error, null, ProductType.VoxBoxDFU);
             this.AbortReason = reason;
@@ -557,14 +564,8 @@ namespace CalsaLia.Device.DeviceUpgrade.VoxBoxUpgrade
         private void FWUpgradeTimeout(Object source, ElapsedEventArgs e)
         {
             LogHelper.Error(string.Format("[VoxBox Upgrader]Error. Timeout ({0}min) happened during update", HIDConstants.UPDATE_TIMEOUT));
-                        // Trigger the event so the Firmware Upgrader can keep track of what happened. This fires the Callback declared in the Firmware Upgrader
-            VoxBoxFirmwareUpgradeEventArgs args = new VoxBoxFirmwareUpgradeEventArgs(this.SerialNumber, VoxBoxUpgradeEvent.Error, null, ProductType.VoxBoxDFU);
-            this.AbortReason = VoxBoxUpgradeErrorType.Timeout;
-            if (this.OnUpgradeStateChange != null)
-            {
-                this.OnUpgradeStateChange(this, args);
-            }
-            stopFWUpgradeTimeoutCheck();
+            // Abort as any other error does: the timer stops, the Error event is raised, the state machine stops
+            this.stateMachine.Fire(VoxBoxFSMEvent.Error, VoxBoxUpgradeErrorType.Timeout);
         }
 
         /// <summary>
