@@ -564,8 +564,18 @@ namespace CalsaLia.Device.DeviceUpgrade.VoxBoxUpgrade
         private void FWUpgradeTimeout(Object source, ElapsedEventArgs e)
         {
             LogHelper.Error(string.Format("[VoxBox Upgrader]Error. Timeout ({0}min) happened during update", HIDConstants.UPDATE_TIMEOUT));
-            // Abort as any other error does: the timer stops, the Error event is raised, the state machine stops
-            this.stateMachine.Fire(VoxBoxFSMEvent.Error, VoxBoxUpgradeErrorType.Timeout);
+                        // Trigger the event so the Firmware Upgrader can keep track of what happened. This fires the Callback declared in the Firmware Upgrader
+            VoxBoxFirmwareUpgradeEventArgs args = new VoxBoxFirmwareUpgradeEventArgs(this.SerialNumber, VoxBoxUpgradeEvent.Error, null, ProductType.VoxBoxDFU);
+            this.AbortReason = VoxBoxUpgradeErrorType.Timeout;
+            if (this.OnUpgradeStateChange != null)
+            {
+                this.OnUpgradeStateChange(this, args);
+            }
+            stopFWUpgradeTimeoutCheck();
+            // The upgrade ends here, as in AbortFlashing: late responses send no more frames
+            this.isUpgradeInProgress = false;
+            if (stateMachine.IsRunning)
+                this.stateMachine.Stop();
         }
 
         /// <summary>
