@@ -93,8 +93,7 @@ namespace CompanionLogCollector
 
         void _backWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            bool result = _logCollector.Collect();
-            e.Result = result;
+            e.Result = _logCollector.Collect();
         }
 
         private void btnSave_Click(object sender, RoutedEventArgs e)
@@ -105,8 +104,7 @@ namespace CompanionLogCollector
 
             if (fbd.ShowDialog(this) == System.Windows.Forms.DialogResult.OK)
             {
-                string targetPath = fbd.SelectedPath;
-                _logCollector.SaveAsTo(targetPath);
+                _logCollector.SaveAsTo(fbd.SelectedPath);
             }
         }
 
@@ -137,8 +135,7 @@ namespace CompanionLogCollector
         {
             get
             {
-                var handle = new System.Windows.Interop.WindowInteropHelper(this);
-                return handle.Handle;
+                return new WindowInteropHelper(this).Handle;
             }
         }
 
