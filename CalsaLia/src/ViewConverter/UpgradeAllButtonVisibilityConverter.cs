@@ -21,15 +21,15 @@ namespace CalsaLia.ViewConverter
 
             if (deviceList != null && deviceSum > 1)
             {
-                foreach (PLCMUSBDevice pLCMUSBDevice in deviceList)
+                foreach (PLCMUSBDevice device in deviceList)
                 {
-                    if (pLCMUSBDevice.ProductType == ProductType.Utopia || pLCMUSBDevice.ProductType == ProductType.UtopiaDFU || pLCMUSBDevice.ProductType == ProductType.White || pLCMUSBDevice.ProductType == ProductType.WhiteDFU)
+                    if (device.ProductType == ProductType.Utopia || device.ProductType == ProductType.UtopiaDFU || device.ProductType == ProductType.White || device.ProductType == ProductType.WhiteDFU)
                     {
                         result = Visibility.Hidden;
                         break;
                     }
 
-                    if (pLCMUSBDevice.upgrader.RomInfoFromServer != null && pLCMUSBDevice.upgrader.RomInfoFromServer.isNewerVersion && pLCMUSBDevice.CanUpgrade && (pLCMUSBDevice.upgrader.CurrentUpgradeStage != FirmwareUpgradeState.DownloadInProgress && pLCMUSBDevice.upgrader.CurrentUpgradeStage != FirmwareUpgradeState.UpgradeInProgress && pLCMUSBDevice.upgrader.CurrentUpgradeStage != FirmwareUpgradeState.UpgradeDone))
+                    if (device.upgrader.RomInfoFromServer != null && device.upgrader.RomInfoFromServer.isNewerVersion && device.CanUpgrade && (device.upgrader.CurrentUpgradeStage != FirmwareUpgradeState.DownloadInProgress && device.upgrader.CurrentUpgradeStage != FirmwareUpgradeState.UpgradeInProgress && device.upgrader.CurrentUpgradeStage != FirmwareUpgradeState.UpgradeDone))
                     {
                             result = Visibility.Visible;
                             break;
