@@ -528,8 +528,8 @@ namespace CalsaLia.View
                     dialog.Phase2Panel.Visibility = Visibility.Visible;
                     // CA
                     dialog.CAPanel.Visibility = Visibility.Visible;
-                    var provider = utopiaViewModel.UtopiaAdmin.InstalledCertificates.Exists(p => p.CertType == "wifiCaCert");
-                    if (provider)
+                    var hasWifiCaCert = utopiaViewModel.UtopiaAdmin.InstalledCertificates.Exists(p => p.CertType == "wifiCaCert");
+                    if (hasWifiCaCert)
                     {
                         if (dialog.CACombo.Items.Count == 1)
                             dialog.CACombo.Items.Add(new ComboBoxItem()
@@ -567,8 +567,8 @@ namespace CalsaLia.View
 
                     // CA
                     dialog.CAPanel.Visibility = Visibility.Visible;
-                    var providerCert = utopiaViewModel.UtopiaAdmin.InstalledCertificates.Exists(p => p.CertType == "wifiCaCert");
-                    if (providerCert)
+                    var hasWifiCaCertForTls = utopiaViewModel.UtopiaAdmin.InstalledCertificates.Exists(p => p.CertType == "wifiCaCert");
+                    if (hasWifiCaCertForTls)
                     {
                         if (dialog.CACombo.Items.Count == 1)
                             dialog.CACombo.Items.Add(new ComboBoxItem()
@@ -584,8 +584,8 @@ namespace CalsaLia.View
 
                     }
                     // UserCert
-                    var providerUserCert = utopiaViewModel.UtopiaAdmin.InstalledCertificates.Exists(p => p.CertType == "wifiClientCert");
-                    if (providerUserCert)
+                    var hasWifiClientCert = utopiaViewModel.UtopiaAdmin.InstalledCertificates.Exists(p => p.CertType == "wifiClientCert");
+                    if (hasWifiClientCert)
                     {
                         if (dialog.ClientCertCombo.Items.Count == 1)
                             dialog.ClientCertCombo.Items.Add(new ComboBoxItem()
