@@ -57,8 +57,7 @@ namespace CalsaLia.View
                 AboutBox.dialog.DetailText.Text = detail;
                 AboutBox.dialog.Owner = Application.Current.MainWindow;
 
-                Uri uriTarget = new Uri("http://docs.example/indexes/licenses");
-                AboutBox.dialog.EulaLink.NavigateUri = uriTarget;
+                AboutBox.dialog.EulaLink.NavigateUri = new Uri("http://docs.example/indexes/licenses");
 
                 AboutBox.dialog.ShowDialog();
                 Application.Current.MainWindow.Opacity = 1.0;

@@ -175,9 +175,7 @@ namespace CalsaLia.View
             IntPtr returnval = IntPtr.Zero;
             if (msg == WM_SYSCOMMAND)
             {
-                int wParm = wParam.ToInt32();
-
-                switch (wParm)
+                switch (wParam.ToInt32())
                 {
                     case _LogCollectorID:
                         Process.Start(AppDomain.CurrentDomain.BaseDirectory+ "CompanionLogCollector.exe");
