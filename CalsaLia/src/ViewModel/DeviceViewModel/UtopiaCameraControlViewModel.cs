@@ -239,32 +239,28 @@ namespace CalsaLia.ViewModel.DeviceViewModel
         
         private string GetUid(string devicePath)
         {
-            string uid = string.Empty;
-            string[] strArray = devicePath.Split(new char[]
+            string[] pathParts = devicePath.Split(new char[]
             {
                 '#'
             });
-            bool flag = strArray == null || strArray.Length < 3;
-            bool flag2 = flag;
             string result;
-            if (flag2)
+            if (pathParts == null || pathParts.Length < 3)
             {
                 result = string.Empty;
             }
             else
             {
-                string[] strArray2 = strArray[2].Split(new char[]
+                string[] instanceIdParts = pathParts[2].Split(new char[]
                 {
                     '&'
                 });
-                bool flag3 = strArray2 == null || strArray2.Length < 3;
-                if (flag3)
+                if (instanceIdParts == null || instanceIdParts.Length < 3)
                 {
                     result = string.Empty;
                 }
                 else
                 {
-                    result = strArray2[1];
+                    result = instanceIdParts[1];
                 }
             }
             return result;
@@ -575,7 +571,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                 IFilterGraph2 graph = new FilterGraph() as IFilterGraph2;
                 if (graph != null)
                 {
-                    int r = graph.AddSourceFilterForMoniker(CameraSource.Mon, null, CameraSource.Name, out IBaseFilter base_filter);
+                    graph.AddSourceFilterForMoniker(CameraSource.Mon, null, CameraSource.Name, out IBaseFilter base_filter);
                     CameraControl = base_filter as IAMCameraControl;
                     // The source filter is kept through CameraControl; the graph only served to create it.
                     Marshal.ReleaseComObject(graph);
