@@ -131,21 +131,21 @@ namespace CalsaLia.ViewModel
                     LogHelper.Error("OOBViewModel::DoSetting parameter is null");
                     return;
                 }
-                object[] objArray = (object[])parameter;
-                if (objArray.Length == 0)
+                object[] settingParams = (object[])parameter;
+                if (settingParams.Length == 0)
                 {
                     LogHelper.Error("OOBViewModel::DoSetting settingParams is zero length");
                     return;
                 }
-                CYDEZOHighEndDevice hedevice = (CYDEZOHighEndDevice)objArray[0];
+                CYDEZOHighEndDevice hedevice = (CYDEZOHighEndDevice)settingParams[0];
                 UtopiaAdminViewModel utopiaAdminVM = SimpleIoc.Default.GetInstance<UtopiaViewModel>().UtopiaAdmin;
                 switch (CurrentStage)
                 {
                     case OOBStage.SignIn:
-                        CompanionCommandManager.GetInstance().DeviceAdminLoginCommand.Execute(objArray);
+                        CompanionCommandManager.GetInstance().DeviceAdminLoginCommand.Execute(settingParams);
                         break;
                     case OOBStage.ChangePWD:
-                        CompanionCommandManager.GetInstance().SetPasswordCommand.Execute(objArray);
+                        CompanionCommandManager.GetInstance().SetPasswordCommand.Execute(settingParams);
                         break;
                     case OOBStage.Country:
                         string region = SimpleIoc.Default.GetInstance<UtopiaViewModel>().UtopiaRegion;
@@ -172,7 +172,7 @@ namespace CalsaLia.ViewModel
                         {
                             type = utopiaAdminVM.ServerType.DataItem;
                         }
-                        object[] provisionP = new object[] { hedevice, utopiaAdminVM.ProvisionMode.DataItem, type, utopiaAdminVM.ServerAddress, utopiaAdminVM.Username, objArray[1], utopiaAdminVM.DHCPOption };
+                        object[] provisionP = new object[] { hedevice, utopiaAdminVM.ProvisionMode.DataItem, type, utopiaAdminVM.ServerAddress, utopiaAdminVM.Username, settingParams[1], utopiaAdminVM.DHCPOption };
                         CompanionCommandManager.GetInstance().SetProvisioningCommand.Execute(provisionP);
                         break;
                     case OOBStage.Complete:
