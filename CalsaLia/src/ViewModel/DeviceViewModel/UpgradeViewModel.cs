@@ -61,10 +61,9 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                     {
                         if (device is CYDEZOHighEndDevice)
                         {
-                            CYDEZOHighEndDevice theDevice = (CYDEZOHighEndDevice)device;
-                            if (!theDevice.IsDeviceMustUpgradeFirst)
+                            if (!device.IsDeviceMustUpgradeFirst)
                             {
-                                theDevice.UpdateOOBStatus();
+                                device.UpdateOOBStatus();
                             }
                         }
                     }
@@ -74,11 +73,11 @@ namespace CalsaLia.ViewModel.DeviceViewModel
             {
                 lock (updateListLock)
                 {
-                    foreach (var items in UpgradeDeviceList)
+                    foreach (var item in UpgradeDeviceList)
                     {
-                        if (items.ProductType == ProductType.Utopia)
+                        if (item.ProductType == ProductType.Utopia)
                         {
-                            ((CYDEZOUtopia)items).RemoteUpgrader.EnableListenRemoteControllerStatusChange(false);
+                            ((CYDEZOUtopia)item).RemoteUpgrader.EnableListenRemoteControllerStatusChange(false);
                         }
                     }
                 }
@@ -168,13 +167,13 @@ namespace CalsaLia.ViewModel.DeviceViewModel
             {
                 if (item.ProductType == ProductType.Utopia || item.ProductType == ProductType.White)
                 {
-                    CYDEZOHighEndDevice temp = (CYDEZOHighEndDevice)item;
+                    CYDEZOHighEndDevice highEndDevice = (CYDEZOHighEndDevice)item;
                     if (!item.IsDeviceMustUpgradeFirst)
                     {
-                        if (!temp.NeedOOB.HasValue || temp.NeedOOB.Value)
+                        if (!highEndDevice.NeedOOB.HasValue || highEndDevice.NeedOOB.Value)
                         {
-                            temp.PropertyChanged -= HighEndDevice_PropertyChanged;
-                            temp.PropertyChanged += HighEndDevice_PropertyChanged;
+                            highEndDevice.PropertyChanged -= HighEndDevice_PropertyChanged;
+                            highEndDevice.PropertyChanged += HighEndDevice_PropertyChanged;
                             m_pendingtoShowUtopia.Add((CYDEZOHighEndDevice)item);
                             continue;
                         }
@@ -183,9 +182,9 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                     item.upgrader.PropertyChanged -= Upgrader_PropertyChanged;
                     item.upgrader.PropertyChanged += Upgrader_PropertyChanged;
 
-                    if (SimpleIoc.Default.GetInstance<MainViewModel>().ShowingPageType == PageType.DeviceUpgrade && temp is CYDEZOUtopia)
+                    if (SimpleIoc.Default.GetInstance<MainViewModel>().ShowingPageType == PageType.DeviceUpgrade && highEndDevice is CYDEZOUtopia)
                     {
-                        ((CYDEZOUtopia)temp).RemoteUpgrader.EnableListenRemoteControllerStatusChange(true);
+                        ((CYDEZOUtopia)highEndDevice).RemoteUpgrader.EnableListenRemoteControllerStatusChange(true);
                     }
                 }
                 else
@@ -236,17 +235,17 @@ namespace CalsaLia.ViewModel.DeviceViewModel
             {
                 case ("CancelSignIn"):
                     {
-                        var td = UpgradeDeviceList.FirstOrDefault(p => p.SerialNumber == message.Content);
-                        if (td != null)
+                        var device = UpgradeDeviceList.FirstOrDefault(p => p.SerialNumber == message.Content);
+                        if (device != null)
                         {
                             var isCancelDownloadFirmware = false;
-                            if (td.upgrader.CurrentUpgradeStage == CalsaLia.Device.DeviceUpgrade.FirmwareUpgradeState.DownloadCancel)
+                            if (device.upgrader.CurrentUpgradeStage == CalsaLia.Device.DeviceUpgrade.FirmwareUpgradeState.DownloadCancel)
                             {
                                 isCancelDownloadFirmware = true;
                             }
-                            td.upgrader.CurrentUpgradeStage = CalsaLia.Device.DeviceUpgrade.FirmwareUpgradeState.Idle;
+                            device.upgrader.CurrentUpgradeStage = CalsaLia.Device.DeviceUpgrade.FirmwareUpgradeState.Idle;
                             Thread.Sleep(200);
-                            td.upgrader.CurrentUpgradeStage = isCancelDownloadFirmware ?
+                            device.upgrader.CurrentUpgradeStage = isCancelDownloadFirmware ?
                                 CalsaLia.Device.DeviceUpgrade.FirmwareUpgradeState.DownloadCancel :
                                 CalsaLia.Device.DeviceUpgrade.FirmwareUpgradeState.DownloadFailed;
                         }
@@ -266,7 +265,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                             Thread.Sleep(200);
                             remote.RemoteUpgrader.RemoteControllerUpgradeState = isCancelDownloadFirmware ?
                                 CalsaLia.Device.DeviceUpgrade.FirmwareUpgradeState.DownloadCancel :
-                                CalsaLia.Device.DeviceUpgrade.FirmwareUpgradeState.DownloadFailed; ;
+                                CalsaLia.Device.DeviceUpgrade.FirmwareUpgradeState.DownloadFailed;
                         }
 
                         break;
