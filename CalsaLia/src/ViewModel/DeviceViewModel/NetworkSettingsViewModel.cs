@@ -29,8 +29,8 @@ namespace CalsaLia.ViewModel.DeviceViewModel
             MessengerInstance.Unregister<NotificationMessage>(this, OnMvvmNotificationMsgReceived);
             MessengerInstance.Register<NotificationMessage>(this, OnMvvmNotificationMsgReceived);
 
-            DeviceManager<USBDeviceManager>.GetInstance().DeviceRemovalEvent -= UtopiaViewModel_DeviceRemovalEvent;
-            DeviceManager<USBDeviceManager>.GetInstance().DeviceRemovalEvent += UtopiaViewModel_DeviceRemovalEvent;
+            DeviceManager<USBDeviceManager>.GetInstance().DeviceRemovalEvent -= NetworkSettingsViewModel_DeviceRemovalEvent;
+            DeviceManager<USBDeviceManager>.GetInstance().DeviceRemovalEvent += NetworkSettingsViewModel_DeviceRemovalEvent;
 
 
             PopIPV4Command = new RelayCommand(() =>
@@ -81,7 +81,7 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                 Phase2Authentication = Phase2AuthenticationListTTLS[0];
         }
 
-        private void UtopiaViewModel_DeviceRemovalEvent(object sender, DeviceChangeEventArgs args)
+        private void NetworkSettingsViewModel_DeviceRemovalEvent(object sender, DeviceChangeEventArgs args)
         {
             if (args.CYDEZODevice != null && (this.TargetDevice != null) && args.CYDEZODevice.SerialNumber == this.TargetDevice.SerialNumber)
             {
@@ -189,8 +189,8 @@ namespace CalsaLia.ViewModel.DeviceViewModel
         {
             if (args.OpCode == OP_CODE.WHITE_NETWORK_STATUS)
             {
-                JObject rj = JObject.Parse(args.ReportHeader);
-                bool opIsSuccess = (rj.Value<string>("status_code") == "200");
+                JObject reportHeader = JObject.Parse(args.ReportHeader);
+                bool opIsSuccess = (reportHeader.Value<string>("status_code") == "200");
 
                 LogHelper.Debug("ReportBody length: {0}", args.ReportBody?.Length ?? 0);
                 if (opIsSuccess)
@@ -199,9 +199,9 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                     {
                         var body = JObject.Parse(args.ReportBody);
                         NetworkStatus = body.Value<bool>("network_status");
-                        var anItem = NetworkModeList.Find(p => p.DataItem == body.Value<string>("network_mode"));
+                        var deviceMode = NetworkModeList.Find(p => p.DataItem == body.Value<string>("network_mode"));
                         // The device's own mode: shown, not sent back to it as the setter does for a choice in the view.
-                        Set("NetworkModeItem", ref _networkModeItem, anItem == null ? NetworkModeList.Find(p => p.DataItem == "None") : anItem);
+                        Set("NetworkModeItem", ref _networkModeItem, deviceMode == null ? NetworkModeList.Find(p => p.DataItem == "None") : deviceMode);
                         var EthernetIpJ = body.GetValue("IPV4setting");
                         if (EthernetIpJ != null)
                         {
@@ -306,8 +306,8 @@ namespace CalsaLia.ViewModel.DeviceViewModel
             }
             else if (args.OpCode == OP_CODE.WHITE_NETWORK_IPV4)
             {
-                JObject rj = JObject.Parse(args.ReportHeader);
-                if (rj.Value<string>("status_code") == "200")
+                JObject reportHeader = JObject.Parse(args.ReportHeader);
+                if (reportHeader.Value<string>("status_code") == "200")
                 {
                     CommonUtils.CloseIPV4Dialog((CYDEZOWhite)TargetDevice);
 
@@ -321,8 +321,8 @@ namespace CalsaLia.ViewModel.DeviceViewModel
 
             else if (args.OpCode == OP_CODE.WHITE_NETWORK_ETHERNET_8021X)
             {
-                JObject rj = JObject.Parse(args.ReportHeader);
-                if (rj.Value<string>("status_code") == "200")
+                JObject reportHeader = JObject.Parse(args.ReportHeader);
+                if (reportHeader.Value<string>("status_code") == "200")
                 {
                     CommonUtils.CloseEthernet8021xDialog();
 
@@ -414,9 +414,9 @@ namespace CalsaLia.ViewModel.DeviceViewModel
                         TriggerWifiList = false;
                     }
 
-                    JObject j = new JObject();
-                    j.Add("network_mode", value.DataItem);
-                    ((CYDEZOWhite)TargetDevice).TrigPutNetworkConnect(j.ToString());
+                    JObject request = new JObject();
+                    request.Add("network_mode", value.DataItem);
+                    ((CYDEZOWhite)TargetDevice).TrigPutNetworkConnect(request.ToString());
 
                 }
 
