@@ -14,10 +14,10 @@ namespace CalsaLia.ViewCommand
         {
             CalsaLia.LogTool.LogHelper.DebugMethodEnter();
 
-            var args = parameter as IEnumerable<Object>;
-            if (args != null)
+            var devices = parameter as IEnumerable<Object>;
+            if (devices != null)
             {
-                foreach (PLCMUSBDevice device in args)
+                foreach (PLCMUSBDevice device in devices)
                 {                   
                     CalsaLia.LogTool.LogHelper.Debug("CheckAllDevicesInGourpNewFirmwareCommand:: get one device, status:{0}", device.upgrader.CurrentUpgradeStage);
                     if (device.upgrader.CurrentUpgradeStage != FirmwareUpgradeState.DownloadInProgress && 

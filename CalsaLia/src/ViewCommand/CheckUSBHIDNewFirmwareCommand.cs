@@ -11,10 +11,10 @@ namespace CalsaLia.ViewCommand
     {
         public void Execute(object parameter)
         {
-            var args = parameter as USBHIDDevice;
-            if (args != null)
+            var device = parameter as USBHIDDevice;
+            if (device != null)
             {
-                DeviceManager<USBDeviceManager>.GetInstance().CheckIfHasNewFirmware(args);
+                DeviceManager<USBDeviceManager>.GetInstance().CheckIfHasNewFirmware(device);
             }
         }
 

@@ -23,14 +23,14 @@ namespace CalsaLia.ViewCommand
         public async void Execute(object parameter)
         {
             object[] param = (object[])parameter;
-            CYDEZOHighEndDevice handEndDevice = (CYDEZOHighEndDevice)param[0];
+            CYDEZOHighEndDevice highendDevice = (CYDEZOHighEndDevice)param[0];
 
             string simpleSignInStatus = (string)param[1];
             string termmode = (string)param[2];
             string language = (string)param[3];
             string brightness = (string)param[4];
             bool setWhiteboardAutoconnection = (bool)param[5];
-            handEndDevice.TrigPutGeneralSettings(simpleSignInStatus, termmode, brightness, language, setWhiteboardAutoconnection);
+            highendDevice.TrigPutGeneralSettings(simpleSignInStatus, termmode, brightness, language, setWhiteboardAutoconnection);
 
             // if has the last element represents showRestartStatus and it's value if true
             if (param.Length == 7 && (bool)param[6] == true)

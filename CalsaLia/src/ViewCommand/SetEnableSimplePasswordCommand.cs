@@ -17,9 +17,9 @@ namespace CalsaLia.ViewCommand
                 return;
             }
             object[] param = (object[])parameter;
-            CYDEZOHighEndDevice sd = (CYDEZOHighEndDevice)param[0];
+            CYDEZOHighEndDevice highendDevice = (CYDEZOHighEndDevice)param[0];
             bool enableSimplePwd = (bool)(param[1]);
-            sd.TrigPutSimplePasswordSetting(enableSimplePwd);
+            highendDevice.TrigPutSimplePasswordSetting(enableSimplePwd);
         }
 
         public bool CanExecute(object parameter)

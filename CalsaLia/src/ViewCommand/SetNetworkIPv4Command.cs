@@ -20,7 +20,7 @@ namespace CalsaLia.ViewCommand
                 return;
             }
             object[] param = (object[])parameter;
-            CYDEZOWhite wd = (CYDEZOWhite)param[0];
+            CYDEZOWhite white = (CYDEZOWhite)param[0];
             dynamic setIpObj = new ExpandoObject();
             if (param[1] != null && !string.IsNullOrEmpty((param[1] as string)))
             {
@@ -75,8 +75,8 @@ namespace CalsaLia.ViewCommand
             }
 
             valObj.IPV4setting = setIpObj;
-            string val = JsonConvert.SerializeObject(valObj);
-            wd.TrigPutNetworIPv4(val);
+            string json = JsonConvert.SerializeObject(valObj);
+            white.TrigPutNetworIPv4(json);
         }
 
         public bool CanExecute(object parameter)
