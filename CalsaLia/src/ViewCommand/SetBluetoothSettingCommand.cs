@@ -17,19 +17,13 @@ namespace CalsaLia.ViewCommand
             object[] param = (object[])parameter;
             CYDEZOHighEndDevice cydeZoDevice = (CYDEZOHighEndDevice)param[0];
             string isEnable = param[1].ToString();
-            string isAuto_pair_enable = param[2].ToString();
+            string isAutoPairEnable = param[2].ToString();
             string ble = param[3].ToString();
-            JObject obj = new JObject();
-            JValue bleValue = null;
-            bleValue = new JValue(ble.ToString());
-            obj.Add("ble_enable", bleValue);
-            JValue isEnableValue = null;
-            isEnableValue = new JValue(isEnable.ToString());
-            obj.Add("enable", isEnableValue);
-            JValue autoPairValue = null;
-            autoPairValue = new JValue(isAuto_pair_enable.ToString());
-            obj.Add("autopair_enable", autoPairValue);
-            cydeZoDevice.TrigPutBluetoothSettings(obj.ToString());
+            JObject settings = new JObject();
+            settings.Add("ble_enable", new JValue(ble));
+            settings.Add("enable", new JValue(isEnable));
+            settings.Add("autopair_enable", new JValue(isAutoPairEnable));
+            cydeZoDevice.TrigPutBluetoothSettings(settings.ToString());
         }
 
         public bool CanExecute(object parameter)
