@@ -42,34 +42,34 @@ namespace CalsaLia.ViewCommand
             }
 
             String modeName = values[1] as String;
-            String pfType = values[2] as String;
+            String serverType = values[2] as String;
 
             String serverUrl = values[3] as String;
             String userName = values[4] as String;
             int? dhcpOption = string.IsNullOrEmpty(values[6]?.ToString()) ? null : (int?)Convert.ToUInt16(values[6]);
 
-            dynamic obj = new ExpandoObject();
+            dynamic provision = new ExpandoObject();
 
-            obj.provision_mode = modeName;
+            provision.provision_mode = modeName;
             if (modeName.ToLower() == "disable")
             {
-                obj.provision_server_url = "";
+                provision.provision_server_url = "";
             }
             else if (modeName.ToLower() == "auto")
             {
-                obj.provision_dhcp_opt = dhcpOption;
+                provision.provision_dhcp_opt = dhcpOption;
             }
             else
             {
                 if (Device.ProductType == ProductType.White)
                 {
-                    obj.provision_server_type = "https";
+                    provision.provision_server_type = "https";
                 }
                 else
                 {
-                    obj.provision_server_type = pfType;
+                    provision.provision_server_type = serverType;
                 }
-                obj.provision_username = userName;
+                provision.provision_username = userName;
 
                 try
                 {
@@ -91,11 +91,11 @@ namespace CalsaLia.ViewCommand
 
                 }
 
-                obj.provision_server_url = serverUrl?.Trim();
-                obj.provision_password = (values[5] as System.Windows.Controls.PasswordBox)?.Password;
+                provision.provision_server_url = serverUrl?.Trim();
+                provision.provision_password = (values[5] as System.Windows.Controls.PasswordBox)?.Password;
             }
-            CYDEZOHighEndDevice Hdevice = (CYDEZOHighEndDevice)Device;
-            Hdevice.TrigPutProvisionServer(JsonConvert.SerializeObject(obj));
+            CYDEZOHighEndDevice highendDevice = (CYDEZOHighEndDevice)Device;
+            highendDevice.TrigPutProvisionServer(JsonConvert.SerializeObject(provision));
            
 
         }
@@ -105,19 +105,19 @@ namespace CalsaLia.ViewCommand
         {
             if (settings == null || settings.Length != 5)
                 return null;
-            dynamic obj = new ExpandoObject();
+            dynamic provision = new ExpandoObject();
             if (String.IsNullOrEmpty(settings[0]))
                 return null;
-            obj.provision_mode = settings[0];
+            provision.provision_mode = settings[0];
             if (settings[0] == "Auto" || settings[0] == "Disable")
             {
-                obj.provision_server_url = "";
-                return (String)JsonConvert.SerializeObject(obj);
+                provision.provision_server_url = "";
+                return (String)JsonConvert.SerializeObject(provision);
             }
             else
             {
                 StringBuilder sb = new StringBuilder();
-                obj.provision_server_type = settings[1];
+                provision.provision_server_type = settings[1];
 
                 if (settings[1] == "cloud" || settings[1] == "https")
                 {
@@ -167,9 +167,9 @@ namespace CalsaLia.ViewCommand
                 sb.Append("@");
                 sb.Append(settings[2]);
                 String serverURL = sb.ToString();
-                obj.provision_server_url = serverURL;
+                provision.provision_server_url = serverURL;
 
-                return (String)JsonConvert.SerializeObject(obj);
+                return (String)JsonConvert.SerializeObject(provision);
             }
         }
 
