@@ -16,8 +16,7 @@ namespace CalsaLia.ViewCommand
 
             if (currentDevice != null)
             {
-                ProductType productType = currentDevice.ProductType;
-                if (productType == ProductType.Utopia)
+                if (currentDevice.ProductType == ProductType.Utopia)
                 {
                     string saveFilePath = ReplyToast.AskSaveFilePath(currentDevice.Name);
                     if (saveFilePath != null)
