@@ -60,8 +60,8 @@ namespace CalsaLia.ViewCommand
             {
                 if (success)
                 {
-                    bool? res = CommonUtils.ShowConfimDialog(ConfirmDialogType.NEED_REBOOT_CONFIRM, Resources.LABEL_TIP_RESTART_BASS_BOOST);
-                    if (res == true)
+                    bool? restartConfirmed = CommonUtils.ShowConfimDialog(ConfirmDialogType.NEED_REBOOT_CONFIRM, Resources.LABEL_TIP_RESTART_BASS_BOOST);
+                    if (restartConfirmed == true)
                     {
                         Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)delegate ()
                         {

@@ -28,8 +28,8 @@ namespace CalsaLia.ViewCommand
             {
                 return;
             }
-            var res = CommonUtils.ShowConfimDialog(ConfirmDialogType.FACTORY_RESET, null);
-            if (true == res)
+            var resetConfirmed = CommonUtils.ShowConfimDialog(ConfirmDialogType.FACTORY_RESET, null);
+            if (true == resetConfirmed)
             {
                 var device = parameter as CYDEZOHighEndDevice;
                 if (device == null)
