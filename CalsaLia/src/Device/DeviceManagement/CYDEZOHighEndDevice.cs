@@ -92,7 +92,7 @@ namespace CalsaLia.Device.DeviceManagement
         {
             hidCmdTimer = new System.Timers.Timer(1000);
             hidCmdTimer.AutoReset = true;
-            hidCmdTimer.Elapsed += (a, b) =>
+            hidCmdTimer.Elapsed += (sender, e) =>
             {
                 RemovePendingRequestByTimer();
             };
@@ -552,7 +552,7 @@ namespace CalsaLia.Device.DeviceManagement
             byte[] lbuff = new byte[HID_BUFF_LEN];
 
             string messgeId = (this.MessageId++).ToString();
-            RestfulMessageRequest req = new RestfulMessageRequest(RestfulMessageRequest.REQUEST_PUT, command, messgeId.ToString(), HID_BUFF_LEN);
+            RestfulMessageRequest req = new RestfulMessageRequest(RestfulMessageRequest.REQUEST_PUT, command, messgeId, HID_BUFF_LEN);
             if (password != null && password.Count() != 0)
             {
                 req.AddJsonBody(password);
