@@ -52,25 +52,25 @@ namespace CalsaLia.Device.DeviceManagement {
         public static void GetProperties(ManagementBaseObject mgmtObj, ref USBDevice usbDevice)
         {
 
-            PropertyDataCollection.PropertyDataEnumerator devices = mgmtObj.Properties.GetEnumerator();
-            if (devices != null)
+            PropertyDataCollection.PropertyDataEnumerator properties = mgmtObj.Properties.GetEnumerator();
+            if (properties != null)
             {
                 usbDevice.Properties = new Dictionary<string, object>();
-                while (devices.MoveNext())
+                while (properties.MoveNext())
                 {
-                    string name = devices.Current.Name;
-                    object val = devices.Current.Value;
+                    string name = properties.Current.Name;
+                    object val = properties.Current.Value;
                     usbDevice.Properties.Add(name, val);
                 }
             }
-            PropertyDataCollection.PropertyDataEnumerator systemDevices = mgmtObj.SystemProperties.GetEnumerator();
-            if (systemDevices != null)
+            PropertyDataCollection.PropertyDataEnumerator systemProperties = mgmtObj.SystemProperties.GetEnumerator();
+            if (systemProperties != null)
             {
                 usbDevice.SysProperties = new Dictionary<string, object>();
-                while (systemDevices.MoveNext())
+                while (systemProperties.MoveNext())
                 {
-                    string name = systemDevices.Current.Name;
-                    object val = systemDevices.Current.Value;
+                    string name = systemProperties.Current.Name;
+                    object val = systemProperties.Current.Value;
                     usbDevice.SysProperties.Add(name, val);
                 }
             }
@@ -309,7 +309,7 @@ namespace CalsaLia.Device.DeviceManagement {
         {
             bool ret = false;
             SafeFileHandle safeHandle = null;
-            IntPtr IntPtrHandle = IntPtr.Zero;
+            IntPtr winUsbHandle = IntPtr.Zero;
 
             try
             {
@@ -334,12 +334,12 @@ namespace CalsaLia.Device.DeviceManagement {
 
                 if (!safeHandle.IsInvalid)
                 {
-                    if (Win32Api.WinUsb_Initialize(safeHandle, ref IntPtrHandle))
+                    if (Win32Api.WinUsb_Initialize(safeHandle, ref winUsbHandle))
                     {
                         // Get Interface Decriptor
                         InterfaceDescriptor usbDfuSettingInterface = new InterfaceDescriptor();
 
-                        if (Win32Api.WinUsb_QueryInterfaceSettings(IntPtrHandle, 0, ref usbDfuSettingInterface))
+                        if (Win32Api.WinUsb_QueryInterfaceSettings(winUsbHandle, 0, ref usbDfuSettingInterface))
                         {
                             ret = (usbDfuSettingInterface.InterfaceClass == 0xfe && usbDfuSettingInterface.InterfaceSubClass == 0x01);
                         }
@@ -351,7 +351,7 @@ namespace CalsaLia.Device.DeviceManagement {
             }
             finally
             {
-                Win32Api.WinUsb_Free(IntPtrHandle);
+                Win32Api.WinUsb_Free(winUsbHandle);
                 if (safeHandle != null && !safeHandle.IsInvalid && !safeHandle.IsClosed)
                 {
                     safeHandle.Close();
