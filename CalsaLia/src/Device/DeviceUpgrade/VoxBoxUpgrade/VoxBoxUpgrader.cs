@@ -161,7 +161,7 @@ namespace CalsaLia.Device.DeviceUpgrade.VoxBoxUpgrade
                 LogHelper.Info(string.Format("[VoxBox Upgrader] Fire VoxBoxUpgradeErrorType.DeviceBusy"));
                 LogHelper.Error("[VoxBox Upgrader] Device is busy. Try again.");
             }
-            else if (data[1] == (byte)HIDConstants.COMMAND_UPDATE_TRIGGER[0])
+            else if (data[1] == HIDConstants.COMMAND_UPDATE_TRIGGER[0])
             {
                 if (data[4] == 0)
                 {
@@ -216,7 +216,7 @@ namespace CalsaLia.Device.DeviceUpgrade.VoxBoxUpgrade
                         this.OnUpgradeStateChange(this, args);
                     }
                 }
-                LogHelper.Info("[VoxBox Upgrader]percentage is [{0}]", (int)percentage);
+                LogHelper.Info("[VoxBox Upgrader]percentage is [{0}]", percentage);
 
                 // Tramsmit frames only if there is any data. Done is any case    
                 TrasmitFrames();
