@@ -399,11 +399,11 @@ namespace CalsaLia.Device.DeviceUpgrade.VoxBoxUpgrade
         {
             LogHelper.Error("[VoxBox Upgrader]Something went wrong. Report error to app");
             this.AbortReason = VoxBoxUpgradeErrorType.StateMachine;
-            VoxBoxFirmwareUpgradeEventArgs e1 = new VoxBoxFirmwareUpgradeEventArgs(this.SerialNumber, VoxBoxUpgradeEvent.Error, null, ProductType.VoxBoxDFU);
+            VoxBoxFirmwareUpgradeEventArgs args = new VoxBoxFirmwareUpgradeEventArgs(this.SerialNumber, VoxBoxUpgradeEvent.Error, null, ProductType.VoxBoxDFU);
 
             if (this.OnUpgradeStateChange != null)
             {
-                this.OnUpgradeStateChange(this, e1);
+                this.OnUpgradeStateChange(this, args);
             }
         }
 
@@ -427,11 +427,11 @@ namespace CalsaLia.Device.DeviceUpgrade.VoxBoxUpgrade
             this.sendPacket(ProductType.VoxBox, HIDConstants.OUTPUT_REPORT_UPDATE_RESET);
             // Trigger the event so the Firmware Upgrader can start sending the commands to update the device
 
-            VoxBoxFirmwareUpgradeEventArgs e1 = new VoxBoxFirmwareUpgradeEventArgs(this.SerialNumber, VoxBoxUpgradeEvent.WaitingForDfu, null, ProductType.VoxBoxDFU);
+            VoxBoxFirmwareUpgradeEventArgs args = new VoxBoxFirmwareUpgradeEventArgs(this.SerialNumber, VoxBoxUpgradeEvent.WaitingForDfu, null, ProductType.VoxBoxDFU);
 
             if (this.OnUpgradeStateChange != null)
             {
-                this.OnUpgradeStateChange(this, e1);
+                this.OnUpgradeStateChange(this, args);
             }
         }
 
@@ -494,10 +494,10 @@ namespace CalsaLia.Device.DeviceUpgrade.VoxBoxUpgrade
             LogHelper.Info("[VoxBox Upgrader]Flashing is done");
             this.isUpgradeInProgress = false;
             // Trigger the event so the Firmware Upgrader can keep track of what happened. This fires the Callback declared in the Firmware Upgrader
-            VoxBoxFirmwareUpgradeEventArgs e1 = new VoxBoxFirmwareUpgradeEventArgs(this.SerialNumber, VoxBoxUpgradeEvent.FlashingDone, null, ProductType.VoxBoxDFU);
+            VoxBoxFirmwareUpgradeEventArgs args = new VoxBoxFirmwareUpgradeEventArgs(this.SerialNumber, VoxBoxUpgradeEvent.FlashingDone, null, ProductType.VoxBoxDFU);
             if (this.OnUpgradeStateChange != null)
             {
-                this.OnUpgradeStateChange(this, e1);
+                this.OnUpgradeStateChange(this, args);
             }
             this.StopCallTimer();
             this.stopFWUpgradeTimeoutCheck();
