@@ -2,7 +2,7 @@ namespace CalsaLia.Device.DeviceUpgrade
 {
     #region Enum FirmwareUpgradeState
     /// <summary>
-    /// Stage of a firmware check or upgrade ("CertificateValidateFalied" is spelled as the callers spell it).
+    /// Stage of a firmware check or upgrade.
     /// </summary>
     public enum FirmwareUpgradeState
     {
