@@ -28,7 +28,7 @@ namespace CalsaLia.Device.DeviceManagement
         {
             this.deviceID = deviceID;
             FileAccess dwDesiredAccess = FileAccess.ReadWrite;
-            const uint dwFlagsAndAttributes = 0x40000000; // FILE_FLAG_OVERLAPPED
+            const uint dwFlagsAndAttributes = (uint)Win32Api.NativeFileFlag.FILE_FLAG_OVERLAPPED;
             FileShare dwShareMode = FileShare.ReadWrite;
             handle = Win32Api.CreateFile(deviceID, dwDesiredAccess, dwShareMode, System.IntPtr.Zero, FileMode.Open,
                 dwFlagsAndAttributes, System.IntPtr.Zero);

@@ -195,7 +195,7 @@ namespace CalsaLia.Device.DeviceManagement
             if (null != deviceID)
             {
 
-                if (!deviceID.Contains(0x3001.ToString("X")))
+                if (!deviceID.Contains(((int)USBProductId.Slash).ToString("X")))
                 {
                     LogHelper.Debug(string.Format(" IN Report:{0}", BitConverter.ToString(inputReportdata.Take(inputReportdata.Length < 12 ? inputReportdata.Length : 12).ToArray())));
                 }

@@ -248,7 +248,7 @@ namespace CalsaLia.Device.DeviceManagement
             }
 			LogHelper.Debug("PLCMUSBDevice::SetUSBDFURTDevice usbDFURTDevice product name is {0}", 
 				usbDFURTDevice.ProductName);
-            if (_usbDFURTDevice.Pid != 0x9212 && _usbDFURTDevice.Pid != 0x9213)
+            if (_usbDFURTDevice.Pid != (int)USBProductId.White && _usbDFURTDevice.Pid != (int)USBProductId.WhiteDFU)
             {
                 if (ProductName.Equals(""))
                 {
@@ -259,7 +259,7 @@ namespace CalsaLia.Device.DeviceManagement
                     ProductName = usbDFURTDevice.ProductName;
                 }
             }
-            if (_usbDFURTDevice.Pid == 0x3001)
+            if (_usbDFURTDevice.Pid == (int)USBProductId.Slash)
             {
                 Name = ProductName;
             }
@@ -307,7 +307,7 @@ namespace CalsaLia.Device.DeviceManagement
 
                 if (dataBytes != null && dataBytes.Count() == 4)
                 {
-                    if (dataBytes[1] == 2)
+                    if (dataBytes[1] == (int)NOTIFY_TYPE.UTOPIA_WIFI)
                     {
                         byte[] body = new byte[] { dataBytes[2], dataBytes[3] };
                         PLCMUSBDeviceNotificationEventArgs nargs = new
@@ -318,7 +318,7 @@ namespace CalsaLia.Device.DeviceManagement
                         }
                         return;
                     }
-                    else if (dataBytes[1] == 3)
+                    else if (dataBytes[1] == (int)NOTIFY_TYPE.UTOPIA_REMOTECONTROLLER_STATUS)
                     {
                         byte[] body = new byte[] { dataBytes[2], dataBytes[3] };
                         PLCMUSBDeviceNotificationEventArgs nargs = new
@@ -601,7 +601,7 @@ namespace CalsaLia.Device.DeviceManagement
             {
                 ProductName = usbDFUDevice.ProductName;
             }
-            if (this._usbDFUDevice.Pid == 0x3001)
+            if (this._usbDFUDevice.Pid == (int)USBProductId.Slash)
             {
                 Name = ProductName;
             }

@@ -110,7 +110,7 @@ namespace CalsaLia.Device.DeviceManagement
                         }
                     }
                     SerialNumber = serial;
-                    if (Pid == 37394 || Pid == 37395)
+                    if (Pid == (int)USBProductId.White || Pid == (int)USBProductId.WhiteDFU)
                     {
                         ProductName = GetPropertyString(0x409, deviceDescriptor.ProductStringIndex);
                         LogHelper.Debug("Get White product name from descriptor, ProductStringIndex is {0}, product name is {1}, device type is {2}", deviceDescriptor.ProductStringIndex, ProductName, _deviceType);

@@ -63,7 +63,7 @@ namespace CalsaLia.Device.DeviceManagement
                 foreach (ManagementObject mgmtObj in searcherRes)
                 {
                     USBDevice device = this.ParseMgmtobjToUSBDevice(mgmtObj);
-                    if (device.Vid != 0x095D)
+                    if (device.Vid != CYDEZODeviceFactory.DEV_CYDEZO_VID)
                     {
                         continue;
                     }
@@ -333,7 +333,7 @@ namespace CalsaLia.Device.DeviceManagement
                 USBChangeEventArgs usbArgs = args as USBChangeEventArgs;
                 if (usbArgs == null) return;
                 USBDevice removedDevice = ParseMgmtobjToUSBDevice(usbArgs.MgmtObj);
-                if (removedDevice.Vid != 0x095D) return;
+                if (removedDevice.Vid != CYDEZODeviceFactory.DEV_CYDEZO_VID) return;
                 foreach (var product in this.DeviceCollectionComp)
                 {
                     if (!CYDEZODeviceFactory.IsCYDEZODevice(usbArgs.MgmtObj)) continue;
