@@ -165,8 +165,8 @@ namespace CalsaLia.Device.DeviceManagement
         {
             if (deviceHIDConfigurationFeature.ContainsKey(reportName))
             {
-                ReportRule rule = (ReportRule)deviceHIDConfigurationFeature[reportName];
-                uint bitRange = System.Convert.ToUInt32((string)rule.sizeInBit);
+                ReportRule rule = deviceHIDConfigurationFeature[reportName];
+                uint bitRange = System.Convert.ToUInt32(rule.sizeInBit);
                 uint index = System.Convert.ToUInt32(rule.usageId, 16);
                 uint id = System.Convert.ToUInt32(rule.reportId, 16);
                 int bitOffset = (int)System.Convert.ToUInt32(rule.bitOffset);
@@ -175,8 +175,8 @@ namespace CalsaLia.Device.DeviceManagement
             else if (deviceHIDConfigurationOutput.ContainsKey(reportName))
             {
 
-                ReportRule rule = (ReportRule)deviceHIDConfigurationOutput[reportName];
-                uint bitRange = System.Convert.ToUInt32((string)rule.sizeInBit);
+                ReportRule rule = deviceHIDConfigurationOutput[reportName];
+                uint bitRange = System.Convert.ToUInt32(rule.sizeInBit);
                 uint index = System.Convert.ToUInt32(rule.usageId, 16);
                 uint id = System.Convert.ToUInt32(rule.reportId, 16);
                 int bitOffset = (int)System.Convert.ToUInt32(rule.bitOffset);
@@ -196,8 +196,8 @@ namespace CalsaLia.Device.DeviceManagement
             }
             else if (deviceHIDConfigurationCommand.ContainsKey(reportName))
             {
-                ReportRule rule = (ReportRule)deviceHIDConfigurationOutput["Vendor Commands"];
-                uint bitRange = System.Convert.ToUInt32((string)rule.sizeInBit);
+                ReportRule rule = deviceHIDConfigurationOutput["Vendor Commands"];
+                uint bitRange = System.Convert.ToUInt32(rule.sizeInBit);
                 uint index = System.Convert.ToUInt32(rule.usageId, 16);
                 uint id = System.Convert.ToUInt32(rule.reportId, 16);
                 int bitOffset = (int)System.Convert.ToUInt32(rule.bitOffset);
@@ -218,8 +218,8 @@ namespace CalsaLia.Device.DeviceManagement
             }
             else if (deviceHIDConfigurationVendorSpecific.ContainsKey(reportName))
             {
-                ReportRule rule = (ReportRule)deviceHIDConfigurationVendorSpecific[reportName];
-                uint bitRange = System.Convert.ToUInt32((string)rule.sizeInBit);
+                ReportRule rule = deviceHIDConfigurationVendorSpecific[reportName];
+                uint bitRange = System.Convert.ToUInt32(rule.sizeInBit);
                 uint index = System.Convert.ToUInt32(rule.usageId, 16);
                 uint id = System.Convert.ToUInt32(rule.reportId, 16);
                 int bitOffset = (int)System.Convert.ToUInt32(rule.bitOffset);
@@ -232,7 +232,7 @@ namespace CalsaLia.Device.DeviceManagement
 
                 int tlvTypeSize = rule.tlvTypeSize;
                 int tlvLengthSize = rule.tlvLengthSize;
-                int tlvLengthExchanged = (int)rule.tlvLength[0] * 256 + (int)rule.tlvLength[1];
+                int tlvLengthExchanged = rule.tlvLength[0] * 256 + rule.tlvLength[1];
                 byte[] tmpBuffer = new byte[1 + tlvTypeSize + tlvLengthSize + tlvLengthExchanged];
                 int countOffset = 0;
                 tmpBuffer[0] = (byte)id;
@@ -267,8 +267,8 @@ namespace CalsaLia.Device.DeviceManagement
             string result = "";
             if (deviceHIDConfigurationFeature.ContainsKey(reportName))
             {
-                ReportRule rule = (ReportRule)deviceHIDConfigurationFeature[reportName];
-                uint bitRange = System.Convert.ToUInt32((string)rule.sizeInBit);
+                ReportRule rule = deviceHIDConfigurationFeature[reportName];
+                uint bitRange = System.Convert.ToUInt32(rule.sizeInBit);
                 uint index = System.Convert.ToUInt32(rule.usageId, 16);
                 uint id = System.Convert.ToUInt32(rule.reportId, 16);
                 int bitOffset = (int)System.Convert.ToUInt32(rule.bitOffset);

@@ -207,7 +207,7 @@ namespace CalsaLia.Device.DeviceManagement
                 default:
                     isRescueMode = false;
                     rescueFirmwareFileBuffer = null;
-                    LogHelper.Error("[{0}][PLCMUSBDFUCompatibleDevice.OnUpgraderStateChange]UnHandled Firmware Event", new object[] { SerialNumber });
+                    LogHelper.Error("[{0}][PLCMUSBDFUCompatibleDevice.OnUpgraderStateChange]UnHandled Firmware Event", SerialNumber);
                     break;
             }
         }

@@ -165,7 +165,7 @@ namespace CalsaLia.Device.DeviceManagement
                 deviceSerialNum = deviceSerialNum.TrimEnd("\0".ToCharArray());
             }
 
-            string thisSerialNum = (SerialNumber);
+            string thisSerialNum = SerialNumber;
             if (thisSerialNum.EndsWith("\0"))
             {
                 thisSerialNum = thisSerialNum.TrimEnd("\0".ToCharArray());

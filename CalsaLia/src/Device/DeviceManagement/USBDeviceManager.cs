@@ -611,7 +611,7 @@ namespace CalsaLia.Device.DeviceManagement
                 device.upgrader.OnCheckingFirmwareStateChange -= Upgrader_OnCheckingFirmwareStateChange;
                 device.upgrader.OnCheckingFirmwareStateChange += Upgrader_OnCheckingFirmwareStateChange;
             }
-            return ((DfuUpgrader)device.upgrader);
+            return device.upgrader;
         }
 
         private void Upgrader_OnCheckingFirmwareStateChange(object sender, FirmwareCheckingEventArgs args)
@@ -916,8 +916,7 @@ namespace CalsaLia.Device.DeviceManagement
             }
             USBDevice upgradeDevice = device as USBDevice;
             // Waited for on the thread pool: the download completes through the caller's context, which waits here
-            var upgrader = Task.Run(() => GetUpgrader(upgradeDevice).UpgradeDevice(false));
-            return upgrader.Result;
+            return Task.Run(() => GetUpgrader(upgradeDevice).UpgradeDevice(false)).Result;
         }
         public void SetServerRoomInfo(string imageOnServerVersion, string serverUrl, Boolean bNewVersion, string md5OnServer)
         {
