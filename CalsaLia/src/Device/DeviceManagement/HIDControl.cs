@@ -233,26 +233,26 @@ namespace CalsaLia.Device.DeviceManagement
                 int tlvTypeSize = rule.tlvTypeSize;
                 int tlvLengthSize = rule.tlvLengthSize;
                 int tlvLengthExchanged = rule.tlvLength[0] * 256 + rule.tlvLength[1];
-                byte[] tmpBuffer = new byte[1 + tlvTypeSize + tlvLengthSize + tlvLengthExchanged];
+                byte[] reportBuffer = new byte[1 + tlvTypeSize + tlvLengthSize + tlvLengthExchanged];
                 int countOffset = 0;
-                tmpBuffer[0] = (byte)id;
+                reportBuffer[0] = (byte)id;
                 countOffset++;
                 for (int i = 0; i < tlvTypeSize; i++)
                 {
-                    tmpBuffer[countOffset] = rule.tlvType[i];
+                    reportBuffer[countOffset] = rule.tlvType[i];
                     countOffset++;
                 }
                 for (int i = 0; i < tlvLengthSize; i++)
                 {
-                    tmpBuffer[countOffset] = rule.tlvLength[i];
+                    reportBuffer[countOffset] = rule.tlvLength[i];
                     countOffset++;
                 }
                 for (int i = 0; i < tlvLengthExchanged; i++)
                 {
-                    tmpBuffer[countOffset] = rule.tlvData[i];
+                    reportBuffer[countOffset] = rule.tlvData[i];
                     countOffset++;
                 }
-                if (WriteData(tmpBuffer, tmpBuffer.Length))
+                if (WriteData(reportBuffer, reportBuffer.Length))
                 {
                     LogHelper.Info("WriteData for vendor command sucess");
                 }
@@ -274,14 +274,14 @@ namespace CalsaLia.Device.DeviceManagement
                 int bitOffset = (int)System.Convert.ToUInt32(rule.bitOffset);
                 if (bitRange <= 8)
                 {
-                    byte[] writeBuffer = new byte[64];
-                    writeBuffer[0] = (byte)id;
-                    if (GetFeature(writeBuffer, 64))
+                    byte[] featureBuffer = new byte[64];
+                    featureBuffer[0] = (byte)id;
+                    if (GetFeature(featureBuffer, 64))
                     {
                         LogHelper.Debug("GetFeatureReport " + reportName + " suc");
-                        byte tmp = 0;
-                        for (int i = 0; i < bitRange; i++) tmp |= (byte)(1 << bitOffset + i);
-                        int returnValue = (writeBuffer[1] & tmp) >> bitOffset;
+                        byte mask = 0;
+                        for (int i = 0; i < bitRange; i++) mask |= (byte)(1 << bitOffset + i);
+                        int returnValue = (featureBuffer[1] & mask) >> bitOffset;
                         result = returnValue.ToString();
                     }
                     else

@@ -555,14 +555,14 @@ namespace CalsaLia.Device.DeviceManagement
             string devInfoPath = @"SYSTEM\CurrentControlSet\Enum\USB";
             try
             {
-                using (RegistryKey temp_driverInfo_key = Registry.LocalMachine.OpenSubKey(devInfoPath, false))
+                using (RegistryKey usbEnumKey = Registry.LocalMachine.OpenSubKey(devInfoPath, false))
                 {
-                    if (temp_driverInfo_key != null && temp_driverInfo_key.SubKeyCount > 0)
+                    if (usbEnumKey != null && usbEnumKey.SubKeyCount > 0)
                     {
                         string dfu_id = _usbDFURTDevice.Properties["DeviceID"].ToString();
                         string subkeyParter = dfu_id.Substring(dfu_id.IndexOf("\\") + 1, 17);
                         LogHelper.Debug("GetParentIdPrefix:: device id is {0}, subkeyParter is {1}", dfu_id, subkeyParter);
-                        using (RegistryKey subkey = temp_driverInfo_key.OpenSubKey(subkeyParter, false))
+                        using (RegistryKey subkey = usbEnumKey.OpenSubKey(subkeyParter, false))
                         using (RegistryKey serialKey = subkey.OpenSubKey(SerialNumberWithHW, false))
                         {
                             ParentIdPrefix = (string)serialKey.GetValue("ParentIdPrefix");

@@ -375,8 +375,8 @@ namespace CalsaLia.Device.DeviceManagement
                 this.PendingRequest.Add(msgId, request);
                 if (timeout > 0)
                 {
-                    HIDCommandMetaData hd = new HIDCommandMetaData(DateTime.Now, timeout);
-                    this.PendingRequestMetaData.Add(msgId, hd);
+                    HIDCommandMetaData metaData = new HIDCommandMetaData(DateTime.Now, timeout);
+                    this.PendingRequestMetaData.Add(msgId, metaData);
                 }
 
             }
@@ -406,10 +406,10 @@ namespace CalsaLia.Device.DeviceManagement
                                 OP_TYPE optype = OP_TYPE.UTOPIA_INVALID_TYPE;
                                 OP_CODE opcode = OP_CODE.UTOPIA_INVALID_CODE;
 
-                                bool bResult1 = Enum.TryParse<OP_TYPE>(requestParam[0], out optype);
-                                bool bResult2 = Enum.TryParse<OP_CODE>(requestParam[1], out opcode);
+                                bool typeParsed = Enum.TryParse<OP_TYPE>(requestParam[0], out optype);
+                                bool codeParsed = Enum.TryParse<OP_CODE>(requestParam[1], out opcode);
                                
-                                if (bResult1 && bResult2)
+                                if (typeParsed && codeParsed)
                                 {
                                     PLCMUSBHIDCommandEventArgs args = new PLCMUSBHIDCommandEventArgs(
                                         HID_COMMAND_NOTIFY.UTOPIA_HID_COMMAND_TIMEOUT, optype, opcode);
@@ -446,10 +446,10 @@ namespace CalsaLia.Device.DeviceManagement
                         OP_TYPE optype = OP_TYPE.UTOPIA_INVALID_TYPE;
                         OP_CODE opcode = OP_CODE.UTOPIA_INVALID_CODE;
 
-                        bool bResult1 = Enum.TryParse<OP_TYPE>(requestdata[0], out optype);
-                        bool bResult2 = Enum.TryParse<OP_CODE>(requestdata[1], out opcode);
+                        bool typeParsed = Enum.TryParse<OP_TYPE>(requestdata[0], out optype);
+                        bool codeParsed = Enum.TryParse<OP_CODE>(requestdata[1], out opcode);
 
-                        if (bResult1 && bResult2)
+                        if (typeParsed && codeParsed)
                         {
                             if (opcode == OP_CODE.UTOPIA_AUDIO_DIAG_START)
                             {

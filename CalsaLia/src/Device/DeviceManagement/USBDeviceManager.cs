@@ -164,7 +164,7 @@ namespace CalsaLia.Device.DeviceManagement
                     {
                         if (devComp.ProductType == ProductType.White || devComp.ProductType == ProductType.WhiteDFU)
                         {
-                            bool notNull = false;
+                            bool interfaceSeen = false;
                             var deviceID = usbArgs.MgmtObj["DeviceID"].ToString().ToLower();
 
                             if (devComp._usbDFURTDevice != null)
@@ -172,7 +172,7 @@ namespace CalsaLia.Device.DeviceManagement
                                 if (devComp._usbDFURTDevice.DeviceID.Replace("#", "\\").ToLower().Contains(deviceID))
                                 {
                                     devComp._usbDFURTDevice.HeartBeat = devComp.HeartBeatCount;
-                                    notNull = true;
+                                    interfaceSeen = true;
                                 }
                             }
                             if (devComp._usbDFUDevice != null)
@@ -180,11 +180,11 @@ namespace CalsaLia.Device.DeviceManagement
                                 if (devComp._usbDFUDevice.DeviceID.Replace("#", "\\").ToLower().Contains(deviceID))
                                 {
                                     devComp._usbDFUDevice.HeartBeat = devComp.HeartBeatCount;
-                                    notNull = true;
+                                    interfaceSeen = true;
                                 }
                             }
 
-                            if (notNull)
+                            if (interfaceSeen)
                                 devComp.HeartBeatCount = USBDetector.GetInstance().HeartBeatCount;
                         }
                     }
@@ -516,27 +516,27 @@ namespace CalsaLia.Device.DeviceManagement
             usbDevice.UsagePage = usagePage;
 
             // Add USBDevice object specific properties
-            var proEnumr = mgmtObj.Properties.GetEnumerator();
-            if (proEnumr != null)
+            var propertyEnumerator = mgmtObj.Properties.GetEnumerator();
+            if (propertyEnumerator != null)
             {
                 usbDevice.Properties = new Dictionary<string, object>();
-                while (proEnumr.MoveNext())
+                while (propertyEnumerator.MoveNext())
                 {
-                    string valueName = proEnumr.Current.Name;
-                    object value = proEnumr.Current.Value;
+                    string valueName = propertyEnumerator.Current.Name;
+                    object value = propertyEnumerator.Current.Value;
                     usbDevice.Properties.Add(valueName, value);
                 }
             }
 
             // Add USBDevice object specific properties
-            var propertyenumerator = mgmtObj.SystemProperties.GetEnumerator();
-            if (propertyenumerator != null)
+            var systemPropertyEnumerator = mgmtObj.SystemProperties.GetEnumerator();
+            if (systemPropertyEnumerator != null)
             {
                 usbDevice.SysProperties = new Dictionary<string, object>();
-                while (propertyenumerator.MoveNext())
+                while (systemPropertyEnumerator.MoveNext())
                 {
-                    string valueName = propertyenumerator.Current.Name;
-                    object value = propertyenumerator.Current.Value;
+                    string valueName = systemPropertyEnumerator.Current.Name;
+                    object value = systemPropertyEnumerator.Current.Value;
                     usbDevice.SysProperties.Add(valueName, value);
                 }
             }
