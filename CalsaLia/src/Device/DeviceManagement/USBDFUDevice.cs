@@ -78,7 +78,7 @@ namespace CalsaLia.Device.DeviceManagement
             if (IsValidHandle())
                 return false;
 
-            bool flag = true;
+            bool opened = true;
 
             try
             {
@@ -129,7 +129,7 @@ namespace CalsaLia.Device.DeviceManagement
                 else
                 {
                     LogHelper.Error("WinUsb_Initialize failed, error code is:" + Marshal.GetLastWin32Error());
-                    flag = false;
+                    opened = false;
                     isDeviceOpened = false; // Device is not opened any more.
                     safeFileHandle.Close();
                 }
@@ -138,10 +138,10 @@ namespace CalsaLia.Device.DeviceManagement
             }
             catch (Exception)
             {
-                flag = false;
+                opened = false;
             }
 
-            return flag;
+            return opened;
         }
 
         public override void StopReadingData()

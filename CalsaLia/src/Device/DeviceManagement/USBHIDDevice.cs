@@ -45,9 +45,9 @@ namespace CalsaLia.Device.DeviceManagement
 
         #region Construction
 
-        public USBHIDDevice(DeviceMode dm)
+        public USBHIDDevice(DeviceMode deviceMode)
         {
-            DeviceMode = dm;
+            DeviceMode = deviceMode;
             _deviceType = DeviceType.USBHID;
         }
 

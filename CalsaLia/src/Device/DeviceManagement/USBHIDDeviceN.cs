@@ -10,15 +10,15 @@ namespace CalsaLia.Device.DeviceManagement
     {
         #region Construction
 
-        public USBHIDDeviceN(DeviceMode dm)
-            : base(dm)
+        public USBHIDDeviceN(DeviceMode deviceMode)
+            : base(deviceMode)
         {
 
         }
 
 
         #endregion
-        public bool SendFeatureReport(byte[] input, int bufferLength)
+        public bool SendFeatureReport(byte[] reportBuffer, int bufferLength)
         {
             bool ret = false;
             try
@@ -26,7 +26,7 @@ namespace CalsaLia.Device.DeviceManagement
                 if (isDeviceOpened)
                 {
                     //HidD_SetFeature internally calls ioctl_hid_set_feature
-                    ret = Win32Api.HidD_SetFeature(Shandle, input, bufferLength);
+                    ret = Win32Api.HidD_SetFeature(Shandle, reportBuffer, bufferLength);
 
                     Marshal.GetLastWin32Error();
                 }
@@ -37,7 +37,7 @@ namespace CalsaLia.Device.DeviceManagement
             }
             return ret;
         }
-        public bool GetFeatureReport(ref byte[] input, ref int bufferLength)
+        public bool GetFeatureReport(ref byte[] reportBuffer, ref int bufferLength)
         {
             bool ret = false;
             try
@@ -45,7 +45,7 @@ namespace CalsaLia.Device.DeviceManagement
                 if (isDeviceOpened)
                 {
                     //HidD_GetFeature internally calls ioctl_hid_get_feature
-                    ret = Win32Api.HidD_GetFeature(Shandle, input, bufferLength);
+                    ret = Win32Api.HidD_GetFeature(Shandle, reportBuffer, bufferLength);
                 }
             }
             catch (Exception ex)
