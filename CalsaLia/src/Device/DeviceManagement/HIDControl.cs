@@ -28,7 +28,7 @@ namespace CalsaLia.Device.DeviceManagement
         {
             this.deviceID = deviceID;
             FileAccess dwDesiredAccess = FileAccess.ReadWrite;
-            const uint dwFlagsAndAttributes = 0x40000000; // FILE_FLAG_OVERLAPPED
+            const uint dwFlagsAndAttributes = (uint)Win32Api.NativeFileFlag.FILE_FLAG_OVERLAPPED;
             FileShare dwShareMode = FileShare.ReadWrite;
             handle = Win32Api.CreateFile(deviceID, dwDesiredAccess, dwShareMode, System.IntPtr.Zero, FileMode.Open,
                 dwFlagsAndAttributes, System.IntPtr.Zero);
@@ -165,8 +165,8 @@ namespace CalsaLia.Device.DeviceManagement
         {
             if (deviceHIDConfigurationFeature.ContainsKey(reportName))
             {
-                ReportRule rule = (ReportRule)deviceHIDConfigurationFeature[reportName];
-                uint bitRange = System.Convert.ToUInt32((string)rule.sizeInBit);
+                ReportRule rule = deviceHIDConfigurationFeature[reportName];
+                uint bitRange = System.Convert.ToUInt32(rule.sizeInBit);
                 uint index = System.Convert.ToUInt32(rule.usageId, 16);
                 uint id = System.Convert.ToUInt32(rule.reportId, 16);
                 int bitOffset = (int)System.Convert.ToUInt32(rule.bitOffset);
@@ -175,8 +175,8 @@ namespace CalsaLia.Device.DeviceManagement
             else if (deviceHIDConfigurationOutput.ContainsKey(reportName))
             {
 
-                ReportRule rule = (ReportRule)deviceHIDConfigurationOutput[reportName];
-                uint bitRange = System.Convert.ToUInt32((string)rule.sizeInBit);
+                ReportRule rule = deviceHIDConfigurationOutput[reportName];
+                uint bitRange = System.Convert.ToUInt32(rule.sizeInBit);
                 uint index = System.Convert.ToUInt32(rule.usageId, 16);
                 uint id = System.Convert.ToUInt32(rule.reportId, 16);
                 int bitOffset = (int)System.Convert.ToUInt32(rule.bitOffset);
@@ -196,8 +196,8 @@ namespace CalsaLia.Device.DeviceManagement
             }
             else if (deviceHIDConfigurationCommand.ContainsKey(reportName))
             {
-                ReportRule rule = (ReportRule)deviceHIDConfigurationOutput["Vendor Commands"];
-                uint bitRange = System.Convert.ToUInt32((string)rule.sizeInBit);
+                ReportRule rule = deviceHIDConfigurationOutput["Vendor Commands"];
+                uint bitRange = System.Convert.ToUInt32(rule.sizeInBit);
                 uint index = System.Convert.ToUInt32(rule.usageId, 16);
                 uint id = System.Convert.ToUInt32(rule.reportId, 16);
                 int bitOffset = (int)System.Convert.ToUInt32(rule.bitOffset);
@@ -218,8 +218,8 @@ namespace CalsaLia.Device.DeviceManagement
             }
             else if (deviceHIDConfigurationVendorSpecific.ContainsKey(reportName))
             {
-                ReportRule rule = (ReportRule)deviceHIDConfigurationVendorSpecific[reportName];
-                uint bitRange = System.Convert.ToUInt32((string)rule.sizeInBit);
+                ReportRule rule = deviceHIDConfigurationVendorSpecific[reportName];
+                uint bitRange = System.Convert.ToUInt32(rule.sizeInBit);
                 uint index = System.Convert.ToUInt32(rule.usageId, 16);
                 uint id = System.Convert.ToUInt32(rule.reportId, 16);
                 int bitOffset = (int)System.Convert.ToUInt32(rule.bitOffset);
@@ -232,27 +232,27 @@ namespace CalsaLia.Device.DeviceManagement
 
                 int tlvTypeSize = rule.tlvTypeSize;
                 int tlvLengthSize = rule.tlvLengthSize;
-                int tlvLengthExchanged = (int)rule.tlvLength[0] * 256 + (int)rule.tlvLength[1];
-                byte[] tmpBuffer = new byte[1 + tlvTypeSize + tlvLengthSize + tlvLengthExchanged];
+                int tlvLengthExchanged = rule.tlvLength[0] * 256 + rule.tlvLength[1];
+                byte[] reportBuffer = new byte[1 + tlvTypeSize + tlvLengthSize + tlvLengthExchanged];
                 int countOffset = 0;
-                tmpBuffer[0] = (byte)id;
+                reportBuffer[0] = (byte)id;
                 countOffset++;
                 for (int i = 0; i < tlvTypeSize; i++)
                 {
-                    tmpBuffer[countOffset] = rule.tlvType[i];
+                    reportBuffer[countOffset] = rule.tlvType[i];
                     countOffset++;
                 }
                 for (int i = 0; i < tlvLengthSize; i++)
                 {
-                    tmpBuffer[countOffset] = rule.tlvLength[i];
+                    reportBuffer[countOffset] = rule.tlvLength[i];
                     countOffset++;
                 }
                 for (int i = 0; i < tlvLengthExchanged; i++)
                 {
-                    tmpBuffer[countOffset] = rule.tlvData[i];
+                    reportBuffer[countOffset] = rule.tlvData[i];
                     countOffset++;
                 }
-                if (WriteData(tmpBuffer, tmpBuffer.Length))
+                if (WriteData(reportBuffer, reportBuffer.Length))
                 {
                     LogHelper.Info("WriteData for vendor command sucess");
                 }
@@ -267,21 +267,21 @@ namespace CalsaLia.Device.DeviceManagement
             string result = "";
             if (deviceHIDConfigurationFeature.ContainsKey(reportName))
             {
-                ReportRule rule = (ReportRule)deviceHIDConfigurationFeature[reportName];
-                uint bitRange = System.Convert.ToUInt32((string)rule.sizeInBit);
+                ReportRule rule = deviceHIDConfigurationFeature[reportName];
+                uint bitRange = System.Convert.ToUInt32(rule.sizeInBit);
                 uint index = System.Convert.ToUInt32(rule.usageId, 16);
                 uint id = System.Convert.ToUInt32(rule.reportId, 16);
                 int bitOffset = (int)System.Convert.ToUInt32(rule.bitOffset);
                 if (bitRange <= 8)
                 {
-                    byte[] writeBuffer = new byte[64];
-                    writeBuffer[0] = (byte)id;
-                    if (GetFeature(writeBuffer, 64))
+                    byte[] featureBuffer = new byte[64];
+                    featureBuffer[0] = (byte)id;
+                    if (GetFeature(featureBuffer, 64))
                     {
                         LogHelper.Debug("GetFeatureReport " + reportName + " suc");
-                        byte tmp = 0;
-                        for (int i = 0; i < bitRange; i++) tmp |= (byte)(1 << bitOffset + i);
-                        int returnValue = (writeBuffer[1] & tmp) >> bitOffset;
+                        byte mask = 0;
+                        for (int i = 0; i < bitRange; i++) mask |= (byte)(1 << bitOffset + i);
+                        int returnValue = (featureBuffer[1] & mask) >> bitOffset;
                         result = returnValue.ToString();
                     }
                     else

@@ -165,7 +165,7 @@ namespace CalsaLia.Device.DeviceManagement
                 deviceSerialNum = deviceSerialNum.TrimEnd("\0".ToCharArray());
             }
 
-            string thisSerialNum = (SerialNumber);
+            string thisSerialNum = SerialNumber;
             if (thisSerialNum.EndsWith("\0"))
             {
                 thisSerialNum = thisSerialNum.TrimEnd("\0".ToCharArray());
@@ -248,7 +248,7 @@ namespace CalsaLia.Device.DeviceManagement
             }
 			LogHelper.Debug("PLCMUSBDevice::SetUSBDFURTDevice usbDFURTDevice product name is {0}", 
 				usbDFURTDevice.ProductName);
-            if (_usbDFURTDevice.Pid != 0x9212 && _usbDFURTDevice.Pid != 0x9213)
+            if (_usbDFURTDevice.Pid != (int)USBProductId.White && _usbDFURTDevice.Pid != (int)USBProductId.WhiteDFU)
             {
                 if (ProductName.Equals(""))
                 {
@@ -259,7 +259,7 @@ namespace CalsaLia.Device.DeviceManagement
                     ProductName = usbDFURTDevice.ProductName;
                 }
             }
-            if (_usbDFURTDevice.Pid == 0x3001)
+            if (_usbDFURTDevice.Pid == (int)USBProductId.Slash)
             {
                 Name = ProductName;
             }
@@ -307,7 +307,7 @@ namespace CalsaLia.Device.DeviceManagement
 
                 if (dataBytes != null && dataBytes.Count() == 4)
                 {
-                    if (dataBytes[1] == 2)
+                    if (dataBytes[1] == (int)NOTIFY_TYPE.UTOPIA_WIFI)
                     {
                         byte[] body = new byte[] { dataBytes[2], dataBytes[3] };
                         PLCMUSBDeviceNotificationEventArgs nargs = new
@@ -318,7 +318,7 @@ namespace CalsaLia.Device.DeviceManagement
                         }
                         return;
                     }
-                    else if (dataBytes[1] == 3)
+                    else if (dataBytes[1] == (int)NOTIFY_TYPE.UTOPIA_REMOTECONTROLLER_STATUS)
                     {
                         byte[] body = new byte[] { dataBytes[2], dataBytes[3] };
                         PLCMUSBDeviceNotificationEventArgs nargs = new
@@ -375,8 +375,8 @@ namespace CalsaLia.Device.DeviceManagement
                 this.PendingRequest.Add(msgId, request);
                 if (timeout > 0)
                 {
-                    HIDCommandMetaData hd = new HIDCommandMetaData(DateTime.Now, timeout);
-                    this.PendingRequestMetaData.Add(msgId, hd);
+                    HIDCommandMetaData metaData = new HIDCommandMetaData(DateTime.Now, timeout);
+                    this.PendingRequestMetaData.Add(msgId, metaData);
                 }
 
             }
@@ -406,10 +406,10 @@ namespace CalsaLia.Device.DeviceManagement
                                 OP_TYPE optype = OP_TYPE.UTOPIA_INVALID_TYPE;
                                 OP_CODE opcode = OP_CODE.UTOPIA_INVALID_CODE;
 
-                                bool bResult1 = Enum.TryParse<OP_TYPE>(requestParam[0], out optype);
-                                bool bResult2 = Enum.TryParse<OP_CODE>(requestParam[1], out opcode);
+                                bool typeParsed = Enum.TryParse<OP_TYPE>(requestParam[0], out optype);
+                                bool codeParsed = Enum.TryParse<OP_CODE>(requestParam[1], out opcode);
                                
-                                if (bResult1 && bResult2)
+                                if (typeParsed && codeParsed)
                                 {
                                     PLCMUSBHIDCommandEventArgs args = new PLCMUSBHIDCommandEventArgs(
                                         HID_COMMAND_NOTIFY.UTOPIA_HID_COMMAND_TIMEOUT, optype, opcode);
@@ -446,10 +446,10 @@ namespace CalsaLia.Device.DeviceManagement
                         OP_TYPE optype = OP_TYPE.UTOPIA_INVALID_TYPE;
                         OP_CODE opcode = OP_CODE.UTOPIA_INVALID_CODE;
 
-                        bool bResult1 = Enum.TryParse<OP_TYPE>(requestdata[0], out optype);
-                        bool bResult2 = Enum.TryParse<OP_CODE>(requestdata[1], out opcode);
+                        bool typeParsed = Enum.TryParse<OP_TYPE>(requestdata[0], out optype);
+                        bool codeParsed = Enum.TryParse<OP_CODE>(requestdata[1], out opcode);
 
-                        if (bResult1 && bResult2)
+                        if (typeParsed && codeParsed)
                         {
                             if (opcode == OP_CODE.UTOPIA_AUDIO_DIAG_START)
                             {
@@ -601,7 +601,7 @@ namespace CalsaLia.Device.DeviceManagement
             {
                 ProductName = usbDFUDevice.ProductName;
             }
-            if (this._usbDFUDevice.Pid == 0x3001)
+            if (this._usbDFUDevice.Pid == (int)USBProductId.Slash)
             {
                 Name = ProductName;
             }

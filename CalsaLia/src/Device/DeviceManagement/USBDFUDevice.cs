@@ -78,7 +78,7 @@ namespace CalsaLia.Device.DeviceManagement
             if (IsValidHandle())
                 return false;
 
-            bool flag = true;
+            bool opened = true;
 
             try
             {
@@ -110,7 +110,7 @@ namespace CalsaLia.Device.DeviceManagement
                         }
                     }
                     SerialNumber = serial;
-                    if (Pid == 37394 || Pid == 37395)
+                    if (Pid == (int)USBProductId.White || Pid == (int)USBProductId.WhiteDFU)
                     {
                         ProductName = GetPropertyString(0x409, deviceDescriptor.ProductStringIndex);
                         LogHelper.Debug("Get White product name from descriptor, ProductStringIndex is {0}, product name is {1}, device type is {2}", deviceDescriptor.ProductStringIndex, ProductName, _deviceType);
@@ -129,7 +129,7 @@ namespace CalsaLia.Device.DeviceManagement
                 else
                 {
                     LogHelper.Error("WinUsb_Initialize failed, error code is:" + Marshal.GetLastWin32Error());
-                    flag = false;
+                    opened = false;
                     isDeviceOpened = false; // Device is not opened any more.
                     safeFileHandle.Close();
                 }
@@ -138,10 +138,10 @@ namespace CalsaLia.Device.DeviceManagement
             }
             catch (Exception)
             {
-                flag = false;
+                opened = false;
             }
 
-            return flag;
+            return opened;
         }
 
         public override void StopReadingData()

@@ -63,7 +63,7 @@ namespace CalsaLia.Device.DeviceManagement
                 foreach (ManagementObject mgmtObj in searcherRes)
                 {
                     USBDevice device = this.ParseMgmtobjToUSBDevice(mgmtObj);
-                    if (device.Vid != 0x095D)
+                    if (device.Vid != CYDEZODeviceFactory.DEV_CYDEZO_VID)
                     {
                         continue;
                     }
@@ -164,7 +164,7 @@ namespace CalsaLia.Device.DeviceManagement
                     {
                         if (devComp.ProductType == ProductType.White || devComp.ProductType == ProductType.WhiteDFU)
                         {
-                            bool notNull = false;
+                            bool interfaceSeen = false;
                             var deviceID = usbArgs.MgmtObj["DeviceID"].ToString().ToLower();
 
                             if (devComp._usbDFURTDevice != null)
@@ -172,7 +172,7 @@ namespace CalsaLia.Device.DeviceManagement
                                 if (devComp._usbDFURTDevice.DeviceID.Replace("#", "\\").ToLower().Contains(deviceID))
                                 {
                                     devComp._usbDFURTDevice.HeartBeat = devComp.HeartBeatCount;
-                                    notNull = true;
+                                    interfaceSeen = true;
                                 }
                             }
                             if (devComp._usbDFUDevice != null)
@@ -180,11 +180,11 @@ namespace CalsaLia.Device.DeviceManagement
                                 if (devComp._usbDFUDevice.DeviceID.Replace("#", "\\").ToLower().Contains(deviceID))
                                 {
                                     devComp._usbDFUDevice.HeartBeat = devComp.HeartBeatCount;
-                                    notNull = true;
+                                    interfaceSeen = true;
                                 }
                             }
 
-                            if (notNull)
+                            if (interfaceSeen)
                                 devComp.HeartBeatCount = USBDetector.GetInstance().HeartBeatCount;
                         }
                     }
@@ -333,7 +333,7 @@ namespace CalsaLia.Device.DeviceManagement
                 USBChangeEventArgs usbArgs = args as USBChangeEventArgs;
                 if (usbArgs == null) return;
                 USBDevice removedDevice = ParseMgmtobjToUSBDevice(usbArgs.MgmtObj);
-                if (removedDevice.Vid != 0x095D) return;
+                if (removedDevice.Vid != CYDEZODeviceFactory.DEV_CYDEZO_VID) return;
                 foreach (var product in this.DeviceCollectionComp)
                 {
                     if (!CYDEZODeviceFactory.IsCYDEZODevice(usbArgs.MgmtObj)) continue;
@@ -516,27 +516,27 @@ namespace CalsaLia.Device.DeviceManagement
             usbDevice.UsagePage = usagePage;
 
             // Add USBDevice object specific properties
-            var proEnumr = mgmtObj.Properties.GetEnumerator();
-            if (proEnumr != null)
+            var propertyEnumerator = mgmtObj.Properties.GetEnumerator();
+            if (propertyEnumerator != null)
             {
                 usbDevice.Properties = new Dictionary<string, object>();
-                while (proEnumr.MoveNext())
+                while (propertyEnumerator.MoveNext())
                 {
-                    string valueName = proEnumr.Current.Name;
-                    object value = proEnumr.Current.Value;
+                    string valueName = propertyEnumerator.Current.Name;
+                    object value = propertyEnumerator.Current.Value;
                     usbDevice.Properties.Add(valueName, value);
                 }
             }
 
             // Add USBDevice object specific properties
-            var propertyenumerator = mgmtObj.SystemProperties.GetEnumerator();
-            if (propertyenumerator != null)
+            var systemPropertyEnumerator = mgmtObj.SystemProperties.GetEnumerator();
+            if (systemPropertyEnumerator != null)
             {
                 usbDevice.SysProperties = new Dictionary<string, object>();
-                while (propertyenumerator.MoveNext())
+                while (systemPropertyEnumerator.MoveNext())
                 {
-                    string valueName = propertyenumerator.Current.Name;
-                    object value = propertyenumerator.Current.Value;
+                    string valueName = systemPropertyEnumerator.Current.Name;
+                    object value = systemPropertyEnumerator.Current.Value;
                     usbDevice.SysProperties.Add(valueName, value);
                 }
             }
@@ -611,7 +611,7 @@ namespace CalsaLia.Device.DeviceManagement
                 device.upgrader.OnCheckingFirmwareStateChange -= Upgrader_OnCheckingFirmwareStateChange;
                 device.upgrader.OnCheckingFirmwareStateChange += Upgrader_OnCheckingFirmwareStateChange;
             }
-            return ((DfuUpgrader)device.upgrader);
+            return device.upgrader;
         }
 
         private void Upgrader_OnCheckingFirmwareStateChange(object sender, FirmwareCheckingEventArgs args)
@@ -916,8 +916,7 @@ namespace CalsaLia.Device.DeviceManagement
             }
             USBDevice upgradeDevice = device as USBDevice;
             // Waited for on the thread pool: the download completes through the caller's context, which waits here
-            var upgrader = Task.Run(() => GetUpgrader(upgradeDevice).UpgradeDevice(false));
-            return upgrader.Result;
+            return Task.Run(() => GetUpgrader(upgradeDevice).UpgradeDevice(false)).Result;
         }
         public void SetServerRoomInfo(string imageOnServerVersion, string serverUrl, Boolean bNewVersion, string md5OnServer)
         {
