@@ -50,43 +50,42 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
         private void ExtractData(ReportPDUParser pdu)
         {
             byte[] messageData = pdu.GetMessageData();
-            int num = 0;
+            int headerPartLength = 0;
             if (pdu.GetHeadData())
             {
-                if ((int)(this._announcedHeaderLength - this._receivedHeaderLength) >= messageData.Length)
+                if (this._announcedHeaderLength - this._receivedHeaderLength >= messageData.Length)
                 {
                     this.HeaderBytes.Add(this._headerCnt, messageData);
-                    num = messageData.Length;
+                    headerPartLength = messageData.Length;
                     this._headerCnt++;
                 }
                 else
                 {
-                    int num2 = (int)(this._announcedHeaderLength - this._receivedHeaderLength);
-                    byte[] array = new byte[num2];
-                    Array.Copy(messageData, 0, array, 0, num2);
-                    this.HeaderBytes.Add(this._headerCnt, array);
-                    num = num2;
+                    int missingHeaderLength = this._announcedHeaderLength - this._receivedHeaderLength;
+                    byte[] headerPart = new byte[missingHeaderLength];
+                    Array.Copy(messageData, 0, headerPart, 0, missingHeaderLength);
+                    this.HeaderBytes.Add(this._headerCnt, headerPart);
+                    headerPartLength = missingHeaderLength;
                     this._headerCnt++;
                 }
-                this._receivedHeaderLength = (short)(this._receivedHeaderLength + (short)num);
+                this._receivedHeaderLength = (short)(this._receivedHeaderLength + (short)headerPartLength);
             }
-            int num3 = messageData.Length - num;
-            if (pdu.GetBodyData() && num3 > 0 && this._announcedBodyLength - this._receivedBodyLength >= num3)
+            int bodyPartLength = messageData.Length - headerPartLength;
+            if (pdu.GetBodyData() && bodyPartLength > 0 && this._announcedBodyLength - this._receivedBodyLength >= bodyPartLength)
             {
-                if (num == 0)
+                if (headerPartLength == 0)
                 {
                     this.BodyBytes.Add(this._bodyCnt, messageData);
                     this._bodyCnt++;
                 }
                 else
                 {
-                    int num4 = num3;
-                    byte[] array2 = new byte[num4];
-                    Array.Copy(messageData, num, array2, 0, num4);
-                    this.BodyBytes.Add(this._bodyCnt, array2);
+                    byte[] bodyPart = new byte[bodyPartLength];
+                    Array.Copy(messageData, headerPartLength, bodyPart, 0, bodyPartLength);
+                    this.BodyBytes.Add(this._bodyCnt, bodyPart);
                     this._bodyCnt++;
                 }
-                this._receivedBodyLength += num3;
+                this._receivedBodyLength += bodyPartLength;
             }
         }
 
@@ -115,11 +114,11 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
             OP_TYPE result = OP_TYPE.UTOPIA_INVALID_TYPE;
             if (this._triggedRequest != null)
             {
-                string[] array = this._triggedRequest.Split(new char[]
+                string[] requestParts = this._triggedRequest.Split(new char[]
                 {
                         ' '
                 });
-                if (array != null && array.Length == 2 && !Enum.TryParse<OP_TYPE>(array[0], out result))
+                if (requestParts != null && requestParts.Length == 2 && !Enum.TryParse<OP_TYPE>(requestParts[0], out result))
                 {
                     result = OP_TYPE.UTOPIA_INVALID_TYPE;
                 }
@@ -132,11 +131,11 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
             OP_CODE result = OP_CODE.UTOPIA_INVALID_CODE;
             if (this._triggedRequest != null)
             {
-                string[] array = this._triggedRequest.Split(new char[]
+                string[] requestParts = this._triggedRequest.Split(new char[]
                 {
                         ' '
                 });
-                if (array != null && array.Length == 2 && !Enum.TryParse<OP_CODE>(array[1], out result))
+                if (requestParts != null && requestParts.Length == 2 && !Enum.TryParse<OP_CODE>(requestParts[1], out result))
                 {
                     result = OP_CODE.UTOPIA_INVALID_CODE;
                 }
@@ -151,8 +150,7 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
 
         public int AddPDU(byte[] pdu)
         {
-            ReportPDUParser reportPDUParser = new ReportPDUParser(pdu);
-            this.ExtractData(reportPDUParser);
+            this.ExtractData(new ReportPDUParser(pdu));
             int result = this.MESSAGE_IN_PROGRESS;
             if (this.MessageIsDone())
             {
@@ -163,7 +161,7 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
 
         public string TryGetMessageHeader()
         {
-            if ((int)this._announcedHeaderLength != (int)this._receivedHeaderLength)
+            if (this._announcedHeaderLength != this._receivedHeaderLength)
             {
                 return null;
             }
@@ -173,10 +171,10 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
             {
                 for (int i = 0; i < count; i++)
                 {
-                    byte[] array = this.HeaderBytes[i];
-                    for (int j = 0; j < array.Length; j++)
+                    byte[] headerPart = this.HeaderBytes[i];
+                    for (int j = 0; j < headerPart.Length; j++)
                     {
-                        stringBuilder.Append((char)array[j]);
+                        stringBuilder.Append((char)headerPart[j]);
                     }
                 }
             }
@@ -195,10 +193,10 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
             {
                 for (int i = 0; i < count; i++)
                 {
-                    byte[] array = this.HeaderBytes[i];
-                    for (int j = 0; j < array.Length; j++)
+                    byte[] headerPart = this.HeaderBytes[i];
+                    for (int j = 0; j < headerPart.Length; j++)
                     {
-                        stringBuilder.Append((char)array[j]);
+                        stringBuilder.Append((char)headerPart[j]);
                     }
                 }
             }
@@ -233,15 +231,15 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
                     return null;
                 }
                 int count = this.BodyBytes.Count;
-                byte[][] array = new byte[count][];
+                byte[][] bodyParts = new byte[count][];
                 if (count != 0)
                 {
                     for (int i = 0; i < count; i++)
                     {
-                        byte[] array2 = array[i] = this.BodyBytes[i];
+                        bodyParts[i] = this.BodyBytes[i];
                     }
                 }
-                byte[] bytes = ToolSet.Combine(array);
+                byte[] bytes = ToolSet.Combine(bodyParts);
                 return Encoding.UTF8.GetString(bytes);
             }
             return null;
@@ -252,23 +250,23 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
             if (this._firstPDU.GetBodyType() == ReportPDUParser.MESSAGE_BODY_TYPE_OTHER)
             {
                 int count = this.BodyBytes.Count;
-                byte[][] array = new byte[count][];
+                byte[][] bodyParts = new byte[count][];
                 for (int i = 0; i < count; i++)
                 {
-                    array[i] = this.BodyBytes[i];
+                    bodyParts[i] = this.BodyBytes[i];
                 }
-                return ToolSet.Combine(array);
+                return ToolSet.Combine(bodyParts);
             }
             return null;
         }
 
         public string DumpDetailInfo()
         {
-            string text = "";
-            text = text + "Announced Header Length:" + this._announcedHeaderLength + "\n";
-            text = text + "Announced Body Length:" + this._announcedBodyLength + "\n";
-            text = text + "Received Header Length:" + this._receivedHeaderLength + "\n";
-            return text + "Received Body Length:" + this._receivedBodyLength + "\n";
+            string info = "";
+            info = info + "Announced Header Length:" + this._announcedHeaderLength + "\n";
+            info = info + "Announced Body Length:" + this._announcedBodyLength + "\n";
+            info = info + "Received Header Length:" + this._receivedHeaderLength + "\n";
+            return info + "Received Body Length:" + this._receivedBodyLength + "\n";
         }
 
         public void WritePendingByteArrayInLog()
@@ -276,11 +274,11 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
             byte[] messageBinaryBody = this.GetMessageBinaryBody();
             if (messageBinaryBody != null)
             {
-                int num = messageBinaryBody.Count<byte>();
-                int num2 = num / 300 + ((num % 300 == 0) ? 0 : 1);
-                for (int i = 0; i < num2; i++)
+                int length = messageBinaryBody.Count<byte>();
+                int lineCount = length / 300 + ((length % 300 == 0) ? 0 : 1);
+                for (int i = 0; i < lineCount; i++)
                 {
-                    LogHelper.Debug(BitConverter.ToString(new ArraySegment<byte>(messageBinaryBody, i * 300, (int)((num - i * 300 > 300) ? 300 : (num - i * 300))).ToArray<byte>()));
+                    LogHelper.Debug(BitConverter.ToString(new ArraySegment<byte>(messageBinaryBody, i * 300, (length - i * 300 > 300) ? 300 : (length - i * 300)).ToArray<byte>()));
                 }
             }
         }
