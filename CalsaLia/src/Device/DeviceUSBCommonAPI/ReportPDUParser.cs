@@ -32,11 +32,11 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
             {
                 pdu[this._payloadSizeOffSize]
             });
-            this._payloadSize = (int)(pdu[1] * 256 + pdu[0]);
+            this._payloadSize = pdu[1] * 256 + pdu[0];
             if (GetMsgStart())
             {
-                this._headLength = (short)((int)pdu[1 + this._payloadSizeOffSize] + (int)pdu[2 + this._payloadSizeOffSize] * 256);
-                this._bodyLength = (int)pdu[6 + this._payloadSizeOffSize] * 16777216 + (int)pdu[5 + this._payloadSizeOffSize] * 65536 + (int)pdu[4 + this._payloadSizeOffSize] * 256 + (int)pdu[3 + this._payloadSizeOffSize];
+                this._headLength = (short)(pdu[1 + this._payloadSizeOffSize] + pdu[2 + this._payloadSizeOffSize] * 256);
+                this._bodyLength = pdu[6 + this._payloadSizeOffSize] * 16777216 + pdu[5 + this._payloadSizeOffSize] * 65536 + pdu[4 + this._payloadSizeOffSize] * 256 + pdu[3 + this._payloadSizeOffSize];
                 this._bodyType = pdu[7 + this._payloadSizeOffSize];
             }
         }
@@ -48,20 +48,20 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
 
         public byte[] GetMessageData()
         {
-            byte[] array;
+            byte[] messageData;
             if (!this.GetMsgStart())
             {
-                int num = this._payloadSize - 1;
-                array = new byte[num];
-                Array.Copy(this._pdu, 1 + this._payloadSizeOffSize, array, 0, num);
+                int dataLength = this._payloadSize - 1;
+                messageData = new byte[dataLength];
+                Array.Copy(this._pdu, 1 + this._payloadSizeOffSize, messageData, 0, dataLength);
             }
             else
             {
-                int num2 = this._payloadSize - 8;
-                array = new byte[num2];
-                Array.Copy(this._pdu, 8 + this._payloadSizeOffSize, array, 0, num2);
+                int dataLength = this._payloadSize - 8;
+                messageData = new byte[dataLength];
+                Array.Copy(this._pdu, 8 + this._payloadSizeOffSize, messageData, 0, dataLength);
             }
-            return array;
+            return messageData;
         }
 
         public short GetHeaderLength()
@@ -76,7 +76,7 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
 
         public int GetBodyType()
         {
-            return (int)this._bodyType;
+            return this._bodyType;
         }
 
         public bool GetMsgStart()
