@@ -6,14 +6,14 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
     {
         private static List<byte[]> ExtractPDU(RestfulMessageRequest req, int payloadSize)
         {
-            byte[] array = new byte[payloadSize];
-            List<byte[]> list = new List<byte[]>();
-            while (RestfulMessageRequest.PDU_AGAIN == req.GetPDU(out array))
+            byte[] pdu = new byte[payloadSize];
+            List<byte[]> pdus = new List<byte[]>();
+            while (RestfulMessageRequest.PDU_AGAIN == req.GetPDU(out pdu))
             {
-                list.Add(array);
+                pdus.Add(pdu);
             }
-            list.Add(array);
-            return list;
+            pdus.Add(pdu);
+            return pdus;
         }
 
         public static List<byte[]> CreateRequestWithoutBody(string type, string url, string msgId, int maxPayloadSize)
