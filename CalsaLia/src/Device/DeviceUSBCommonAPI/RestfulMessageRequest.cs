@@ -45,8 +45,7 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
             this._url = url;
             this._msgId = msgId;
             this._maxPayloadSize = maxPayloadSize;
-            string head = this.GetHead();
-            this._headerBytes = Encoding.UTF8.GetBytes(head);
+            this._headerBytes = Encoding.UTF8.GetBytes(this.GetHead());
         }
 
         public void SetMaxPayloadSize(int size)
@@ -82,17 +81,17 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
 
         private string GetHead()
         {
-            return new JObject { { "type", (string)this._type }, { "url", (string)this._url }, { "msg_id", _msgId } }.ToString(Newtonsoft.Json.Formatting.None);
+            return new JObject { { "type", this._type }, { "url", this._url }, { "msg_id", _msgId } }.ToString(Newtonsoft.Json.Formatting.None);
         }
 
         public override string ToString()
         {
-            string text = this.GetHead();
+            string message = this.GetHead();
             if (this._bodyBytes != null && this._bodyBytes.Length != 0)
             {
-                text += Encoding.UTF8.GetString(this._bodyBytes);
+                message += Encoding.UTF8.GetString(this._bodyBytes);
             }
-            return text;
+            return message;
         }
     }
 }
