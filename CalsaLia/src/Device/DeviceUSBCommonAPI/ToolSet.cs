@@ -14,16 +14,15 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
         /// <returns></returns>
         public static byte[] Combine(params byte[][] arrays)
         {
-            byte[] array = new byte[arrays.Sum((byte[] a) => a.Length)];
-            int num = 0;
-            byte[][] array2 = arrays;
-            for (int i = 0; i < array2.Length; i++)
+            byte[] combined = new byte[arrays.Sum((byte[] a) => a.Length)];
+            int offset = 0;
+            for (int i = 0; i < arrays.Length; i++)
             {
-                byte[] array3 = array2[i];
-                Buffer.BlockCopy(array3, 0, array, num, array3.Length);
-                num += array3.Length;
+                byte[] part = arrays[i];
+                Buffer.BlockCopy(part, 0, combined, offset, part.Length);
+                offset += part.Length;
             }
-            return array;
+            return combined;
         }
 
         public static byte ConvertToByte(BitArray bits)
@@ -32,9 +31,9 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
             {
                 throw new ArgumentException("bits");
             }
-            byte[] array = new byte[1];
-            bits.CopyTo(array, 0);
-            return array[0];
+            byte[] bytes = new byte[1];
+            bits.CopyTo(bytes, 0);
+            return bytes[0];
         }
 
         public static byte[] TrimStart1Byte(byte[] input)
