@@ -159,7 +159,7 @@ namespace CalsaLia.View
             Win32Api.DwmSetWindowAttribute(windowHandle, (int)DWM.DWMWA_NCRENDERING_POLICY, ref attrValue, 4);
 
             // Set the window glass revealed.
-            Win32Api.RECT margins = new Win32Api.RECT()
+            Win32Api.MARGINS margins = new Win32Api.MARGINS()
             {
                 leftWidth = -1,
                 rightWidth = -1,

@@ -263,10 +263,10 @@ namespace CalsaLia.Win32ApiWrap
         #region dwmapi
 
         /// <summary>
-        /// The layout of MARGINS (uxtheme.h), as DwmExtendFrameIntoClientArea takes it.
+        /// MARGINS (uxtheme.h), as DwmExtendFrameIntoClientArea takes it.
         /// </summary>
         [StructLayout(LayoutKind.Sequential)]
-        public struct RECT
+        public struct MARGINS
         {
             public int leftWidth;
             public int rightWidth;
@@ -284,7 +284,7 @@ namespace CalsaLia.Win32ApiWrap
         /// Returns an HRESULT.
         /// </summary>
         [DllImport("dwmapi.dll")]
-        public static extern int DwmExtendFrameIntoClientArea(IntPtr hwnd, ref RECT margins);
+        public static extern int DwmExtendFrameIntoClientArea(IntPtr hwnd, ref MARGINS margins);
 
         #endregion
 
