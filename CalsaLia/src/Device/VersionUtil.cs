@@ -68,15 +68,15 @@ namespace CalsaLia.Device
 
         private static int CompareVersions(string left, string right)
         {
-            List<int> a = ParseVersion(left);
-            List<int> b = ParseVersion(right);
-            for (int i = 0; i < a.Count || i < b.Count; i++)
+            List<int> leftNumbers = ParseVersion(left);
+            List<int> rightNumbers = ParseVersion(right);
+            for (int i = 0; i < leftNumbers.Count || i < rightNumbers.Count; i++)
             {
-                int x = i < a.Count ? a[i] : 0;
-                int y = i < b.Count ? b[i] : 0;
-                if (x != y)
+                int leftNumber = i < leftNumbers.Count ? leftNumbers[i] : 0;
+                int rightNumber = i < rightNumbers.Count ? rightNumbers[i] : 0;
+                if (leftNumber != rightNumber)
                 {
-                    return x.CompareTo(y);
+                    return leftNumber.CompareTo(rightNumber);
                 }
             }
             return 0;
