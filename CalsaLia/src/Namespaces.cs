@@ -1,5 +1,5 @@
-// Namespaces that the code imports with a using directive but declares no type in (yet).
-// An empty declaration is enough for those usings to compile; a later file may add types to any of them.
+// Namespaces that the code imports with a using directive but declares no type in.
+// An empty declaration is enough for those usings to compile.
 // CalsaLia.Device.HIDReport and CalsaLia.View.MainWindow are left out on purpose: the first would hide the
 // class DeviceReport.HIDReport inside CalsaLia.Device, the second is the MainWindow class.
 

@@ -1,7 +1,7 @@
 namespace CalsaLia.Model
 {
     /// <summary>
-    /// The data service that the view-model locator registers; no view model asks anything of it yet.
+    /// The data service that the view-model locator registers; no view model asks anything of it.
     /// </summary>
     public interface IDataService
     {

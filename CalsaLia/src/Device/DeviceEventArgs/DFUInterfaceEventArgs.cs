@@ -10,7 +10,7 @@ namespace CalsaLia.Device.DeviceEventArgs
     /// </summary>
     public class DFUInterfaceEventArgs : EventArgs
     {
-        /// <param name="state">What happened; no handler reads it yet.</param>
+        /// <param name="state">What happened; no handler reads it.</param>
         public DFUInterfaceEventArgs(DFUInterfaceState state)
         {
         }

@@ -11,7 +11,7 @@ namespace CalsaLia.Device.DeviceEventArgs
     /// </summary>
     public class FirmwareUpgradeEventArgs : EventArgs
     {
-        /// <param name="productType">The product being upgraded; no handler reads it yet.</param>
+        /// <param name="productType">The product being upgraded; no handler reads it.</param>
         public FirmwareUpgradeEventArgs(string serialNumber, FirmwareUpgradeState type, long totalBytes, long receivedBytes, int percentage, ProductType productType)
         {
             this.SerialNumber = serialNumber;

@@ -10,9 +10,9 @@ namespace CalsaLia.Device.DeviceEventArgs
     /// </summary>
     public class PLCMUSBHIDCommandEventArgs : EventArgs
     {
-        /// <param name="notify">What happened; no handler reads it yet.</param>
-        /// <param name="type">The request's verb; no handler reads it yet.</param>
-        /// <param name="code">The request's resource; no handler reads it yet.</param>
+        /// <param name="notify">What happened; no handler reads it.</param>
+        /// <param name="type">The request's verb; no handler reads it.</param>
+        /// <param name="code">The request's resource; no handler reads it.</param>
         public PLCMUSBHIDCommandEventArgs(HID_COMMAND_NOTIFY notify, OP_TYPE type, OP_CODE code)
         {
         }

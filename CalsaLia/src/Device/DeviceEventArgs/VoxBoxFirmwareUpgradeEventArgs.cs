@@ -13,7 +13,7 @@ namespace CalsaLia.Device.DeviceEventArgs
     public class VoxBoxFirmwareUpgradeEventArgs : EventArgs
     {
         /// <param name="report">The report to send, or null.</param>
-        /// <param name="targetDevice">The VoxBox mode the report is meant for; no handler reads it yet.</param>
+        /// <param name="targetDevice">The VoxBox mode the report is meant for; no handler reads it.</param>
         public VoxBoxFirmwareUpgradeEventArgs(string serialNumber, VoxBoxUpgradeEvent type, HIDReport report, ProductType targetDevice)
         {
             this.SerialNumber = serialNumber;
