@@ -14,7 +14,7 @@ namespace CalsaLia.Device.DeviceUSBCommonAPI
         /// <returns></returns>
         public static byte[] Combine(params byte[][] arrays)
         {
-            byte[] combined = new byte[arrays.Sum((byte[] a) => a.Length)];
+            byte[] combined = new byte[arrays.Sum((byte[] bytes) => bytes.Length)];
             int offset = 0;
             for (int i = 0; i < arrays.Length; i++)
             {
