@@ -25,7 +25,7 @@ namespace CalsaLia.Device.DeviceReport
 
         public ReportRule CreateRule(string _name, string _reportType, string _usageId, string _reportId, string _sizeInBit, uint _offset)
         {
-            ReportRule newReport = new ReportRule
+            return new ReportRule
             {
                 name = _name,
                 reportType = _reportType,
@@ -34,7 +34,6 @@ namespace CalsaLia.Device.DeviceReport
                 sizeInBit = _sizeInBit,
                 bitOffset = _offset
             };
-            return newReport;
         }
     }
 
