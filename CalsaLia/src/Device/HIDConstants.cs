@@ -12,8 +12,9 @@ namespace CalsaLia.Device
         /// </summary>
         public static readonly Guid GUID_DEVINTERFACE_HID = new Guid("{4D1E55B2-F16F-11CF-88CB-001111000030}");
 
-        // The WinUSB DeviceInterfaceGUIDs of the devices, which come from the devices' driver INF
-        // (registry: ...\Device Parameters\DeviceInterfaceGUIDs), used to build the \\?\usb#vid_095d&pid_xxxx#...#{guid} paths.
+        // The WinUSB DeviceInterfaceGUIDs of the devices come from the devices' driver INF
+        // (registry: ...\Device Parameters\DeviceInterfaceGUIDs). These are fixed, distinct placeholders,
+        // used to build the \\?\usb#vid_095d&pid_xxxx#...#{guid} paths.
         public static readonly Guid GUID_DEVINTERFACE_SLASH = new Guid("{54309D30-C17E-43F8-B16F-CC51455E7265}");
         public static readonly Guid GUID_DEVINTERFACE_SLASH_DFU = new Guid("{C1B34135-42EE-49F6-A797-3FC753419796}");
         public static readonly Guid GUID_DEVINTERFACE_UTOPIA = new Guid("{B9892D05-B979-4A65-A3F3-D3082AF1E1EC}");
@@ -23,7 +24,7 @@ namespace CalsaLia.Device
 
         #region VoxBox upgrade reports
 
-        // VoxBoxUpgrader sends output reports whose
+        // The VoxBox command bytes below are placeholders too. VoxBoxUpgrader sends output reports whose
         // byte 0 is the report ID (0) and byte 1 the command, and matches a reply by its byte 1 (the echoed
         // command; byte 4 is the status). The device's own replies use 0xF1 (ready in DFU mode),
         // 0xF3 (download done), 0xF4 (flashing status) and 0xFF (busy), so the commands below avoid those

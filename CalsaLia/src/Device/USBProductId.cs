@@ -3,6 +3,8 @@ namespace CalsaLia.Device
     #region Enum USBProductId
     /// <summary>
     /// USB product IDs (vendor 0x095D), compared with the PID read from the HardwareID.
+    /// Slash 0x3001 and White 0x9212 (running) / 0x9213 (DFU) are the PIDs the code itself names;
+    /// the other values are placeholders, distinct from each other.
     /// </summary>
     public enum USBProductId
     {
