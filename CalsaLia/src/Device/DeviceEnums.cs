@@ -22,7 +22,7 @@ namespace CalsaLia.Device
 
     #region Enum DeviceMode
     /// <summary>
-    /// Mode a USB HID device object was created for ("Noraml" is spelled as the callers spell it).
+    /// Mode a USB HID device object was created for.
     /// </summary>
     public enum DeviceMode
     {
